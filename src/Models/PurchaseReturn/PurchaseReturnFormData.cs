@@ -1,0 +1,15 @@
+using Mirelin.Maui.Data.Entities;
+
+namespace Mirelin.Maui.Models.PurchaseReturn;
+
+public sealed class PurchaseReturnFormData
+{
+    /// <summary>
+    /// Every list starts empty, so the form can render before lookups load.
+    /// </summary>
+    public PurchaseReturnEditModel Model { get; set; } = new();
+    public List<LocalSupplier> Suppliers { get; set; } = new();
+    public List<LocalWarehouse> Warehouses { get; set; } = new();
+    public List<LocalPaymentMethod> PaymentMethods { get; set; } = new();
+    public List<LocalBankAccount> BankAccounts { get; set; } = new();
+}

@@ -1,0 +1,15 @@
+namespace Mirelin.Maui.Models.Sync;
+
+/// <summary>
+/// The payment fields are nullable; a null means the reply carries no value for that field.
+/// </summary>
+public sealed class PurchasePushResponse
+{
+    public bool Success { get; set; }
+    public bool Duplicate { get; set; }
+    public int? ServerId { get; set; }
+    public long ChangedTicks { get; set; }
+    public decimal? PaidAmount { get; set; }
+    public decimal? Balance { get; set; }
+    public string? PaymentStatus { get; set; }
+}
