@@ -159,7 +159,7 @@ public sealed class BrandPushService
                     await _apiClient.PostJsonAsync(
                         url,
                         request,
-                        useAuth: true,
+                        requiresAuth: true,
                         cancellationToken);
 
                 if (response.IsSuccessStatusCode)

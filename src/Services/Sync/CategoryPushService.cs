@@ -158,7 +158,7 @@ public sealed class CategoryPushService
                     await _apiClient.PostJsonAsync(
                         url,
                         request,
-                        useAuth: true,
+                        requiresAuth: true,
                         cancellationToken);
 
                 if (response.IsSuccessStatusCode)

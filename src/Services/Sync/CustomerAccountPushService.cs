@@ -128,7 +128,7 @@ public sealed class CustomerAccountPushService
                 using var response = await _apiClient.PostJsonAsync(
                     url,
                     request,
-                    requireAuth: true,
+                    requiresAuth: true,
                     cancellationToken: cancellationToken);
 
                 if (response.IsSuccessStatusCode)

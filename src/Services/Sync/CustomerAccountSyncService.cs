@@ -43,7 +43,7 @@ public sealed class CustomerAccountSyncService
         HttpResponseMessage response;
         try
         {
-            response = await _apiClient.GetAsync(url, requireAuth: true, cancellationToken: cancellationToken);
+            response = await _apiClient.GetAsync(url, requiresAuth: true, cancellationToken: cancellationToken);
         }
         catch (HttpRequestException)
         {

@@ -136,7 +136,7 @@ public sealed class StorePushService
                 using var response = await _apiClient.PostJsonAsync(
                     url,
                     request,
-                    auth: true,
+                    requiresAuth: true,
                     cancellationToken: cancellationToken);
 
                 if (response.IsSuccessStatusCode)

@@ -117,7 +117,7 @@ public sealed class UnitPushService
                 using var response = await _apiClient.PostJsonAsync(
                     pushUrl,
                     request,
-                    authenticated: true,
+                    requiresAuth: true,
                     cancellationToken);
 
                 if (response.IsSuccessStatusCode)

@@ -102,7 +102,7 @@ public sealed class AppUpdateService
             var currentBuild = ParseBuild(AppInfo.Current.BuildString);
             var url = $"api/app/version?platform={Uri.EscapeDataString(platform)}&channel={Uri.EscapeDataString(channel)}&currentBuild={currentBuild}";
 
-            using var response = await _apiClient.GetAsync(url, authenticated: false, cancellationToken: cancellationToken);
+            using var response = await _apiClient.GetAsync(url, requiresAuth: false, cancellationToken: cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
                 return AppUpdateCheckResult.Failed("Unable to check for application updates.");
