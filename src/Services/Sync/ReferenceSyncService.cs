@@ -67,7 +67,7 @@ public sealed class ReferenceSyncService
                     {
                         // A failed branding refresh is ignored so it cannot fail the reference
                         // sync.
-                        try { await _defaultSettingLocalService.RefreshBrandingAsync(force: true); }
+                        try { await _defaultSettingLocalService.RefreshBrandingAsync(notify: true); }
                         catch { }
                     }
                     // The count returned here is the total of the four lists. It leaves out
@@ -79,7 +79,7 @@ public sealed class ReferenceSyncService
             if (!result.Success)
                 return ReferenceSyncResult.Fail(result.Message ?? "Reference synchronization failed.");
             // The cursor advances only after all pages have been applied.
-            await _cursorService.SetAsync(cursorName, result.LatestCursor.ToString(CultureInfo.InvariantCulture));
+            await _cursorService.SetAsync(cursorName, result.Cursor.ToString(CultureInfo.InvariantCulture));
             return ReferenceSyncResult.Ok(counts[0], counts[1], counts[2], counts[3]);
         }
         catch (HttpRequestException) { return ReferenceSyncResult.Fail("Unable to connect to server."); }
