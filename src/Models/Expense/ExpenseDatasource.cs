@@ -9,6 +9,8 @@ public sealed class ExpensePushResponse
 
     public bool Duplicate { get; set; }
 
+    public string? LocalId { get; set; }
+
     public int? ServerId { get; set; }
 
     /// <summary>

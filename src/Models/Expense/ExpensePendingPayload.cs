@@ -23,6 +23,7 @@ public sealed class ExpensePendingPayload
     /// Splits are stored by payment method name, not by id.
     /// </summary>
     public List<ExpensePendingPaymentSplit> PaymentSplits { get; set; } = new();
+    public bool IsDeletedLocally { get; set; }
 }
 
 public sealed class ExpensePendingPaymentSplit

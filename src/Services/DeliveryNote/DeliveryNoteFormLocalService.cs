@@ -294,7 +294,7 @@ public sealed class DeliveryNoteFormLocalService
         // BaseServerVersion is 0 for a note the server has never seen. Otherwise it is the
         // LastChangedTicks of the stored note, so the server can tell whether its copy changed
         // after this edit began.
-        var payload = new DeliveryNotePendingPayload
+        var pendingPayload = new DeliveryNotePendingPayload
         {
             LocalId = localId,
             ServerId = header.ServerId,
@@ -326,7 +326,7 @@ public sealed class DeliveryNoteFormLocalService
             }).ToList()
         };
 
-        var payloadJson = JsonSerializer.Serialize(payload);
+        var payloadJson = JsonSerializer.Serialize(pendingPayload);
         // The operation is an Update only once the server has assigned an id. Edits to a note not
         // yet synced remain a Create.
         var operationType = header.ServerId == null ? "Create" : "Update";

@@ -364,7 +364,7 @@ public sealed class ExpenseLocalService
                     connection.Delete(row);
                 });
 
-                return ExpenseDeleteResult.Ok(removedImmediately: true);
+                return ExpenseDeleteResult.Ok(localOnly: true);
             }
 
             // A row already on the server is only flagged, not removed. The flag hides it from the
@@ -395,7 +395,7 @@ public sealed class ExpenseLocalService
                 });
             });
 
-            return ExpenseDeleteResult.Ok(removedImmediately: false);
+            return ExpenseDeleteResult.Ok(localOnly: false);
         }
         finally
         {
@@ -597,6 +597,7 @@ public sealed class ExpenseLocalService
             StoreId = row.StoreId,
             Description = row.Description,
             ReferenceNumber = row.ReferenceNumber,
+            IsDeletedLocally = row.IsDeletedLocally,
             PaymentSplits = splits.Select(x => new ExpensePendingPaymentSplit
             {
                 PaymentMethodName = x.PaymentMethodName,

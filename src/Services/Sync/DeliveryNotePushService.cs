@@ -1,6 +1,8 @@
+using System.Net;
 using System.Net.Http.Json;
 using Mirelin.Maui.Data;
 using Mirelin.Maui.Data.Entities;
+using Mirelin.Maui.Models.DeliveryNote;
 using Mirelin.Maui.Services.Api;
 using Mirelin.Maui.Services.Auth;
 
@@ -17,6 +19,178 @@ public sealed class DeliveryNotePushService
         _localDatabase = localDatabase;
         _apiClient = apiClient;
         _authSession = authSession;
+    }
+
+    /// <summary>
+    /// Sends queued Delivery Note creates, updates and deletes in creation order. Auth failures stop
+    /// the run; any other rejection marks the entry NeedsReview and the run moves on.
+    /// </summary>
+    public async Task<DeliveryNotePushResult> PushPendingAsync(CancellationToken cancellationToken = default)
+    {
+        if (!_authSession.IsAuthenticated || string.IsNullOrWhiteSpace(_authSession.TenantSlug))
+        {
+            return DeliveryNotePushResult.Fail("Authenticated session is required.");
+        }
+
+        try
+        {
+            var db = await _localDatabase.GetConnectionAsync();
+
+            var pendingItems = await db.Table<SyncQueueItem>()
+                .Where(x => x.Module == "DeliveryNote" && x.Status == "Pending")
+                .OrderBy(x => x.CreatedAtUtc)
+                .ToListAsync();
+
+            var pushedCount = 0;
+            var needsReviewCount = 0;
+            var baseUrl = $"api/app/{Uri.EscapeDataString(_authSession.TenantSlug)}/sync/delivery-notes";
+
+            foreach (var queueItem in pendingItems)
+            {
+                var localPayload = System.Text.Json.JsonSerializer.Deserialize<DeliveryNotePendingPayload>(queueItem.PayloadJson);
+
+                if (localPayload is null)
+                {
+                    await MarkNeedsReviewAsync(db, queueItem, "Queued Delivery Note payload is invalid.");
+                    needsReviewCount++;
+                    continue;
+                }
+
+                var localNote = await db.Table<LocalDeliveryNote>()
+                    .Where(x => x.LocalId == localPayload.LocalId)
+                    .FirstOrDefaultAsync();
+
+                // A delete is sent only for a note with a positive server id; otherwise it never
+                // reached the server and is finalized locally.
+                if (queueItem.OperationType == "Delete")
+                {
+                    if (localNote?.ServerId is int deleteServerId && deleteServerId > 0)
+                    {
+                        var deleteRequest = new DeliveryNotePushHttpRequest
+                        {
+                            OperationId = queueItem.OperationId,
+                            OperationType = "Delete",
+                            Payload = null
+                        };
+                        using var deleteResponse = await _apiClient.SendAsync($"{baseUrl}/{deleteServerId}", HttpMethod.Delete, deleteRequest, _authSession.AccessToken, cancellationToken);
+                        if (deleteResponse.IsSuccessStatusCode)
+                        {
+                            var deleteResult = await deleteResponse.Content.ReadFromJsonAsync<DeliveryNotePushHttpResponse>(cancellationToken);
+                            if (deleteResult?.Success != true)
+                            {
+                                await MarkNeedsReviewAsync(db, queueItem, "Server did not confirm the remote Delivery Note delete.");
+                                needsReviewCount++;
+                                continue;
+                            }
+
+                            await FinalizeDeleteAckAsync(db, queueItem, localPayload.LocalId, deleteResult.ChangedTicks);
+                            pushedCount++;
+                            continue;
+                        }
+
+                        if (deleteResponse.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
+                        {
+                            // The note is shown again and the run stops; this entry and the later
+                            // ones stay Pending for the next run.
+                            await RestoreDeleteVisibilityAsync(db, localPayload.LocalId);
+                            return DeliveryNotePushResult.Fail(
+                                await ReadErrorAsync(deleteResponse, cancellationToken) ?? "Your session is no longer authorized for Delivery Note deletion.",
+                                pushedCount,
+                                needsReviewCount);
+                        }
+
+                        await MarkNeedsReviewAsync(db, queueItem, await ReadErrorAsync(deleteResponse, cancellationToken) ?? "Remote server rejected the Delivery Note delete operation.");
+                        needsReviewCount++;
+                        continue;
+                    }
+
+                    await FinalizeDeleteAckAsync(db, queueItem, localPayload.LocalId, localNote?.LastChangedTicks ?? 0);
+                    pushedCount++;
+                    continue;
+                }
+
+                if (localNote is null)
+                {
+                    await MarkNeedsReviewAsync(db, queueItem, "Local Delivery Note was not found.");
+                    needsReviewCount++;
+                    continue;
+                }
+
+                if (localNote.IsDeletedLocally)
+                {
+                    await MarkNeedsReviewAsync(db, queueItem, "Deleted local Delivery Note cannot be updated.");
+                    needsReviewCount++;
+                    continue;
+                }
+
+                var request = new DeliveryNotePushHttpRequest
+                {
+                    OperationId = queueItem.OperationId,
+                    OperationType = queueItem.OperationType,
+                    Payload = localPayload
+                };
+
+                using var response = await _apiClient.PostAsync(baseUrl, request, _authSession.AccessToken, cancellationToken);
+
+                if (!response.IsSuccessStatusCode)
+                {
+                    if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized)
+                    {
+                        return DeliveryNotePushResult.Fail(
+                            await ReadErrorAsync(response, cancellationToken) ?? "Your session is no longer authorized for Delivery Note synchronization.",
+                            pushedCount,
+                            needsReviewCount);
+                    }
+
+                    await MarkNeedsReviewAsync(db, queueItem, await ReadErrorAsync(response, cancellationToken) ?? "Remote server rejected the Delivery Note operation.");
+                    needsReviewCount++;
+                    continue;
+                }
+
+                var result = await response.Content.ReadFromJsonAsync<DeliveryNotePushHttpResponse>(cancellationToken);
+
+                if (result is not { Success: true, ServerId: not null })
+                {
+                    await MarkNeedsReviewAsync(db, queueItem, "Server response did not confirm Delivery Note synchronization.");
+                    needsReviewCount++;
+                    continue;
+                }
+
+                // The local row update and the queue removal share one transaction, so the entry
+                // is never left queued after the server has accepted it.
+                await db.RunInTransactionAsync(connection =>
+                {
+                    localNote.ServerId = result.ServerId.Value;
+                    localNote.LastChangedTicks = result.ChangedTicks;
+                    if (result.TotalAmount.HasValue)
+                        localNote.TotalAmount = result.TotalAmount.Value;
+                    if (!string.IsNullOrWhiteSpace(result.DeliveryStatus))
+                        localNote.DeliveryStatus = result.DeliveryStatus;
+                    connection.Update(localNote);
+                    connection.Delete(queueItem);
+                });
+
+                pushedCount++;
+            }
+
+            return DeliveryNotePushResult.Ok(pushedCount, needsReviewCount);
+        }
+        catch (HttpRequestException)
+        {
+            return DeliveryNotePushResult.Fail("Unable to connect to server.");
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return DeliveryNotePushResult.Fail("Delivery Note synchronization timed out.");
+        }
+        catch (OperationCanceledException)
+        {
+            return DeliveryNotePushResult.Fail("Delivery Note synchronization was cancelled.");
+        }
+        catch
+        {
+            return DeliveryNotePushResult.Fail("Delivery Note synchronization failed.");
+        }
     }
 
     private static async Task MarkNeedsReviewAsync(SQLite.SQLiteAsyncConnection db, SyncQueueItem item, string message)

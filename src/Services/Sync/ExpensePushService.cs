@@ -67,9 +67,10 @@ public sealed class ExpensePushService
                     continue;
                 }
 
-                // A Save whose expense was deleted locally before it was ever sent is dropped,
-                // because only the Delete entry for that expense still needs to reach the server.
-                if (string.Equals(queue.OperationType, "Save", StringComparison.Ordinal)
+                // A Create or Update whose expense was deleted locally before it was ever sent is
+                // dropped, because only the Delete entry for that expense still needs to reach the
+                // server.
+                if (!string.Equals(queue.OperationType, "Delete", StringComparison.Ordinal)
                     && payload.IsDeletedLocally)
                 {
                     await db.ExecuteAsync("DELETE FROM SyncQueueItems WHERE Id = ?", queue.Id).ConfigureAwait(false);
@@ -83,7 +84,7 @@ public sealed class ExpensePushService
                         new ExpenseDeleteRequest
                         {
                             LocalId = payload.LocalId,
-                            BaseVersion = payload.BaseVersion,
+                            BaseVersion = payload.BaseServerVersion,
                             ModuleCode = "EXPENSES"
                         },
                         tenantSlug,
@@ -94,15 +95,15 @@ public sealed class ExpensePushService
                         new ExpensePushRequest
                         {
                             LocalId = payload.LocalId,
-                            CreateParam = payload.CreateParam,
+                            CreateParam = payload,
                             ModuleCode = "EXPENSES"
                         },
                         tenantSlug,
                         cancellationToken).ConfigureAwait(false);
 
-                // A success status alone is not enough for a Save: the body must carry a ServerId
-                // and echo the same LocalId, otherwise the row falls through to the error handling
-                // below.
+                // A success status alone is not enough for a Create or Update: the body must carry
+                // a ServerId and echo the same LocalId, otherwise the row falls through to the
+                // error handling below.
                 if (response.IsSuccessStatusCode)
                 {
                     if (string.Equals(queue.OperationType, "Delete", StringComparison.Ordinal))
@@ -176,11 +177,11 @@ public sealed class ExpensePushService
                         if (string.Equals(queue.OperationType, "Delete", StringComparison.Ordinal))
                         {
                             // The expense is made visible again while the stale delete is waiting
-                            // to be retried. Only queue.BaseVersion changes here; the payload
-                            // keeps its old BaseVersion, and that payload value is what the next
-                            // DeleteAsync sends.
+                            // to be retried. The payload takes the newer version, because the
+                            // payload value is what the next DeleteAsync sends.
                             await RestoreDeleteVisibilityAsync(db, payload.LocalId).ConfigureAwait(false);
-                            queue.BaseVersion = error.ServerVersion.Value;
+                            payload.BaseServerVersion = error.ServerVersion.Value;
+                            queue.PayloadJson = JsonSerializer.Serialize(payload);
                             queue.Status = "Pending";
                             queue.LastError = "Stale delete retried.";
                             await db.UpdateAsync(queue).ConfigureAwait(false);
@@ -188,11 +189,10 @@ public sealed class ExpensePushService
                         else
                         {
                             await RebaseLocalVersionAsync(db, payload.LocalId, error.ServerVersion.Value).ConfigureAwait(false);
-                            // Both the payload and the queue row are updated, because the payload
-                            // is what gets deserialized and sent on the next attempt.
-                            payload.BaseVersion = error.ServerVersion.Value;
+                            // The payload is updated, because it is what gets deserialized and
+                            // sent on the next attempt.
+                            payload.BaseServerVersion = error.ServerVersion.Value;
                             queue.PayloadJson = JsonSerializer.Serialize(payload);
-                            queue.BaseVersion = error.ServerVersion.Value;
                             queue.Status = "Pending";
                             queue.LastError = "Stale version retried.";
                             await db.UpdateAsync(queue).ConfigureAwait(false);

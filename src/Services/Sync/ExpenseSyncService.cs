@@ -65,13 +65,13 @@ public sealed class ExpenseSyncService
             // run is pulled again from the same point next time.
             if (!result.Success)
             {
-                return ExpenseSyncResult.Fail(result.Error ?? "Expense synchronization failed.");
+                return ExpenseSyncResult.Fail(result.Message ?? "Expense synchronization failed.");
             }
 
             await db.InsertOrReplaceAsync(new SyncCursor
             {
                 EntityName = CursorName,
-                CursorValue = result.CursorTicks.ToString(CultureInfo.InvariantCulture),
+                CursorValue = result.Cursor.ToString(CultureInfo.InvariantCulture),
                 UpdatedAtUtc = DateTime.UtcNow
             }).ConfigureAwait(false);
 

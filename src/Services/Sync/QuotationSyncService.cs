@@ -60,7 +60,7 @@ public sealed class QuotationSyncService
             // The cursor is saved only after every page succeeded, so a failed or cancelled run
             // fetches the same changes again next time. The key is the fixed name "Quotations",
             // not the shop.
-            await db.InsertOrReplaceAsync(new SyncCursor { EntityName = CursorName, CursorValue = result.LatestCursor.ToString(CultureInfo.InvariantCulture), UpdatedAtUtc = DateTime.UtcNow });
+            await db.InsertOrReplaceAsync(new SyncCursor { EntityName = CursorName, CursorValue = result.Cursor.ToString(CultureInfo.InvariantCulture), UpdatedAtUtc = DateTime.UtcNow });
             // The third argument is always false here, so the message about preserved local
             // changes is never chosen.
             return QuotationSyncResult.Ok(result.Count, detailCount, false);
