@@ -18,6 +18,10 @@ public sealed class LocalSaleReturnCustomerEffect
 
     public decimal BonusDelta { get; set; }
 
+    public decimal BaseBalanceImpact { get; set; }
+
+    public bool IsServerBackedBaseline { get; set; }
+
     public bool IsAcknowledged { get; set; }
 
     public DateTime UpdatedAtUtc { get; set; }

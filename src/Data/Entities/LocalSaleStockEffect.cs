@@ -24,6 +24,8 @@ public sealed class LocalSaleStockEffect
 
     public decimal BaseQuantity { get; set; }
 
+    public bool BaseWasCompleted { get; set; }
+
     public bool IsServerBackedBaseline { get; set; }
 
     public decimal? PreviousDelta { get; set; }

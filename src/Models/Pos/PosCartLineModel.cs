@@ -17,6 +17,29 @@ public sealed class PosCheckoutModel
     public List<PosPaymentSplitModel> PaymentSplits { get; set; } = new();
 }
 
+/// <summary>
+/// One cart line at the point of sale. AvailableQuantity is the store stock seen when the line was
+/// added and caps its quantity.
+/// </summary>
+public sealed class PosCartLineModel
+{
+    public int ProductId { get; set; }
+    public string ProductName { get; set; } = string.Empty;
+    public string Code { get; set; } = string.Empty;
+    public string? ImageUrl { get; set; }
+    public string UnitName { get; set; } = string.Empty;
+    public string? SerialNumber { get; set; }
+    public decimal Quantity { get; set; }
+    public decimal Price { get; set; }
+    public decimal Cost { get; set; }
+    public decimal Discount { get; set; }
+    public decimal Tax { get; set; }
+    public decimal Subtotal { get; set; }
+    public decimal AvailableQuantity { get; set; }
+    public bool PriceLocked { get; set; }
+    public decimal BonusPercent { get; set; }
+}
+
 public sealed class PosPaymentSplitModel
 {
     public int PaymentMethodId { get; set; }

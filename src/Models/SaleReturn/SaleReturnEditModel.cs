@@ -1,5 +1,3 @@
-using Mirelin.Maui.Data.Entities.Sale;
-using Mirelin.Maui.Data.LocalServices;
 using System.ComponentModel.DataAnnotations;
 
 namespace Mirelin.Maui.Models.SaleReturn

@@ -447,11 +447,11 @@ public sealed class PosLocalService
                 : categoryRule?.BonusPercent ?? 0m;
 
             var price = SaleCalculationHelper.ResolveSalePrice(
-                submittedPrice: cartLine.Price,
-                productSellingPrice: product.ProductPrice,
-                isCategoryLocked: isCategoryLocked,
-                isCurrentUserAdmin: IsAdmin(),
-                hasEditSalePricePermission: CanEditSalePrice());
+                requestedPrice: cartLine.Price,
+                productPrice: product.ProductPrice,
+                priceLocked: isCategoryLocked,
+                isAdmin: IsAdmin(),
+                canEditSalePrice: CanEditSalePrice());
 
             var subtotal = SaleCalculationHelper.CalculateLineSubtotal(
                 cartLine.Quantity,
@@ -506,7 +506,8 @@ public sealed class PosLocalService
         var saleTotal = SaleCalculationHelper.CalculateTotal(
             saleDetails,
             model.OrderTax,
-            model.Discount);
+            model.Discount,
+            shippingCost: 0m);
 
         var cartCost = model.Lines.Sum(x =>
             Math.Max(productMap[x.ProductId].ProductCost, 0m) * x.Quantity);
@@ -884,7 +885,7 @@ public sealed class PosLocalService
 
         // BaseServerVersion carries the server's LastChangedTicks of the
         // last known server state of this Sale.
-        var payload = new PosPendingPayload
+        var deletePayload = new PosPendingPayload
         {
             LocalId = sale.LocalId,
             ServerId = sale.ServerId,
@@ -900,7 +901,7 @@ public sealed class PosLocalService
             PaymentStatus = sale.PaymentStatus
         };
 
-        var payloadJson = JsonSerializer.Serialize(payload);
+        var payloadJson = JsonSerializer.Serialize(deletePayload);
 
         await db.RunInTransactionAsync(connection =>
         {

@@ -1058,7 +1058,7 @@ public sealed class SaleLocalService
         {
             var queueItems =
                 await db.Table<SyncQueueItem>()
-                    .Where(x => x.Module == "Sale")
+                    .Where(x => x.Module == "Sale" || x.Module == "POS")
                     .ToListAsync();
 
             foreach (var queueItem in queueItems)
@@ -1083,6 +1083,8 @@ public sealed class SaleLocalService
                             StringComparison.Ordinal))
                     {
                         existingQueue = queueItem;
+                        // A POS checkout is paid in full, so its paid amount is what was entered.
+                        if (queueItem.Module == "POS") pending.EnteredPaidAmount = pending.PaidAmount;
                         existingPending = pending;
                         break;
                     }
@@ -1468,6 +1470,8 @@ public sealed class SaleLocalService
                 // single queue entry per sale.
                 if (existingQueue is not null)
                 {
+                    // The payload is now a Sale payload, so a queued POS checkout goes on as a Sale.
+                    existingQueue.Module = "Sale";
                     existingQueue.OperationType = operationType;
                     existingQueue.PayloadJson = payloadJson;
                     existingQueue.Status = "Pending";

@@ -163,7 +163,7 @@ public sealed class SaleReturnDeleteLocalService
         if (stockEffects.Count > 0 || customerEffect is not null)
             return SaleReturnSaveResult.Fail("Sale Return still has pending Stock or Customer reconciliation. Synchronize before deleting.");
 
-        var payload = new SaleReturnPendingPayload
+        var deletePayload = new SaleReturnPendingPayload
         {
             LocalId = saleReturn.LocalId,
             ServerId = saleReturn.ServerId,
@@ -187,7 +187,7 @@ public sealed class SaleReturnDeleteLocalService
             Details = new List<SaleReturnPendingDetailPayload>()
         };
 
-        var payloadJson = JsonSerializer.Serialize(payload);
+        var payloadJson = JsonSerializer.Serialize(deletePayload);
 
         try
         {

@@ -862,7 +862,7 @@ namespace Mirelin.Maui.Services.SaleReturn
                 operationType = "Create";
             }
 
-            var payload = new SaleReturnPendingPayload
+            var pendingPayload = new SaleReturnPendingPayload
             {
                 LocalId = saleReturn.LocalId,
                 ServerId = saleReturn.ServerId,
@@ -888,7 +888,7 @@ namespace Mirelin.Maui.Services.SaleReturn
             };
 
             string payloadJson =
-                JsonSerializer.Serialize(payload);
+                JsonSerializer.Serialize(pendingPayload);
 
             // Everything below, including the return row, its details, the stock and balance
             // effects, the sale flag and the queue, commits or rolls back together.

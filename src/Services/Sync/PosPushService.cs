@@ -60,8 +60,8 @@ public sealed class PosPushService
           q.DecisionPayloadJson
           FROM SyncQueueItems q
           WHERE q.Status IN ('Pending', 'Failed') 
-            AND q.Module = 'Sale' 
-            AND q.OperationType = 'PosCheckoutCreate'
+            AND q.Module = 'POS' 
+            AND q.OperationType IN ('Create', 'Delete')
           ORDER BY q.CreatedAtUtc ASC, q.Id ASC");
         var pushedCount = 0;
         var needsReviewCount = 0;

@@ -55,9 +55,10 @@ public sealed class SalePushService
                     JsonSerializer.Deserialize<SalePendingPayload>(
                         queueItem.PayloadJson);
 
-                // A payload with no lines is treated the same as one that failed to parse. Either
-                // way the item is parked for review and the loop moves on to the next item.
-                if (localPayload is null || localPayload.Lines.Count == 0)
+                // A payload with no lines (other than a Delete, which carries none) is treated the
+                // same as one that failed to parse. Either way the item is parked for review and
+                // the loop moves on to the next item.
+                if (localPayload is null || (localPayload.Details.Count == 0 && queueItem.OperationType != "Delete"))
                 {
                     await MarkNeedsReviewAsync(
                         db,

@@ -65,10 +65,10 @@ public sealed class SaleReferenceSyncService
             var page=await IncrementalSyncRunner.RunAsync<SaleReferenceSyncResponse>(_apiClient, endpoint,after, async (p, _) => {customers+=p.Customers.Count;rules+=p.CategoryRules.Count; await ApplyPageAsync(db,p);return p.Customers.Count+p.CategoryRules.Count; }, cancellationToken,"customers");
             // The cursor is saved only after every page has succeeded. A failed run leaves the
             // stored cursor unchanged, so the next pull starts again from the same point.
-            if(!page.Ok)return SaleReferenceSyncResult.Fail(page.Message??"Sale reference synchronization failed.");
+            if(!page.Success)return SaleReferenceSyncResult.Fail(page.Message??"Sale reference synchronization failed.");
             // InsertOrReplace keys on the cursor row, so each pull overwrites the one stored
             // cursor instead of adding a new row.
-            await db.InsertOrReplaceAsync(new SyncCursor { EntityName=CursorName,CursorValue=page.FinalCursor.ToString(CultureInfo.InvariantCulture),UpdatedAtUtc=DateTime.UtcNow});
+            await db.InsertOrReplaceAsync(new SyncCursor { EntityName=CursorName,CursorValue=page.Cursor.ToString(CultureInfo.InvariantCulture),UpdatedAtUtc=DateTime.UtcNow});
             return SaleReferenceSyncResult.Ok(customers,rules);
         }
         catch (HttpRequestException)

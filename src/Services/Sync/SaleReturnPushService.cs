@@ -39,7 +39,7 @@ public sealed class SaleReturnPushService
             await db.Table<SyncQueueItem>()
                 .Where(x =>
                     x.Module == "SaleReturn" &&
-                    (x.Status == "Pending" || x.Status == "Failed"))
+                    (x.Status == "Pending" || x.Status == "Failed" || x.Status == "WaitingDependency"))
                 .OrderBy(x => x.CreatedAtUtc)
                 .ToListAsync();
 
@@ -59,10 +59,10 @@ public sealed class SaleReturnPushService
                 localPayload = null;
             }
 
-            // A return payload that is null or has no lines is flagged for review without calling
-            // the server.
+            // A return payload that is null or has no lines (other than a Delete, which carries
+            // none) is flagged for review without calling the server.
             if (localPayload is null ||
-                localPayload.Lines.Count == 0)
+                (localPayload.Details.Count == 0 && queueItem.OperationType != "Delete"))
             {
                 await MarkNeedsReviewAsync(
                     db,
@@ -90,7 +90,7 @@ public sealed class SaleReturnPushService
             LocalSale? sourceSale =
                 await db.Table<LocalSale>()
                     .FirstOrDefaultAsync(x =>
-                        x.LocalId == localPayload.SourceSaleLocalId);
+                        x.LocalId == localPayload.SaleLocalId);
 
             if (sourceSale is null)
             {
@@ -103,11 +103,15 @@ public sealed class SaleReturnPushService
             }
 
             // A source sale that has no server id yet and is still queued puts the return into
-            // WaitingDependency. That status is not Pending or Failed, so this query will not pick
-            // the return up again.
+            // WaitingDependency. The query above picks it up again on the next run, once the sale
+            // may have been uploaded.
             if (!sourceSale.ServerId.HasValue)
             {
-                if (!sourceSale.IsPendingUpload)
+                bool isPendingUpload = await db.ExecuteScalarAsync<int>(
+                    "SELECT COUNT(1) FROM SyncQueueItems WHERE Module IN ('Sale', 'POS') AND PayloadJson LIKE ?",
+                    "%" + sourceSale.LocalId + "%") > 0;
+
+                if (!isPendingUpload)
                 {
                     await MarkNeedsReviewAsync(
                         db,
@@ -127,16 +131,16 @@ public sealed class SaleReturnPushService
 
             // The payload is given the source sale's server id before sending, because the server
             // cannot resolve the local id. The same id is set on the local return.
-            localPayload.SourceSaleServerId =
+            localPayload.SaleId =
                 sourceSale.ServerId.Value;
 
             localReturn.SaleId =
                 sourceSale.ServerId.Value;
 
-            // A return that already has a server id is treated as an update, which offline returns
-            // do not allow. The SaleId set above is still saved in the same transaction that flags
-            // the item.
-            if (localReturn.ServerId.HasValue)
+            // A Create for a return that already has a server id would create it twice, so it is
+            // flagged; Update and Delete items are sent. The SaleId set above is still saved in the
+            // same transaction that flags the item.
+            if (localReturn.ServerId.HasValue && queueItem.OperationType == "Create")
             {
                 queueItem.Status = "NeedsReview";
                 queueItem.LastError =

@@ -79,7 +79,7 @@ public sealed class SaleReturnSyncService
             if (!result.Success)
             {
                 return SaleReturnSyncResult.Fail(
-                    result.ErrorMessage ?? "Sale Return synchronization failed.");
+                    result.Message ?? "Sale Return synchronization failed.");
             }
 
             // The cursor is saved only after every page succeeded; a failed run resumes from the
@@ -87,7 +87,7 @@ public sealed class SaleReturnSyncService
             await connection.InsertOrReplaceAsync(new SyncCursor
             {
                 EntityName = CursorName,
-                CursorValue = result.MaxTicks.ToString(
+                CursorValue = result.Cursor.ToString(
                     CultureInfo.InvariantCulture),
                 UpdatedAtUtc = DateTime.UtcNow
             });
@@ -95,7 +95,7 @@ public sealed class SaleReturnSyncService
             // The skipped flag is never passed here, so the success message always uses the plain
             // wording.
             return SaleReturnSyncResult.Ok(
-                result.ChangedCount,
+                result.Count,
                 totalDetails);
         }
         catch (HttpRequestException)

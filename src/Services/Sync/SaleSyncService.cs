@@ -77,21 +77,21 @@ public sealed class SaleSyncService
             if (!result.Success)
             {
                 return SaleSyncResult.Fail(
-                    result.ErrorMessage ?? "Sale synchronization failed.");
+                    result.Message ?? "Sale synchronization failed.");
             }
 
             // The cursor advances to MaxTicks only after all pages have been applied.
             await connection.InsertOrReplaceAsync(new SyncCursor
             {
                 EntityName = CursorName,
-                CursorValue = result.MaxTicks.ToString(
+                CursorValue = result.Cursor.ToString(
                     CultureInfo.InvariantCulture),
                 UpdatedAtUtc = DateTime.UtcNow
             });
 
             // Ok is called without the skipped flag, so ProtectedSaleSkipped is always false here.
             return SaleSyncResult.Ok(
-                result.ChangedCount,
+                result.Count,
                 totalDetails);
         }
         catch (HttpRequestException)
