@@ -5,6 +5,11 @@ namespace Mirelin.Maui.Models.Sync;
 /// </summary>
 public sealed class PurchasePushResponse
 {
+    /// <summary>
+    /// Applied, AlreadyApplied or NeedsReview; Message says why when the server wants a review.
+    /// </summary>
+    public string? FinalStatus { get; set; }
+    public string? Message { get; set; }
     public bool Success { get; set; }
     public bool Duplicate { get; set; }
     public int? ServerId { get; set; }

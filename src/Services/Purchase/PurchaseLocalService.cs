@@ -309,7 +309,7 @@ public sealed class PurchaseLocalService
             });
 
             return PurchaseDeleteResult.Ok(
-                localPurchaseWasRemoved: true);
+                localOnly: true);
         }
 
         var details = await db.Table<LocalPurchaseOrderDetail>()
@@ -410,7 +410,7 @@ public sealed class PurchaseLocalService
         });
 
         return PurchaseDeleteResult.Ok(
-            localPurchaseWasRemoved: false);
+            localOnly: false);
     }
 
     /// <summary>

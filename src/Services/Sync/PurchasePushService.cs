@@ -49,11 +49,11 @@ public sealed class PurchasePushService
         try
         {
             var db = await _localDatabase.GetConnectionAsync();
-            // Items are sent in SequenceId order so that changes to the same purchase reach the
-            // server in the order they were recorded.
+            // Items are sent in Id order so that changes to the same purchase reach the server in
+            // the order they were recorded.
             var pendingItems = await db.Table<SyncQueueItem>()
                 .Where(x => x.Module == "Purchase" && x.Status == "Pending")
-                .OrderBy(x => x.SequenceId)
+                .OrderBy(x => x.Id)
                 .ToListAsync();
 
             // A payload that cannot be read is parked for review instead of failing the whole run,
@@ -81,13 +81,15 @@ public sealed class PurchasePushService
 
                 var request = new PurchasePushRequest
                 {
-                    IdempotencyKey = queueItem.IdempotencyKey,
+                    IdempotencyKey = queueItem.OperationId,
                     OperationType = queueItem.OperationType,
-                    PayloadHash = queueItem.PayloadHash,
+                    PayloadHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(queueItem.PayloadJson))),
                     ClientCreatedAtUtc = queueItem.CreatedAtUtc,
                     LocalPayload = localPayload
                 };
 
+                queueItem.AttemptCount++;
+                await db.UpdateAsync(queueItem);
                 var response = await _apiClient.PostJsonAsync(
                     $"api/app/{_authSession.TenantSlug}/sync/purchase/push",
                     request,
@@ -111,19 +113,15 @@ public sealed class PurchasePushService
                         var completedReview = new SyncQueueItem
                         {
                             Module = queueItem.Module,
-                            EntityLocalId = queueItem.EntityLocalId,
-                            ServerEntityId = queueItem.ServerEntityId,
+                            LocalEntityId = localPayload.LocalId,
                             OperationType = queueItem.OperationType,
                             Status = "Completed",
                             PayloadJson = "{}",
-                            IdempotencyKey = queueItem.IdempotencyKey,
-                            PayloadHash = queueItem.PayloadHash,
-                            RetryCount = queueItem.RetryCount,
+                            OperationId = queueItem.OperationId,
+                            AttemptCount = queueItem.AttemptCount,
                             CreatedAtUtc = queueItem.CreatedAtUtc,
                             LastAttemptAtUtc = DateTime.UtcNow,
-                            LastError = "Delete was rejected by the server and the local purchase was restored.",
-                            ReviewedAtUtc = DateTime.UtcNow,
-                            ReviewedBy = "system"
+                            LastError = "Delete was rejected by the server and the local purchase was restored."
                         };
 
                         // The swap runs in one transaction so the pending row never disappears

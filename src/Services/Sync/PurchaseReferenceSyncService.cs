@@ -84,7 +84,7 @@ public sealed class PurchaseReferenceSyncService
             await db.InsertOrReplaceAsync(new SyncCursor
             {
                 EntityName = cursorName,
-                CursorValue = result.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                CursorValue = result.Cursor.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 UpdatedAtUtc = DateTime.UtcNow
             });
             return PurchaseReferenceSyncResult.Ok(counts[0], counts[1], counts[2]);

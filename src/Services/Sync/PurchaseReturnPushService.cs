@@ -63,16 +63,16 @@ public sealed class PurchaseReturnPushService
 
             var endpoint = queue.OperationType switch
             {
-                "Save" => "api/purchase-returns/sync/save",
-                "Update" => $"api/purchase-returns/sync/{queue.ServerId}/update",
-                "Delete" => $"api/purchase-returns/sync/{queue.ServerId}/delete",
+                "Create" => "api/purchase-returns/sync/save",
+                "Update" => $"api/purchase-returns/sync/{payload.ServerId}/update",
+                "Delete" => $"api/purchase-returns/sync/{payload.ServerId}/delete",
                 _ => string.Empty
             };
 
             // Update and Delete address the server record by id, so they cannot be sent until a
             // ServerId is known; unknown operation types yield an empty endpoint and stop here
             // too.
-            if (string.IsNullOrWhiteSpace(endpoint) || (queue.OperationType != "Save" && queue.ServerId is null))
+            if (string.IsNullOrWhiteSpace(endpoint) || (queue.OperationType != "Create" && payload.ServerId is null))
             {
                 await MarkNeedsReviewAsync(db, queue, "Unsupported Purchase Return sync operation or missing ServerId.");
                 review++;
@@ -89,7 +89,7 @@ public sealed class PurchaseReturnPushService
                     request = new PurchaseReturnPushRequest
                     {
                         LocalId = payload.LocalId,
-                        ExpectedChangedTicks = queue.ExpectedChangedTicks
+                        ExpectedChangedTicks = payload.BaseServerVersion
                     };
                 }
                 else
@@ -132,7 +132,7 @@ public sealed class PurchaseReturnPushService
                         Balance = local.Balance,
                         Status = local.Status,
                         PaymentStatus = local.PaymentStatus,
-                        ExpectedChangedTicks = queue.ExpectedChangedTicks,
+                        ExpectedChangedTicks = payload.BaseServerVersion,
                         PaymentSplits = PurchaseReturnPaymentSplitJson.Deserialize(local.PaymentSplitsJson, local.PaymentType),
                         Items = details.Select(detail => new PurchaseReturnPushDetailItem
                         {
@@ -148,6 +148,8 @@ public sealed class PurchaseReturnPushService
                     };
                 }
 
+                queue.AttemptCount++;
+                await db.UpdateAsync(queue);
                 var response = await _apiClient.PostAsync($"{endpoint}?tenant={Uri.EscapeDataString(_authSession.TenantSlug)}", request, cancellationToken);
                 // 400 and 409 are treated as problems with this entry, so the loop moves on to the
                 // next one. Other failures escape through EnsureSuccessStatusCode below.

@@ -62,7 +62,7 @@ public sealed class PurchaseReturnSyncService
             }
 
             await SaveCursorAsync(db, result.Cursor);
-            return PurchaseReturnSyncResult.Ok(result.RecordCount, detailCount);
+            return PurchaseReturnSyncResult.Ok(result.Count, detailCount);
         }
         catch (HttpRequestException)
         {

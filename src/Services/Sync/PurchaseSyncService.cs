@@ -45,7 +45,7 @@ public sealed class PurchaseSyncService
             // The detail count is summed across pages inside the callback, because the runner
             // returns only the purchase count and the final cursor.
             var result = await IncrementalSyncRunner.RunAsync<PurchaseSyncResponse>(_apiClient, endpoint, since, async (page, _) => { details += page.DetailSnapshots.Count; return await ApplyPageAsync(db, page); }, cancellationToken, "records");
-            if (!result.Success) return PurchaseSyncResult.Fail(result.Error ?? "Purchase synchronization failed.");
+            if (!result.Success) return PurchaseSyncResult.Fail(result.Message ?? "Purchase synchronization failed.");
             // The cursor is saved only after every page has applied, so a failed run repeats from
             // the old cursor rather than skipping pages.
             await db.InsertOrReplaceAsync(new SyncCursor { EntityName = CursorName, CursorValue = result.Cursor.ToString(CultureInfo.InvariantCulture), UpdatedAtUtc = DateTime.UtcNow });
