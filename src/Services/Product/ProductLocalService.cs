@@ -311,7 +311,7 @@ public sealed class ProductLocalService
     /// Turns "Type:Id" into a balance key. Input that is malformed, has an id of 0 or less, or is
     /// null gives an empty string, which matches no balance row.
     /// </summary>
-    private static string LocationKey(int productId, string? location)
+    internal static string LocationKey(int productId, string? location)
     {
         var parts = location?.Split(':');
         return parts?.Length == 2 && int.TryParse(parts[1], out var locationId) && locationId > 0

@@ -299,7 +299,7 @@ public sealed class SaleDeleteLocalService
         return SaleSaveResult.Ok(sale.LocalId, "Delete");
     }
 
-    private static void ReverseUnsentCreateEffects(SQLiteConnection connection, string saleLocalId)
+    internal static void ReverseUnsentCreateEffects(SQLiteConnection connection, string saleLocalId)
     {
         var stockEffects = connection.Table<LocalSaleStockEffect>()
             .Where(x => x.SaleLocalId == saleLocalId)

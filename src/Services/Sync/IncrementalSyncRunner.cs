@@ -155,9 +155,10 @@ internal static class IncrementalSyncRunner
     }
 
     /// <summary>
-    /// Once per database, this clears the listed pull cursors so those modules re-pull from scratch
-    /// under protocol version "2". The marker is written in the same transaction, so a crash leaves
-    /// either both changes or neither.
+    /// Once per database, this clears the listed pull cursors, and their per-tenant forms such as
+    /// "ReferenceData:{slug}", so those modules re-pull from scratch under protocol version "2".
+    /// The marker is written in the same transaction, so a crash leaves either both changes or
+    /// neither.
     /// </summary>
     public static async Task EnsureProtocolAsync(SQLite.SQLiteAsyncConnection db)
     {
@@ -167,7 +168,7 @@ internal static class IncrementalSyncRunner
         var pullCursors = new[] { "ReferenceData", "Locations", "Products", "Stock", "StockTransfers", "PurchaseReferences", "Expenses", "SaleReferences", "Quotations", "DeliveryNotes", "Purchases", "PurchaseReturns", "Sales", "SaleReturns" };
         await db.RunInTransactionAsync(connection =>
         {
-            foreach (var name in pullCursors) connection.Delete<SyncCursor>(name);
+            foreach (var name in pullCursors) { connection.Delete<SyncCursor>(name); connection.Execute("DELETE FROM SyncCursors WHERE EntityName LIKE ?", name + ":%"); }
             connection.InsertOrReplace(new SyncCursor { EntityName = ProtocolMarker, CursorValue = "2", UpdatedAtUtc = DateTime.UtcNow });
         });
     }

@@ -85,18 +85,6 @@ public sealed class ProductPushService
 
         foreach (var queueItem in queueItems)
         {
-            // Rows queued under another company are set aside rather than sent under the current
-            // session.
-            if (queueItem.CompanySlug != _authSession.CompanySlug)
-            {
-                needsReviewCount++;
-                await MarkNeedsReviewAsync(
-                    db,
-                    queueItem,
-                    "Pending queue belongs to another company.");
-                continue;
-            }
-
             localPayload = null;
 
             try
@@ -108,10 +96,8 @@ public sealed class ProductPushService
                 localPayload = null;
             }
 
-            // Both identifiers are needed later to check that the server's reply belongs to this
-            // row.
-            if (string.IsNullOrWhiteSpace(localPayload?.ClientMutationId) ||
-                string.IsNullOrWhiteSpace(localPayload.LocalId))
+            // The local id is needed later to find the product the server's reply belongs to.
+            if (string.IsNullOrWhiteSpace(localPayload?.LocalId))
             {
                 needsReviewCount++;
                 await MarkNeedsReviewAsync(
@@ -123,36 +109,35 @@ public sealed class ProductPushService
 
             var request = new ProductPushRequest
             {
-                ClientMutationId = localPayload.ClientMutationId,
-                LocalProductId = localPayload.LocalId,
-                ClientUpdatedAtUtc = localPayload.ClientUpdatedAtUtc,
-                Name = localPayload.Name,
-                Code = localPayload.Code,
-                BranchId = localPayload.BranchId,
-                FinancialYearId = localPayload.FinancialYearId,
-                CategoryId = localPayload.CategoryId,
-                SubCategory = localPayload.SubCategory,
-                BrandId = localPayload.BrandId,
-                UnitId = localPayload.UnitId,
-                BarcodeSymbology = localPayload.BarcodeSymbology,
-                Description = localPayload.Description,
-                ProductPrice = localPayload.ProductPrice,
-                ProductCost = localPayload.ProductCost,
-                TaxType = localPayload.TaxType,
-                DiscountType = localPayload.DiscountType,
-                DiscountValue = localPayload.DiscountValue,
-                TaxValue = localPayload.TaxValue,
-                QuantityAlert = localPayload.QuantityAlert,
-                StockQuantity = localPayload.StockQuantity,
-                AddedDateTime = localPayload.AddedDateTime,
-                IssueDate = localPayload.IssueDate,
-                ExpiryDate = localPayload.ExpiryDate,
-                AddedById = localPayload.AddedById,
-                AddedByName = localPayload.AddedByName,
-                ProductImageContentBase64 = localPayload.ImageContentBase64,
-                ProductImageFileName = localPayload.ImageFileName,
-                ProductImageContentType = localPayload.ImageContentType,
-                ProductImageContentLength = localPayload.ImageContentLength
+                OperationId = queueItem.OperationId,
+                OperationType = queueItem.OperationType,
+                Payload = new ProductPushPayload
+                {
+                    LocalId = localPayload.LocalId,
+                    ServerId = localPayload.ServerId,
+                    BaseServerVersion = localPayload.BaseServerVersion,
+                    Name = localPayload.Name,
+                    Code = localPayload.Code,
+                    CategoryId = localPayload.CategoryId,
+                    SubCategory = localPayload.SubCategory,
+                    BrandId = localPayload.BrandId,
+                    UnitId = localPayload.UnitId,
+                    BarcodeSymbology = localPayload.BarcodeSymbology,
+                    Description = localPayload.Description,
+                    ProductPrice = localPayload.ProductPrice,
+                    ProductCost = localPayload.ProductCost,
+                    TaxType = localPayload.TaxType,
+                    DiscountType = localPayload.DiscountType,
+                    DiscountValue = localPayload.DiscountValue,
+                    TaxValue = localPayload.TaxValue,
+                    QuantityAlert = localPayload.QuantityAlert,
+                    StockLocation = localPayload.StockLocation,
+                    StockQuantity = localPayload.StockQuantity,
+                    StockBaseQuantity = localPayload.StockBaseQuantity,
+                    ImageUrl = localPayload.ImageUrl,
+                    IssueDate = localPayload.IssueDate,
+                    ExpiryDate = localPayload.ExpiryDate
+                }
             };
 
             HttpResponseMessage response;
@@ -227,20 +212,18 @@ public sealed class ProductPushService
                 continue;
             }
 
-            // The reply must echo this row's local id and mutation id and carry a real server id
-            // and guid; otherwise it cannot be safely applied to the local record.
+            // The reply must report success and carry a real server id; otherwise it cannot be
+            // safely applied to the local record.
             if (pushResponse is null ||
-                pushResponse.LocalProductId != localPayload.LocalId ||
-                pushResponse.ClientMutationId != localPayload.ClientMutationId ||
-                pushResponse.ProductId <= 0 ||
-                string.IsNullOrWhiteSpace(pushResponse.ProductGuid))
+                !pushResponse.Success ||
+                pushResponse.ServerId is not > 0)
             {
                 needsReviewCount++;
 
                 await MarkNeedsReviewAsync(
                     db,
                     queueItem,
-                    "Server response identifiers did not match local queue.");
+                    "Invalid Product push response.");
 
                 continue;
             }
@@ -262,84 +245,44 @@ public sealed class ProductPushService
             }
 
             var now = DateTime.UtcNow;
-            localProduct.ServerId = pushResponse.ProductId;
+
+            // The server's figure now includes the queued stock change, so the provisional delta
+            // added to the balance when it was queued is taken back off; the stock pull brings the
+            // new figure.
+            var stockKey = localProduct.ServerId is > 0 && localProduct.StockPendingDelta != 0
+                ? ProductLocalService.LocationKey(localProduct.ServerId.Value, localProduct.StockLocation)
+                : string.Empty;
+            var acknowledgedBalance = await db.Table<LocalStockBalance>()
+                .Where(x => x.BalanceKey == stockKey)
+                .FirstOrDefaultAsync();
+            if (acknowledgedBalance is not null)
+                acknowledgedBalance.PendingDelta -= localProduct.StockPendingDelta;
+            localProduct.StockPendingDelta = 0;
+
+            localProduct.ServerId = pushResponse.ServerId;
+            localProduct.LastChangedTicks = pushResponse.ChangedTicks;
 
             // A null LocalId is stored as empty rather than left null.
             localProduct.LocalId ??= string.Empty;
 
-            localProduct.ServerProductGuid = pushResponse.ProductGuid;
-
-            localProduct.SyncStatus = SyncStatus.Synced;
-
-            localProduct.ItemGuid = pushResponse.ItemGuid;
-
-            localProduct.LastAcknowledgedMutationId =
-                pushResponse.ClientMutationId;
-
-            localProduct.AcknowledgedClientUpdatedAtUtc =
-                pushResponse.AcknowledgedMutationAtUtc;
-
-            localProduct.LastAckSequence =
-                pushResponse.AcknowledgedMutationSequence;
-
-            localProduct.ServerCreatedAtUtc =
-                pushResponse.ServerCreatedAtUtc;
-
-            localProduct.ServerUpdatedAtUtc =
-                pushResponse.ServerUpdatedAtUtc;
-
-            localProduct.ImageUrl = pushResponse.ProductImageRelativePath;
-            localProduct.ProductImageUrl =
-                pushResponse.ProductImageRelativePath;
-
-            localProduct.LastSyncedAtUtc = now;
-            localProduct.LastSyncError = null;
-            localProduct.IsDeletedLocally = false;
-
-            // With a 200 the branch and year come from the queue row; any other success status,
-            // such as 201, uses the values the server sent back.
-            var acknowledgedBalance = pushResponse.CurrentStockQuantity.HasValue
-                ? new LocalStockBalance
-                {
-                    LocalId = localPayload.LocalId,
-                    ProductId = pushResponse.ProductId,
-                    BranchId = response.StatusCode == System.Net.HttpStatusCode.OK
-                        ? queueItem.BranchId
-                        : pushResponse.BranchId,
-                    FinancialYearId = response.StatusCode == System.Net.HttpStatusCode.OK
-                        ? queueItem.FinancialYearId
-                        : pushResponse.FinancialYearId,
-                    Quantity = pushResponse.CurrentStockQuantity.Value,
-                    QuantityInBaseUnit = pushResponse.CurrentStockQuantity.Value,
-                    SourceAppliedSequence =
-                        pushResponse.AcknowledgedMutationSequence,
-                    SourceMutationId = pushResponse.ClientMutationId,
-                    UpdatedAtUtc = pushResponse.ServerUpdatedAtUtc
-                        ?? pushResponse.AcknowledgedMutationAtUtc,
-                    SyncedAtUtc = now,
-                    CompanySlug = _authSession.CompanySlug
-                        ?? queueItem.CompanySlug,
-                    IsDeletedLocally = false
-                }
-                : null;
-
-            localProduct.SyncedStockQuantity =
-                pushResponse.CurrentStockQuantity;
+            localProduct.ImageUrl = pushResponse.ImageUrl ?? localProduct.ImageUrl;
 
             // These values are set but the row is deleted in the transaction below, so they last
             // only in memory.
             queueItem.Status = PendingOperationStatus.Synced;
             queueItem.AttemptCount++;
             queueItem.LastAttemptAtUtc = now;
-            queueItem.CompletedAtUtc = now;
             queueItem.LastError = null;
 
-            // Updating the product, writing the balance and removing the queue row happen in one
-            // transaction, so a crash never leaves a synced product with its queue row still
-            // present.
+            // Updating the product (removing it once a delete is confirmed), writing the balance
+            // and removing the queue row happen in one transaction, so a crash never leaves a
+            // synced product with its queue row still present.
             await db.RunInTransactionAsync(connection =>
             {
-                connection.Update(localProduct);
+                if (queueItem.OperationType == "Delete")
+                    connection.Delete(localProduct);
+                else
+                    connection.Update(localProduct);
 
                 if (acknowledgedBalance is not null)
                 {

@@ -38,7 +38,7 @@ public sealed class ProductSyncService
             if (!result.Success) return ProductSyncResult.Fail(result.Message ?? "Product synchronization failed.");
             // The cursor moves only after every page has applied, so a failed run repeats from the
             // old position.
-            await _cursorService.SetAsync(CursorName, result.MaxSequence.ToString(CultureInfo.InvariantCulture)); return ProductSyncResult.Ok(result.Count);
+            await _cursorService.SetAsync(CursorName, result.Cursor.ToString(CultureInfo.InvariantCulture)); return ProductSyncResult.Ok(result.Count);
         }
         catch (HttpRequestException) { return ProductSyncResult.Fail("Unable to connect to server."); }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { return ProductSyncResult.Fail("Product synchronization timed out."); }
