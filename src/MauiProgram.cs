@@ -41,7 +41,7 @@ namespace Mirelin.Maui
         public static MauiApp CreateMauiApp()
         {
             // Platform defaults are applied first so the registrations below can add to them.
-            var builder = MauiApp.CreateBuilder(useMauiAppDefaults: true);
+            var builder = MauiApp.CreateBuilder(useDefaults: true);
 
             builder
                 .UseMauiApp<App>()
@@ -61,7 +61,7 @@ namespace Mirelin.Maui
             // Dedicated HTTP client for the app→website API.
             builder.Services.AddSingleton<HttpClient>(sp => new HttpClient
             {
-                BaseAddress = new Uri("https://pos.example/"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("MIRELIN_API_BASE_URL") is { Length: > 0 } apiBaseUrl ? apiBaseUrl : "https://pos.example/"),
                 Timeout = TimeSpan.FromMinutes(60)
             });
             // ApiClient resolves the single shared HttpClient above, so its base address and long

@@ -53,11 +53,12 @@ public sealed class HostApplication : IPlatformApplication
     }
 
     /// <summary>
-    /// Application.Quit() asks the platform to end the app; here that ends the process.
+    /// Application.Quit() sends the platform handler its "Terminate" command; here that ends the
+    /// process.
     /// </summary>
     private sealed class QuitHandler(Action quit) : ElementHandler<IApplication, object>(
         ElementMapper,
-        new CommandMapper<IApplication, QuitHandler>(ElementCommandMapper) { [nameof(IApplication.Quit)] = (h, _, _) => h._quit() })
+        new CommandMapper<IApplication, QuitHandler>(ElementCommandMapper) { ["Terminate"] = (h, _, _) => h._quit() })
     {
         private readonly Action _quit = quit;
 

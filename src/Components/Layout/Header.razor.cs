@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using Mirelin.Maui.Services.Auth;
 using Mirelin.Maui.Services.Product;
-using Mirelin.Maui.Services.Configurations;
 using Microsoft.AspNetCore.Components.Web;
 using System.Text.Json;
 

@@ -82,7 +82,7 @@ public partial class Login : ComponentBase
                 }
                 else
                 {
-                    await DefaultSettingLocalService.RefreshBrandingAsync(forceRefresh: true);
+                    await DefaultSettingLocalService.RefreshBrandingAsync(notify: true);
                 }
             }
             catch
