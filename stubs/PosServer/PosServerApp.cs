@@ -1,0 +1,127 @@
+// Stand-in for the shop's web server: the `api/app/...` endpoints the app calls (see README).
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Mirelin.PosServer;
+
+public static class PosServerApp
+{
+    private static readonly TimeSpan TokenLifetime = TimeSpan.FromDays(30);
+    private static readonly JsonNodeOptions CaseInsensitive = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>
+    /// Starts the server on url (e.g. "http://127.0.0.1:5080", or port 0 for a free one: read the
+    /// bound address from app.Urls) with its state in dataDirectory, seeded from the embedded
+    /// seed.json the first time.
+    /// </summary>
+    public static async Task<WebApplication> StartAsync(string url, string dataDirectory)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(url);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        Map(app, StateStore.Open(dataDirectory));
+        await app.StartAsync();
+        return app;
+    }
+
+    private static void Map(WebApplication app, StateStore store)
+    {
+        app.MapPost("api/app/{slug}/auth/login", (string slug, LoginBody body) => store.Change(s => Login(s, slug, body)));
+        app.MapPost("api/app/{slug}/auth/logout", (HttpRequest request, string slug) => store.Change(s =>
+            Authorize(s, request, slug, out _) ?? Revoke(s, request)));
+        app.MapGet("api/app/{slug}/profile", (HttpRequest request, string slug) => store.Read(s =>
+            Authorize(s, request, slug, out var caller) ?? Results.Ok(new { caller.User.ImageUrl })));
+        app.MapGet("api/app/{slug}/dashboard/system-users", (HttpRequest request, string slug) => store.Read(s =>
+            Authorize(s, request, slug, out var caller) ?? Results.Ok(new { ActiveSubscriptions = caller.Tenant.Users.Count(x => x.IsActive) })));
+        app.MapGet("api/app/version", () => store.Read(s => Results.Json(s.Version.DeepClone())));
+
+        foreach (var (name, feed) in ChangeFeed.Feeds)
+            app.MapGet($"api/app/{{slug}}/sync/{name}/pull", (HttpRequest request, string slug, long? since, long? syncUntil) => store.Read(s =>
+                Authorize(s, request, slug, out var caller) ?? Results.Json(ChangeFeed.Pull(caller.Tenant, feed, since ?? 0, syncUntil ?? 0))));
+
+        foreach (var (path, module) in EnvelopePush.Modules)
+            app.MapPost($"api/app/{{slug}}/sync/{path}/push", async (HttpRequest request, string slug) =>
+            {
+                var envelope = await ReadObjectAsync(request);
+                return store.Change(s => Authorize(s, request, slug, out var caller)
+                    ?? Reply(EnvelopePush.Apply(caller.Tenant, caller.User, module, envelope)));
+            });
+    }
+
+    private static IResult Login(ServerState state, string slug, LoginBody body)
+    {
+        var tenant = state.Tenants.FirstOrDefault(x => string.Equals(x.Slug, slug, StringComparison.OrdinalIgnoreCase));
+        if (tenant is null) return Fail(404, "Company not found.");
+        var user = tenant.Users.FirstOrDefault(x => string.Equals(x.Email, body.Email?.Trim(), StringComparison.OrdinalIgnoreCase));
+        if (user is null || user.Password != body.Password) return Fail(401, "Invalid email or password.");
+        if (!user.IsActive) return Fail(403, "This account is disabled.");
+
+        var now = DateTime.UtcNow;
+        foreach (var expired in state.Tokens.Where(x => x.Value.ExpiresAtUtc <= now).Select(x => x.Key).ToList())
+            state.Tokens.Remove(expired);
+        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+        var session = new Session { TenantId = tenant.Id, UserId = user.Id, MobileSessionId = Guid.NewGuid().ToString("N"), ExpiresAtUtc = now + TokenLifetime };
+        state.Tokens[token] = session;
+        return Results.Ok(new
+        {
+            AccessToken = token,
+            session.ExpiresAtUtc,
+            session.MobileSessionId,
+            TenantId = tenant.Id,
+            TenantSlug = tenant.Slug,
+            UserId = user.Id,
+            user.Email,
+            user.FullName,
+            user.ImageUrl,
+            user.Roles,
+            user.Permissions,
+        });
+    }
+
+    private static IResult Revoke(ServerState state, HttpRequest request)
+    {
+        state.Tokens.Remove(BearerToken(request)!);
+        return Results.NoContent();
+    }
+
+    /// <summary>
+    /// Null when the bearer token is live and belongs to a live user of the path's company;
+    /// otherwise the 401 (unknown, revoked or expired token) or 403 (another company) to send.
+    /// </summary>
+    private static IResult? Authorize(ServerState state, HttpRequest request, string slug, out Caller caller)
+    {
+        caller = null!;
+        var token = BearerToken(request);
+        if (token is null || !state.Tokens.TryGetValue(token, out var session) || session.ExpiresAtUtc <= DateTime.UtcNow)
+            return Fail(401, "Sign-in expired. Please sign in again.");
+        var tenant = state.Tenants.FirstOrDefault(x => x.Id == session.TenantId);
+        var user = tenant?.Users.FirstOrDefault(x => x.Id == session.UserId && x.IsActive);
+        if (tenant is null || user is null) return Fail(401, "Sign-in expired. Please sign in again.");
+        if (!string.Equals(tenant.Slug, slug, StringComparison.OrdinalIgnoreCase)) return Fail(403, "This sign-in is for another company.");
+        caller = new Caller(tenant, user);
+        return null;
+    }
+
+    private static string? BearerToken(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && header.Length > 7 ? header[7..].Trim() : null;
+    }
+
+    /// <summary>The request body as a JSON object read case-insensitively; null when it is not one.</summary>
+    private static async Task<JsonObject?> ReadObjectAsync(HttpRequest request)
+    {
+        try { return await JsonNode.ParseAsync(request.Body, CaseInsensitive) as JsonObject; }
+        catch (JsonException) { return null; }
+    }
+
+    private static IResult Reply(PushReply reply) => Results.Json(reply.Body, statusCode: reply.Status);
+
+    private static IResult Fail(int status, string message) => Reply(EnvelopePush.Error(status, message));
+
+    private sealed record Caller(Tenant Tenant, User User);
+
+    private sealed record LoginBody(string? Email, string? Password);
+}
