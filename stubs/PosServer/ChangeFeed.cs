@@ -48,7 +48,23 @@ public static class ChangeFeed
         ["sale-reference"] = new(
             [new("customers", "customers", "deletedCustomerIds", Balances.FromOpeningBalance)],
             CategoryRules),
+        ["stock"] = new(
+            [new("balances", "stock", "deletedBalanceIds")],
+            AllIds("storeIds", "stores"),
+            AllIds("warehouseIds", "warehouses")),
+        ["stock-transfers"] = Documents("transfers", "stockTransfers", "deletedStockTransferIds", "stockTransferId"),
+        ["expenses"] = new([new("expenses", "expenses", "deletedExpenseIds")]),
+        ["quotations"] = Documents("quotations", "quotations", "deletedQuotationIds", "quotationId"),
+        ["delivery-notes"] = Documents("deliveryNotes", "deliveryNotes", "deletedDeliveryNoteIds", "deliveryNoteId"),
+        ["purchases"] = Documents("purchases", "purchases", "deletedPurchaseIds", "purchaseId"),
+        ["purchase-returns"] = Documents("purchaseReturns", "purchaseReturns", "deletedPurchaseReturnIds", "purchaseReturnId"),
+        ["sales"] = Documents("sales", "sales", "deletedSaleIds", "saleId"),
+        ["sale-returns"] = Documents("saleReturns", "saleReturns", "deletedSaleReturnIds", "saleReturnId"),
     };
+
+    /// <summary>A feed of documents whose lines travel as detail snapshots beside their headers.</summary>
+    private static Feed Documents(string listName, string collection, string deletedName, string parentKey) =>
+        new([new(listName, collection, deletedName)], DetailSnapshots("detailSnapshots", listName, parentKey));
 
     /// <summary>
     /// The whole window in one page: hasMore false, syncUntil = nextCursor = the tenant's current

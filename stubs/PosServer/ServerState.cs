@@ -18,7 +18,7 @@ public sealed class ServerState
 public sealed class Tenant
 {
     /// <summary>Seed collections whose rows carry no audit fields of their own.</summary>
-    private static readonly HashSet<string> Unaudited = ["defaultSettings", "bankAccounts"];
+    private static readonly HashSet<string> Unaudited = ["defaultSettings", "bankAccounts", "stock"];
 
     public int Id { get; set; }
     public string Slug { get; set; } = string.Empty;

@@ -15,7 +15,7 @@ public sealed class AppProcess : IAsyncDisposable
     private readonly StringBuilder _output = new();
     private readonly TaskCompletionSource _running = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    private AppProcess(string dataDirectory, Uri? apiBaseUrl, string[] args)
+    private AppProcess(string dataDirectory, Uri? apiBaseUrl, string[] args, bool offline = false)
     {
         UiUrl = new Uri($"http://127.0.0.1:{FreePort()}/");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -25,6 +25,7 @@ public sealed class AppProcess : IAsyncDisposable
         start.Environment["MIRELIN_DATA_DIR"] = dataDirectory;
         start.Environment["MIRELIN_UI_URL"] = UiUrl.ToString();
         start.Environment["MIRELIN_API_BASE_URL"] = apiBaseUrl?.ToString() ?? "http://127.0.0.1:9/";
+        start.Environment["MIRELIN_OFFLINE"] = offline ? "1" : "0";
 
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => OnOutput(e.Data);
@@ -43,9 +44,9 @@ public sealed class AppProcess : IAsyncDisposable
     /// <summary>
     /// A normal launch: returns once the UI is served.
     /// </summary>
-    public static async Task<AppProcess> StartAsync(string dataDirectory, Uri? apiBaseUrl = null)
+    public static async Task<AppProcess> StartAsync(string dataDirectory, Uri? apiBaseUrl = null, bool offline = false)
     {
-        var app = new AppProcess(dataDirectory, apiBaseUrl, []);
+        var app = new AppProcess(dataDirectory, apiBaseUrl, [], offline);
         await app._running.Task.WaitAsync(TimeSpan.FromSeconds(60));
         return app;
     }

@@ -28,6 +28,39 @@ public static class Browser
     public static Task<bool> HasTextAsync(this IPage page, string text) =>
         page.EvaluateFunctionAsync<bool>("t => document.body.innerText.includes(t)", text);
 
+    /// <summary>
+    /// Clicks the first button whose text holds <paramref name="text"/>, once it is there.
+    /// </summary>
     public static Task ClickButtonAsync(this IPage page, string text) =>
-        page.EvaluateFunctionAsync("t => [...document.querySelectorAll('button')].find(b => b.innerText.includes(t)).click()", text);
+        page.WaitForFunctionAsync(
+            "t => { const b = [...document.querySelectorAll('button')].find(b => b.textContent.includes(t)); b?.click(); return !!b; }",
+            text);
+}
+
+public static class SignIn
+{
+    /// <summary>
+    /// Accepts the terms and signs in through the login form, as a user does.
+    /// </summary>
+    public static async Task AsAdminAsync(IPage page, string password = ShopServer.AdminPassword)
+    {
+        await page.WaitForTextAsync("I Agree, Continue");
+        await page.ClickButtonAsync("I Agree, Continue");
+        await page.WaitForSelectorAsync("input[placeholder='Enter company slug']");
+        await FillAsync(page, "Enter company slug", ShopServer.Slug);
+        await FillAsync(page, "Enter email", ShopServer.AdminEmail);
+        await FillAsync(page, "Enter password", password);
+        await page.ClickAsync("button[type=submit]");
+    }
+
+    public static async Task FillAsync(IPage page, string placeholder, string value)
+    {
+        var input = $"input[placeholder='{placeholder}']";
+        await page.EvaluateFunctionAsync("s => document.querySelector(s).value = ''", input);
+        await page.TypeAsync(input, value);
+    }
+
+    /// <summary>The file of the signed-in user's local database.</summary>
+    public static string DatabaseFile(string dataDirectory) =>
+        Directory.GetFiles(Path.Combine(dataDirectory, "LocalState", "Mirelin", "LocalData"), "*.db3").Single();
 }
