@@ -63,11 +63,12 @@ internal sealed class LoopbackWebViewManager : WebViewManager
     }
 
     /// <summary>
-    /// Page navigations fall back on the host page, so client-side routes load the app.
+    /// Page navigations fall back on the host page, so client-side routes load the app. The query
+    /// string is dropped, as the WebView2 manager does ("font.woff2?v2" is the file "font.woff2").
     /// </summary>
     private async Task ServeAsync(HttpContext context)
     {
-        var url = new Uri(_baseUri, context.Request.Path + context.Request.QueryString).ToString();
+        var url = new Uri(_baseUri, context.Request.Path.ToUriComponent()).ToString();
         var isPage = context.Request.Headers.Accept.ToString().Contains("text/html");
 
         if (!TryGetResponseContent(url, isPage, out var status, out _, out var content, out var headers))
