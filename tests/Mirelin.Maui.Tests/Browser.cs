@@ -15,6 +15,7 @@ public static class Browser
             Headless = true,
             ExecutablePath = "/usr/bin/chromium",
             UserDataDir = AppProcess.NewDataDirectory(),
+            DefaultViewport = new ViewPortOptions { Width = 1366, Height = 850 },
             Args = ["--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync"]
         });
         var page = await browser.NewPageAsync();

@@ -47,7 +47,7 @@ public sealed class SignInTests
             await using (browser)
             {
                 await page.WaitForTextAsync("Welcome back, Demo Admin");
-                Assert.Null(await page.QuerySelectorAsync("input[placeholder='Enter company slug']"));
+                Assert.Null(await page.QuerySelectorAsync("input[placeholder='Enter password']"));
             }
         }
     }
@@ -66,7 +66,8 @@ public sealed class SignInTests
             var token = StoredAccessToken(data);
 
             await page.ClickButtonAsync("Log Out");
-            await page.WaitForSelectorAsync("input[placeholder='Enter company slug']");
+            // The login page remembers the company, so it asks only for the email and password.
+            await page.WaitForSelectorAsync("input[placeholder='Enter password']");
 
             Assert.Null(StoredAccessToken(data));
             using var client = new HttpClient { BaseAddress = server.Url };
