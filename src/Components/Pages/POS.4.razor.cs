@@ -11,13 +11,10 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Layouts;
-using Maui.BarcodeGenerator;
 using Mirelin.Maui.Components.Layout;
 using Mirelin.Maui.Data.Entities;
 using Mirelin.Maui.Services;
 using Mirelin.Maui.Models.Pos;
-using Mirelin.Maui.State;
-using Mirelin.Shared.DTOs;
 
 namespace Mirelin.Maui.Components.Pages;
 

@@ -5,7 +5,6 @@ using Microsoft.JSInterop;
 using Mirelin.Maui.Components.Layout;
 using Mirelin.Maui.Data.Entities;
 using Mirelin.Maui.Models.Pos;
-using Mirelin.Maui.Models.ClientSync;
 using Mirelin.Maui.Models.Shared;
 
 namespace Mirelin.Maui.Components.Pages;
@@ -112,8 +111,8 @@ public partial class POS : ComponentBase, IDisposable
             _customerId = _defaultSetting.CustomerId;
         }
 
-        _customers = await PosLocalService.GetCustomersAsync(limit: 50, selectedId: _customerId);
-        _stores = await PosLocalService.GetStoresAsync(limit: 25);
+        _customers = await PosLocalService.GetCustomersAsync(take: 50, selectedId: _customerId);
+        _stores = await PosLocalService.GetStoresAsync(take: 25);
         _categories = await PosLocalService.GetCategoriesAsync();
         _paymentMethods = await PosLocalService.GetPaymentMethodsAsync();
         _bankAccounts = await PosLocalService.GetBankAccountsAsync();
@@ -141,13 +140,13 @@ public partial class POS : ComponentBase, IDisposable
     private async Task CustomerSearchChangedAsync(ChangeEventArgs args)
     {
         _customerSearch = args.Value?.ToString() ?? string.Empty;
-        _customers = await PosLocalService.GetCustomersAsync(_customerSearch, limit: 50, selectedId: _customerId);
+        _customers = await PosLocalService.GetCustomersAsync(_customerSearch, take: 50, selectedId: _customerId);
     }
 
     private async Task StoreSearchChangedAsync(ChangeEventArgs args)
     {
         _storeSearch = args.Value?.ToString() ?? string.Empty;
-        _stores = await PosLocalService.GetStoresAsync(_storeSearch, limit: 25, selectedId: _storeId);
+        _stores = await PosLocalService.GetStoresAsync(_storeSearch, take: 25, selectedId: _storeId);
     }
 
     /// <summary>
@@ -161,7 +160,7 @@ public partial class POS : ComponentBase, IDisposable
 
         var localResults = await PosLocalService.GetCustomersAsync(
             term,
-            limit: 50,
+            take: 50,
             selectedId: _customerId);
 
         // Several searches can be in flight at once. Only the reply for the latest term replaces
@@ -189,7 +188,7 @@ public partial class POS : ComponentBase, IDisposable
 
         var localResults = await PosLocalService.GetStoresAsync(
             term,
-            limit: 25,
+            take: 25,
             selectedId: _storeId);
 
         // Same latest-term check as the customer search. A store reply that arrives late returns

@@ -96,6 +96,15 @@ public partial class DeliveryNote : ComponentBase
         await LoadAsync();
     }
 
+    /// <summary>
+    /// Shows the toast the upsert page flashed before navigating here.
+    /// </summary>
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (firstRender)
+            await JS.InvokeVoidAsync("mirelinToast.consumeFlash", "delivery-note");
+    }
+
     private async Task LoadAsync()
     {
         _loading = true;
