@@ -222,13 +222,6 @@ public partial class ExpenseUpsert : ComponentBase
             return;
         }
 
-        // With no split the service would book the whole amount as Cash; the form asks instead.
-        if (_model.PaymentSplits.Count == 0)
-        {
-            await ShowErrorAsync("Payment Method is required.");
-            return;
-        }
-
         _saving = true;
         _error = string.Empty;
 
