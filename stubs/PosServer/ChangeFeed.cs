@@ -38,15 +38,15 @@ public static class ChangeFeed
             ],
             AllIds("storeIds", "stores"),
             AllIds("warehouseIds", "warehouses")),
-        ["products"] = new([new("products", "products", "deletedProductIds")]),
+        ["products"] = new([new("products", "products", "deletedProductIds", Stock.Total)]),
         ["purchase-reference"] = new(
             [
-                new("suppliers", "suppliers", "deletedSupplierIds", Balances.FromOpeningBalance),
+                new("suppliers", "suppliers", "deletedSupplierIds", Balances.Supplier),
                 new("paymentMethods", "paymentMethods", "deletedPaymentMethodIds"),
                 new("bankAccounts", "bankAccounts", "deletedBankAccountIds"),
             ]),
         ["sale-reference"] = new(
-            [new("customers", "customers", "deletedCustomerIds", Balances.FromOpeningBalance)],
+            [new("customers", "customers", "deletedCustomerIds", Balances.Customer)],
             CategoryRules),
         ["stock"] = new(
             [new("balances", "stock", "deletedBalanceIds")],
@@ -160,14 +160,4 @@ public static class ChangeFeed
             .Select(x => (JsonNode?)x.Id)
             .ToArray());
     }
-}
-
-/// <summary>
-/// Balances computed when a customer or supplier row is sent. So far nothing but the opening
-/// balance moves them; the ledgers (sales, purchases, returns, account payments) add to it.
-/// </summary>
-public static class Balances
-{
-    public static void FromOpeningBalance(Tenant tenant, JsonObject row) =>
-        row["balance"] = row["openingBalance"]?.GetValue<decimal>() ?? 0m;
 }

@@ -10,6 +10,9 @@ namespace Mirelin.PosServer;
 /// </summary>
 public sealed record PushModule(string Collection, string RequiredField, params string[] Fields)
 {
+    /// <summary>Runs after a Create or Update is kept, with the payload and the stored row.</summary>
+    public Action<Tenant, JsonObject, JsonObject>? Then { get; init; }
+
     public IEnumerable<(string Payload, string Row)> FieldMap =>
         Fields.Select(x => x.Split(':')).Select(x => (x[0], x[^1]));
 }
@@ -30,6 +33,9 @@ public static class EnvelopePush
         ["reference/expense-categories"] = new("expenseCategories", "categoryName", "categoryName:name", "description", "isCountable", "isCountableInAccountSummeryReport"),
         ["locations/stores"] = new("stores", "storeName", "storeName", "email", "phoneNumber", "country", "city", "zipCode"),
         ["locations/warehouses"] = new("warehouses", "name", "name", "email", "phoneNumber", "country", "city", "zipCode"),
+        ["module/product/products"] = new("products", "name", "name", "code", "categoryId", "subCategory", "brandId", "unitId",
+            "barcodeSymbology", "description", "productPrice", "productCost", "taxType", "discountType", "discountValue",
+            "taxValue", "quantityAlert", "imageUrl", "issueDate", "expiryDate") { Then = Stock.OpeningStock },
     };
 
     /// <summary>
@@ -44,20 +50,27 @@ public static class EnvelopePush
         if (string.IsNullOrWhiteSpace(operationId) || envelope?["payload"] is not JsonObject payload)
             return Error(400, "operationId and payload are required.");
 
-        var key = module.Collection + ":" + operationId;
+        return Once(tenant, module.Collection + ":" + operationId, () => operationType switch
+        {
+            "Create" => Create(tenant, user, module, payload),
+            "Update" or "Delete" => Change(tenant, module, payload, operationType),
+            _ => Error(400, "operationType must be Create, Update or Delete."),
+        });
+    }
+
+    /// <summary>
+    /// An operation answered before (key "module:operationId") gets its stored reply again with
+    /// duplicate true; otherwise apply runs and a 2xx reply is stored.
+    /// </summary>
+    public static PushReply Once(Tenant tenant, string key, Func<PushReply> apply)
+    {
         if (tenant.Operations.TryGetValue(key, out var answered))
         {
             var again = answered.DeepClone().AsObject();
             again["duplicate"] = true;
             return new PushReply(200, again);
         }
-
-        var reply = operationType switch
-        {
-            "Create" => Create(tenant, user, module, payload),
-            "Update" or "Delete" => Change(tenant, module, payload, operationType),
-            _ => Error(400, "operationType must be Create, Update or Delete."),
-        };
+        var reply = apply();
         if (reply.Status == 200) tenant.Operations[key] = reply.Body.DeepClone().AsObject();
         return reply;
     }
@@ -73,6 +86,7 @@ public static class EnvelopePush
         row["addedByName"] = user.FullName;
         row["changedTicks"] = tenant.NextTicks();
         tenant.Rows(module.Collection).Add(row);
+        module.Then?.Invoke(tenant, payload, row);
         return Success(Row.Id(row), Row.Ticks(row));
     }
 
@@ -96,6 +110,7 @@ public static class EnvelopePush
         CopyFields(module, payload, row);
         row["updatedDateTime"] = Clock.Now();
         row["changedTicks"] = ticks;
+        module.Then?.Invoke(tenant, payload, row);
         return Success(id, ticks);
     }
 
@@ -111,7 +126,7 @@ public static class EnvelopePush
                 row[to] = value?.DeepClone();
     }
 
-    private static PushReply Success(int serverId, long changedTicks) => new(200, new JsonObject
+    public static PushReply Success(int serverId, long changedTicks) => new(200, new JsonObject
     {
         ["success"] = true,
         ["serverId"] = serverId,

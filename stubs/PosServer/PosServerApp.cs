@@ -48,7 +48,56 @@ public static class PosServerApp
                 return store.Change(s => Authorize(s, request, slug, out var caller)
                     ?? Reply(EnvelopePush.Apply(caller.Tenant, caller.User, module, envelope)));
             });
+
+        foreach (var (path, module) in new[]
+        {
+            ("stock-transfers/push", DocumentPush.StockTransfers), ("sale/push", DocumentPush.Sales), ("push/pos-sale", DocumentPush.PosSales),
+            ("sale-return/push", DocumentPush.SaleReturns), ("quotations", DocumentPush.Quotations), ("delivery-notes", DocumentPush.DeliveryNotes),
+        })
+            Push(app, store, "POST", $"api/app/{{slug}}/sync/{path}", (c, _, body) => DocumentPush.Envelope(c.Tenant, c.User, module, body));
+        foreach (var (path, module) in new[] { ("quotations", DocumentPush.Quotations), ("delivery-notes", DocumentPush.DeliveryNotes) })
+            Push(app, store, "DELETE", $"api/app/{{slug}}/sync/{path}/{{id:int}}", (c, request, body) => DocumentPush.Envelope(c.Tenant, c.User, module, body, Id(request)));
+        Push(app, store, "POST", "api/app/{slug}/sync/purchase/push", (c, _, body) => DocumentPush.Purchase(c.Tenant, c.User, body));
+        Push(app, store, "POST", "api/purchase-returns/sync/save", (c, _, body) => DocumentPush.PurchaseReturn(c.Tenant, c.User, "save", 0, body));
+        Push(app, store, "POST", "api/purchase-returns/sync/{id:int}/{operation}", (c, request, body) =>
+            DocumentPush.PurchaseReturn(c.Tenant, c.User, (string)request.RouteValues["operation"]!, Id(request), body));
+        Push(app, store, "POST", "api/app/pos/sync/expenses", (c, _, body) => DocumentPush.Expense(c.Tenant, c.User, false, body));
+        Push(app, store, "DELETE", "api/app/pos/sync/expenses", (c, _, body) => DocumentPush.Expense(c.Tenant, c.User, true, body));
+
+        foreach (var (path, ledger) in new[] { ("customer-accounts", Ledger.Customers), ("supplier-accounts", Ledger.Suppliers) })
+        {
+            Push(app, store, "POST", $"api/app/{{slug}}/{path}/push", (c, _, body) => AccountLedger.Push(c.Tenant, c.User, ledger, body));
+            app.MapGet($"api/app/{{slug}}/{path}/{{id:int}}/pull", (HttpRequest request, string slug, int id) => store.Read(s =>
+                Authorize(s, request, slug, out var caller)
+                ?? (AccountLedger.Pull(caller.Tenant, ledger, id) is { } page ? Results.Json(page) : Fail(404, $"No {ledger.Party} row with id {id}."))));
+        }
     }
+
+    /// <summary>
+    /// Maps a push: reads the body, authorizes the caller for the tenant the request names, and
+    /// applies it under the state lock.
+    /// </summary>
+    private static void Push(WebApplication app, StateStore store, string method, string pattern, Func<Caller, HttpRequest, JsonObject?, PushReply> push) =>
+        app.MapMethods(pattern, [method], async (HttpRequest request) =>
+        {
+            var body = await ReadObjectAsync(request);
+            return store.Change(s => Authorize(s, request, TenantSlug(s, request), out var caller) ?? Reply(push(caller, request, body)));
+        });
+
+    /// <summary>
+    /// The tenant a request names: the path's slug, else the tenant query (purchase returns), else
+    /// the X-Tenant header (expenses), else the token's own tenant.
+    /// </summary>
+    private static string TenantSlug(ServerState state, HttpRequest request) =>
+        request.RouteValues["slug"] as string
+        ?? request.Query["tenant"].FirstOrDefault()
+        ?? request.Headers["X-Tenant"].FirstOrDefault()
+        ?? (BearerToken(request) is { } token && state.Tokens.TryGetValue(token, out var session)
+            ? state.Tenants.FirstOrDefault(x => x.Id == session.TenantId)?.Slug
+            : null)
+        ?? string.Empty;
+
+    private static int Id(HttpRequest request) => int.Parse((string)request.RouteValues["id"]!);
 
     private static IResult Login(ServerState state, string slug, LoginBody body)
     {

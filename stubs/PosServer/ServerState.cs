@@ -1,4 +1,5 @@
 // Stand-in for the shop's web server: what it keeps, and the file it keeps it in (see README).
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -69,12 +70,22 @@ public sealed class Tenant
     }
 }
 
-/// <summary>The two members every stored row has.</summary>
+/// <summary>The two members every stored row has, and numbers read from any JSON value.</summary>
 public static class Row
 {
     public static int Id(JsonObject row) => row["id"]?.GetValue<int>() ?? 0;
 
     public static long Ticks(JsonObject row) => row["changedTicks"]?.GetValue<long>() ?? 0;
+
+    /// <summary>A JSON number (or numeric string) as a decimal; 0 when missing or not a number.</summary>
+    public static decimal Dec(JsonNode? value) =>
+        value is JsonValue && decimal.TryParse(value.ToJsonString().Trim('"'), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : 0m;
+
+    public static int Int(JsonNode? value) => (int)Dec(value);
+
+    /// <summary>Whether a member's text is value, ignoring case.</summary>
+    public static bool Is(JsonObject row, string name, string value) =>
+        string.Equals(row[name]?.ToString(), value, StringComparison.OrdinalIgnoreCase);
 }
 
 public sealed class User

@@ -1,0 +1,75 @@
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Mirelin.Maui.Data;
+using Mirelin.Maui.Data.Entities;
+using Mirelin.Maui.Models.Customer;
+using Mirelin.Maui.Models.Sale;
+using Mirelin.Maui.Services.Auth;
+using Mirelin.Maui.Services.Sale;
+using Mirelin.Maui.Services.Sync;
+
+namespace Mirelin.Maui.Tests;
+
+/// <summary>
+/// A sale saved by the app's sale service and an account payment queued as its account service
+/// queues it, pushed to the shop's server and pulled back. Signed in as the cashier: each user has one local database for the whole test run,
+/// and the admin's belongs to SyncTests (a second test on it would bring cursors from another server).
+/// </summary>
+public sealed class DocumentPushTests
+{
+    public DocumentPushTests() => TestPlatform.EnsureInstalled();
+
+    [Fact]
+    public async Task CreditSaleMovesStockAndBalanceThenPaymentPaysItOldestFirst()
+    {
+        await using var server = await ShopServer.StartAsync();
+        Environment.SetEnvironmentVariable("MIRELIN_API_BASE_URL", server.Url.ToString());
+        var services = MauiProgram.CreateMauiApp().Services;
+        Assert.True((await services.GetRequiredService<AuthService>().LoginAsync(ShopServer.Slug, "cashier@demo.test", "Cashier#2024")).Success);
+        var sync = services.GetRequiredService<SyncOrchestrationService>();
+        Assert.True(await sync.RunFullSyncAsync());
+
+        // As the sale page saves it: Jane Doe (id 2, no balance), unpaid, 4 of product 1 from
+        // store 1, which holds 48.
+        var saved = await services.GetRequiredService<SaleLocalService>().SaveAsync(new SaleEditModel
+        {
+            SaleDate = DateTime.Today, CustomerId = 2, StoreId = 1, Status = "Completed",
+            RequestedPaymentStatus = "Unpaid", PaymentStatus = "Unpaid", PaymentType = "Cash",
+            Details = [new SaleEditLineModel { ProductId = 1, Quantity = 4, NetUnitPrice = 1.5m }],
+        });
+        Assert.True(saved.Success, saved.Message);
+        Assert.True(await sync.RunFullSyncAsync());
+
+        var db = await services.GetRequiredService<LocalDatabase>().GetConnectionAsync();
+        var sale = await db.Table<LocalSale>().Where(x => x.LocalId == saved.LocalId).FirstAsync();
+        Assert.True(sale.ServerId > 0);
+        Assert.Equal(("Unpaid", sale.TotalCost), (sale.PaymentStatus, sale.Balance));
+        var stock = await db.FindAsync<LocalStockBalance>(LocalStockBalance.BuildKey(1, "Store", 1));
+        Assert.Equal((44m, 44m), (stock.ServerQuantity, stock.AvailableQuantity));
+        Assert.Equal(-sale.TotalCost, (await db.FindAsync<LocalCustomerBalance>(2)).ServerBalance);
+
+        // A payment of the total and 5 more pays the sale and keeps 5 as advance. It is queued as
+        // CustomerAccountLocalService.AddCreditAsync queues it, less the local allocation: that
+        // throws on an open synced invoice (sqlite-net cannot translate ServerId!.Value).
+        var amount = sale.TotalCost + 5;
+        await db.InsertAsync(new LocalCustomerAccount { Id = -1, CustomerId = 2, TransactionType = "Credit", PaymentType = "Cash", Amount = amount, TransactionDate = DateTime.Now, IsPendingSync = true });
+        await db.InsertAsync(new SyncQueueItem
+        {
+            OperationId = Guid.NewGuid().ToString("N"), Module = "CustomerAccount", OperationType = "AddCredit", Status = "Pending", CreatedAtUtc = DateTime.UtcNow,
+            PayloadJson = JsonSerializer.Serialize(new CustomerAccountPendingPayload
+            {
+                LocalKey = -1, CustomerId = 2, Amount = amount, PaymentType = "Cash", Remarks = "CUSTOMER PAYMENT",
+                Splits = [new CustomerAccountPendingSplitPayload { PaymentMethodName = "Cash", Amount = amount }],
+            }),
+        });
+        Assert.True(await sync.RunFullSyncAsync());
+
+        sale = await db.Table<LocalSale>().Where(x => x.LocalId == saved.LocalId).FirstAsync();
+        Assert.Equal(("Paid", 0m, sale.TotalCost), (sale.PaymentStatus, sale.Balance, sale.PaidAmount));
+        var entry = Assert.Single(await db.Table<LocalCustomerAccount>().Where(x => x.CustomerId == 2).ToListAsync());
+        Assert.True(entry.Id > 0);
+        Assert.Equal($"SO-{sale.ServerId},ADV", entry.ReferenceNo);
+        Assert.Equal(5m, (await db.FindAsync<LocalCustomerBalance>(2)).ServerBalance);
+        Assert.Equal(0, await db.Table<SyncQueueItem>().CountAsync());
+    }
+}
