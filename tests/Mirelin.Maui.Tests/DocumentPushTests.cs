@@ -1,4 +1,4 @@
-using System.Text.Json;
+using Mirelin.Maui.Services.Customer;
 using Microsoft.Extensions.DependencyInjection;
 using Mirelin.Maui.Data;
 using Mirelin.Maui.Data.Entities;
@@ -48,20 +48,12 @@ public sealed class DocumentPushTests
         Assert.Equal((44m, 44m), (stock.ServerQuantity, stock.AvailableQuantity));
         Assert.Equal(-sale.TotalCost, (await db.FindAsync<LocalCustomerBalance>(2)).ServerBalance);
 
-        // A payment of the total and 5 more pays the sale and keeps 5 as advance. It is queued as
-        // CustomerAccountLocalService.AddCreditAsync queues it, less the local allocation: that
-        // throws on an open synced invoice (sqlite-net cannot translate ServerId!.Value).
+        // A payment of the total and 5 more, taken as the customer account page takes it, pays the
+        // sale and keeps 5 as advance.
         var amount = sale.TotalCost + 5;
-        await db.InsertAsync(new LocalCustomerAccount { Id = -1, CustomerId = 2, TransactionType = "Credit", PaymentType = "Cash", Amount = amount, TransactionDate = DateTime.Now, IsPendingSync = true });
-        await db.InsertAsync(new SyncQueueItem
-        {
-            OperationId = Guid.NewGuid().ToString("N"), Module = "CustomerAccount", OperationType = "AddCredit", Status = "Pending", CreatedAtUtc = DateTime.UtcNow,
-            PayloadJson = JsonSerializer.Serialize(new CustomerAccountPendingPayload
-            {
-                LocalKey = -1, CustomerId = 2, Amount = amount, PaymentType = "Cash", Remarks = "CUSTOMER PAYMENT",
-                Splits = [new CustomerAccountPendingSplitPayload { PaymentMethodName = "Cash", Amount = amount }],
-            }),
-        });
+        var paid = await services.GetRequiredService<CustomerAccountLocalService>()
+            .AddCreditAsync(2, [new CustomerAccountPaymentSplitModel { PaymentMethodName = "Cash", Amount = amount }], null);
+        Assert.True(paid.Success, paid.ErrorMessage);
         Assert.True(await sync.RunFullSyncAsync());
 
         sale = await db.Table<LocalSale>().Where(x => x.LocalId == saved.LocalId).FirstAsync();

@@ -544,7 +544,7 @@ public sealed class CustomerAccountLocalService
         var saleIds = alloc.Keys.ToList();
 
         var rows = connection.Table<LocalSale>()
-            .Where(x => x.ServerId != null && saleIds.Contains(x.ServerId!.Value))
+            .Where(x => x.ServerId != null && saleIds.Contains((int)x.ServerId))
             .ToList();
 
         foreach (var sale in rows)

@@ -435,7 +435,7 @@ public sealed class SupplierAccountLocalService
         var purchaseIds = alloc.Keys.ToList();
         // Only orders that have a server id can take an allocation. Allocations are keyed by
         // server purchase id.
-        var rows = connection.Table<LocalPurchaseOrder>().Where(x => x.ServerId != null && purchaseIds.Contains(x.ServerId!.Value)).ToList();
+        var rows = connection.Table<LocalPurchaseOrder>().Where(x => x.ServerId != null && purchaseIds.Contains((int)x.ServerId)).ToList();
         foreach (var row in rows)
         {
             if (!row.ServerId.HasValue || !alloc.TryGetValue(row.ServerId.Value, out var amount) || amount <= 0) continue;
