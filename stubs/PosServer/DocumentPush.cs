@@ -279,7 +279,7 @@ public static class Invoices
     public static void Pay(JsonObject row, decimal amount)
     {
         var total = Math.Max(Row.Dec(row["totalCost"]), 0m);
-        var paid = decimal.Round(Math.Clamp(Row.Dec(row["paidAmount"]) + amount, 0m, total), 2);
+        var paid = Math.Clamp(Row.Dec(row["paidAmount"]) + amount, 0m, total);
         row["paidAmount"] = paid;
         row["balance"] = total - paid;
         row["paymentStatus"] = total - paid == 0 ? "Paid" : paid > 0 ? "Partial" : "Unpaid";
