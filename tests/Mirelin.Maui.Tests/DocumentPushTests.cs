@@ -46,7 +46,10 @@ public sealed class DocumentPushTests
         Assert.Equal(("Unpaid", sale.TotalCost), (sale.PaymentStatus, sale.Balance));
         var stock = await db.FindAsync<LocalStockBalance>(LocalStockBalance.BuildKey(1, "Store", 1));
         Assert.Equal((44m, 44m), (stock.ServerQuantity, stock.AvailableQuantity));
-        Assert.Equal(-sale.TotalCost, (await db.FindAsync<LocalCustomerBalance>(2)).ServerBalance);
+        // The server's balance holds the sale now, so the acknowledged local effect is folded away.
+        var balance = await db.FindAsync<LocalCustomerBalance>(2);
+        Assert.Equal((-sale.TotalCost, -sale.TotalCost), (balance.ServerBalance, balance.AvailableBalance));
+        Assert.Equal(0, await db.Table<LocalSaleCustomerEffect>().CountAsync());
 
         // A payment of the total and 5 more, taken as the customer account page takes it, pays the
         // sale and keeps 5 as advance.
@@ -61,7 +64,7 @@ public sealed class DocumentPushTests
         var entry = Assert.Single(await db.Table<LocalCustomerAccount>().Where(x => x.CustomerId == 2).ToListAsync());
         Assert.True(entry.Id > 0);
         Assert.Equal($"SO-{sale.ServerId},ADV", entry.ReferenceNo);
-        Assert.Equal(5m, (await db.FindAsync<LocalCustomerBalance>(2)).ServerBalance);
+        Assert.Equal(5m, (await db.FindAsync<LocalCustomerBalance>(2)).AvailableBalance);
         Assert.Equal(0, await db.Table<SyncQueueItem>().CountAsync());
     }
 }

@@ -45,12 +45,14 @@ public sealed class PurchaseReferenceSyncService
                 .FirstOrDefaultAsync();
             _ = long.TryParse(cursorRow?.CursorValue, System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out var cursor);
-            // While acknowledged purchase-return supplier effects are still waiting, the pull
-            // restarts from zero. A full snapshot then returns every supplier, and ApplyPageAsync
-            // can fold those effects into fresh balances and delete them.
+            // While acknowledged purchase or purchase-return supplier effects are still waiting,
+            // the pull restarts from zero. A full snapshot then returns every supplier, and
+            // ApplyPageAsync can fold those effects into fresh balances and delete them.
             if (cursor > 0 &&
-                await db.Table<LocalPurchaseReturnSupplierEffect>()
-                    .Where(x => x.IsAcknowledged).CountAsync() > 0)
+                (await db.Table<LocalPurchaseReturnSupplierEffect>()
+                    .Where(x => x.IsAcknowledged).CountAsync() > 0 ||
+                 await db.Table<LocalPurchaseSupplierEffect>()
+                    .Where(x => x.IsAcknowledged).CountAsync() > 0))
                 cursor = 0;
             var isFullSnapshot = cursor <= 0;
             // Payment-method ids are collected only on a full snapshot, because only a complete
@@ -133,10 +135,15 @@ public sealed class PurchaseReferenceSyncService
         var acknowledged = (await db.Table<LocalPurchaseReturnSupplierEffect>()
                 .Where(x => x.IsAcknowledged).ToListAsync())
             .Where(x => supplierIds.Contains(x.SupplierId)).ToList();
-        var acknowledgedTotals = acknowledged.GroupBy(x => x.SupplierId)
+        var acknowledgedPurchases = (await db.Table<LocalPurchaseSupplierEffect>()
+                .Where(x => x.IsAcknowledged).ToListAsync())
+            .Where(x => supplierIds.Contains(x.SupplierId)).ToList();
+        var acknowledgedTotals = acknowledged.Select(x => (x.SupplierId, x.Delta))
+            .Concat(acknowledgedPurchases.Select(x => (x.SupplierId, x.Delta)))
+            .GroupBy(x => x.SupplierId)
             .ToDictionary(x => x.Key, x => x.Sum(y => y.Delta));
-        // The pending delta is the local pending delta minus the acknowledged return effects,
-        // since the server balance already includes those. For example, pending 30 with
+        // The pending delta is the local pending delta minus the acknowledged purchase and return
+        // effects, since the server balance already includes those. For example, pending 30 with
         // acknowledged 10 gives 20 against the new server balance.
         var balances = p.Suppliers.ToDictionary(x => x.Id,
             x => (balanceRows.GetValueOrDefault(x.Id)?.PendingDelta ?? 0m) -
@@ -154,6 +161,9 @@ public sealed class PurchaseReferenceSyncService
             // Acknowledged effects are removed once they have been folded into the balance; those
             // of protected suppliers stay for a later pull.
             foreach (var effect in acknowledged)
+                if (!protectedIds.Contains(effect.SupplierId))
+                    c.Delete(effect);
+            foreach (var effect in acknowledgedPurchases)
                 if (!protectedIds.Contains(effect.SupplierId))
                     c.Delete(effect);
 

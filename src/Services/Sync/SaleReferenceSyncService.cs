@@ -58,6 +58,14 @@ public sealed class SaleReferenceSyncService
                 CultureInfo.InvariantCulture,
                 out long after);
 
+            // While acknowledged sale or sale-return customer effects are still waiting, the pull
+            // restarts from zero. A full snapshot then returns every customer, and ApplyPageAsync
+            // can fold those effects into fresh balances and delete them.
+            if (after > 0 &&
+                (await db.Table<LocalSaleCustomerEffect>().Where(x => x.IsAcknowledged).CountAsync() > 0 ||
+                 await db.Table<LocalSaleReturnCustomerEffect>().Where(x => x.IsAcknowledged).CountAsync() > 0))
+                after = 0;
+
             int customers = 0, rules = 0;
             string endpoint="api/app/" + Uri.EscapeDataString(_authSession.TenantSlug) + "/sync/sale-reference/pull";
             // The callback counts the customers and rules in each page, applies the page to
@@ -138,7 +146,7 @@ public sealed class SaleReferenceSyncService
 
         // The existing balance rows are loaded so the local PendingDelta can be kept when the
         // server balance is replaced. For example, ServerBalance 100 with PendingDelta -20 becomes
-        // the new server value, and -20 is kept.
+        // the new server value, and -20 is kept unless an acknowledged effect accounts for it.
         var balanceRows =
             await IncrementalSyncRunner.LoadByIntKeysAsync<
                 LocalCustomerBalance>(
@@ -148,12 +156,27 @@ public sealed class SaleReferenceSyncService
                 p.Customers.Select(x => x.Id),
                 x => x.CustomerId);
 
+        // The server balance already includes the acknowledged sale and sale-return effects, so
+        // they come off the pending delta and are deleted below.
+        var customerIds = p.Customers.Select(x => x.Id).ToHashSet();
+        var acknowledgedSales = (await db.Table<LocalSaleCustomerEffect>()
+                .Where(x => x.IsAcknowledged).ToListAsync())
+            .Where(x => customerIds.Contains(x.CustomerId)).ToList();
+        var acknowledgedReturns = (await db.Table<LocalSaleReturnCustomerEffect>()
+                .Where(x => x.IsAcknowledged).ToListAsync())
+            .Where(x => customerIds.Contains(x.CustomerId)).ToList();
+        var acknowledgedTotals = acknowledgedSales.Select(x => (x.CustomerId, x.BalanceDelta))
+            .Concat(acknowledgedReturns.Select(x => (x.CustomerId, x.BalanceDelta)))
+            .GroupBy(x => x.CustomerId)
+            .ToDictionary(x => x.Key, x => x.Sum(y => y.BalanceDelta));
+
         var balances =
             p.Customers.ToDictionary(
                 x => x.Id,
-                x => balanceRows
+                x => (balanceRows
                     .GetValueOrDefault(x.Id)?
-                    .PendingDelta ?? 0m);
+                    .PendingDelta ?? 0m) -
+                    acknowledgedTotals.GetValueOrDefault(x.Id));
 
         await db.RunInTransactionAsync(c =>
         {
@@ -194,7 +217,7 @@ public sealed class SaleReferenceSyncService
                     });
 
                 // The balance row is written for every customer that is not protected, replacing
-                // ServerBalance while keeping the existing PendingDelta.
+                // ServerBalance while keeping the existing PendingDelta less the folded effects.
                 c.InsertOrReplace(
                     new LocalCustomerBalance
                     {
@@ -205,6 +228,14 @@ public sealed class SaleReferenceSyncService
                         LastSyncedAtUtc = now
                     });
             }
+
+            // Those of protected customers stay for a later pull.
+            foreach (var effect in acknowledgedSales)
+                if (!protectedIds.Contains(effect.CustomerId))
+                    c.Delete(effect);
+            foreach (var effect in acknowledgedReturns)
+                if (!protectedIds.Contains(effect.CustomerId))
+                    c.Delete(effect);
 
             foreach (
                 SaleReferenceCategoryRuleDto x
