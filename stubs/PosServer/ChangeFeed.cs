@@ -67,32 +67,38 @@ public static class ChangeFeed
         new([new(listName, collection, deletedName)], DetailSnapshots("detailSnapshots", listName, parentKey));
 
     /// <summary>
-    /// The whole window in one page: hasMore false, syncUntil = nextCursor = the tenant's current
-    /// change number (or the syncUntil the client pinned). A full snapshot (since 0) holds every
-    /// live row, since every row's changedTicks is at least 1.
+    /// One page of the window: syncUntil = nextCursor = the tenant's current change number (or the
+    /// syncUntil the client pinned). A full snapshot (since 0) holds every live row, since every
+    /// row's changedTicks is at least 1. With pageSize 0 the whole window is one page; else a page
+    /// holds the rows of the next pageSize ids after afterId, hasMore and nextAfterId lead to the
+    /// next, and the deleted ids come with the first.
     /// </summary>
-    public static JsonObject Pull(Tenant tenant, Feed feed, long since, long syncUntil)
+    public static JsonObject Pull(Tenant tenant, Feed feed, long since, long syncUntil, long afterId = 0, int pageSize = 0)
     {
         var until = syncUntil > 0 ? Math.Min(syncUntil, tenant.Sequence) : tenant.Sequence;
         var window = new FeedWindow(tenant, since, until);
+        var ids = feed.Lists.SelectMany(x => tenant.Rows(x.Collection)).Where(x => window.Contains(Row.Ticks(x)))
+            .Select(Row.Id).Where(x => x > afterId).Distinct().Order().ToList();
+        var hasMore = pageSize > 0 && ids.Count > pageSize;
+        var lastId = hasMore ? ids[pageSize - 1] : int.MaxValue;
         var page = new JsonObject
         {
             ["snapshotComplete"] = true,
             ["isDelta"] = since > 0,
-            ["hasMore"] = false,
-            ["nextAfterId"] = 0L,
+            ["hasMore"] = hasMore,
+            ["nextAfterId"] = hasMore ? lastId : 0L,
             ["syncUntil"] = until,
             ["nextCursor"] = until,
         };
         foreach (var list in feed.Lists)
         {
             page[list.ListName] = new JsonArray(tenant.Rows(list.Collection)
-                .Where(x => window.Contains(Row.Ticks(x)))
+                .Where(x => window.Contains(Row.Ticks(x)) && Row.Id(x) > afterId && Row.Id(x) <= lastId)
                 .OrderBy(Row.Id)
                 .Select(x => Copy(tenant, x, list.Shape))
                 .ToArray<JsonNode?>());
             page[list.DeletedName] = new JsonArray(tenant.Deleted(list.Collection)
-                .Where(x => window.Contains(x.ChangedTicks))
+                .Where(x => afterId == 0 && window.Contains(x.ChangedTicks))
                 .Select(x => (JsonNode?)x.Id)
                 .ToArray());
         }

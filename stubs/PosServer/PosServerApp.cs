@@ -13,20 +13,20 @@ public static class PosServerApp
     /// <summary>
     /// Starts the server on url (e.g. "http://127.0.0.1:5080", or port 0 for a free one: read the
     /// bound address from app.Urls) with its state in dataDirectory, seeded from the embedded
-    /// seed.json the first time.
+    /// seed.json the first time. pageSize: ids per change-feed page (0: each feed in one page).
     /// </summary>
-    public static async Task<WebApplication> StartAsync(string url, string dataDirectory)
+    public static async Task<WebApplication> StartAsync(string url, string dataDirectory, int pageSize = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
-        Map(app, StateStore.Open(dataDirectory));
+        Map(app, StateStore.Open(dataDirectory), pageSize);
         await app.StartAsync();
         return app;
     }
 
-    private static void Map(WebApplication app, StateStore store)
+    private static void Map(WebApplication app, StateStore store, int pageSize)
     {
         app.MapPost("api/app/{slug}/auth/login", (string slug, LoginBody body) => store.Change(s => Login(s, slug, body)));
         app.MapPost("api/app/{slug}/auth/logout", (HttpRequest request, string slug) => store.Change(s =>
@@ -38,8 +38,8 @@ public static class PosServerApp
         app.MapGet("api/app/version", () => store.Read(s => Results.Json(s.Version.DeepClone())));
 
         foreach (var (name, feed) in ChangeFeed.Feeds)
-            app.MapGet($"api/app/{{slug}}/sync/{name}/pull", (HttpRequest request, string slug, long? since, long? syncUntil) => store.Read(s =>
-                Authorize(s, request, slug, out var caller) ?? Results.Json(ChangeFeed.Pull(caller.Tenant, feed, since ?? 0, syncUntil ?? 0))));
+            app.MapGet($"api/app/{{slug}}/sync/{name}/pull", (HttpRequest request, string slug, long? since, long? syncUntil, long? afterId) => store.Read(s =>
+                Authorize(s, request, slug, out var caller) ?? Results.Json(ChangeFeed.Pull(caller.Tenant, feed, since ?? 0, syncUntil ?? 0, afterId ?? 0, pageSize))));
 
         foreach (var (path, module) in EnvelopePush.Modules)
             app.MapPost($"api/app/{{slug}}/sync/{path}/push", async (HttpRequest request, string slug) =>

@@ -4,7 +4,6 @@ using Mirelin.Maui.Data;
 using Mirelin.Maui.Data.Entities;
 using Mirelin.Maui.Models.Customer;
 using Mirelin.Maui.Models.Sale;
-using Mirelin.Maui.Services.Auth;
 using Mirelin.Maui.Services.Sale;
 using Mirelin.Maui.Services.Sync;
 
@@ -17,17 +16,12 @@ namespace Mirelin.Maui.Tests;
 /// </summary>
 public sealed class DocumentPushTests
 {
-    public DocumentPushTests() => TestPlatform.EnsureInstalled();
-
     [Fact]
     public async Task CreditSaleMovesStockAndBalanceThenPaymentPaysItOldestFirst()
     {
         await using var server = await ShopServer.StartAsync();
-        Environment.SetEnvironmentVariable("MIRELIN_API_BASE_URL", server.Url.ToString());
-        var services = MauiProgram.CreateMauiApp().Services;
-        Assert.True((await services.GetRequiredService<AuthService>().LoginAsync(ShopServer.Slug, "cashier@demo.test", "Cashier#2024")).Success);
+        var services = await TestPlatform.SignInAsync(server, "cashier@demo.test", "Cashier#2024");
         var sync = services.GetRequiredService<SyncOrchestrationService>();
-        Assert.True(await sync.RunFullSyncAsync());
 
         // As the sale page saves it: Jane Doe (id 2, no balance), unpaid, 4 of product 1 from
         // store 1, which holds 48.

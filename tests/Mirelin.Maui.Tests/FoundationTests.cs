@@ -10,7 +10,7 @@ namespace Mirelin.Maui.Tests;
 
 public sealed class FoundationTests
 {
-    public FoundationTests() => TestPlatform.EnsureInstalled();
+    public FoundationTests() => TestPlatform.Install();
 
     [Fact]
     public async Task SignedInUserOpensOwnDatabaseWithEveryTableAtCurrentSchema()

@@ -9,7 +9,7 @@ namespace Mirelin.Maui.Tests;
 
 public sealed class QuotationFormTests
 {
-    public QuotationFormTests() => TestPlatform.EnsureInstalled();
+    public QuotationFormTests() => TestPlatform.Install();
 
     [Fact]
     public async Task SaveQueuesOneCreateAndSecondSaveBeforeSyncReusesIt()

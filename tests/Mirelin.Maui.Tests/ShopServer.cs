@@ -22,10 +22,11 @@ public sealed class ShopServer : IAsyncDisposable
 
     public Uri Url { get; }
 
-    public static async Task<ShopServer> StartAsync()
+    /// <summary>pageSize: ids per change-feed page (0: each feed in one page).</summary>
+    public static async Task<ShopServer> StartAsync(int pageSize = 0)
     {
         var url = new Uri($"http://127.0.0.1:{AppProcess.FreePort()}/");
-        return new ShopServer(await PosServerApp.StartAsync(url.ToString().TrimEnd('/'), AppProcess.NewDataDirectory()), url);
+        return new ShopServer(await PosServerApp.StartAsync(url.ToString().TrimEnd('/'), AppProcess.NewDataDirectory(), pageSize), url);
     }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();

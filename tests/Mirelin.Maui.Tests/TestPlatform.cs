@@ -1,24 +1,35 @@
+using Microsoft.Extensions.DependencyInjection;
 using Mirelin.Host;
 using Mirelin.Maui.Models.Auth;
+using Mirelin.Maui.Services.Auth;
+using Mirelin.Maui.Services.Sync;
 
-// The tests share the platform's preference and secure-storage files, so they run one at a time.
+// The platform's preferences and secure storage are one per process, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Mirelin.Maui.Tests;
 
 /// <summary>
-/// The Host's platform setup, once per test run, over a fresh data folder.
+/// The Host's platform setup over a fresh data folder, once per test, so each test starts with no
+/// session and no local database.
 /// </summary>
 public static class TestPlatform
 {
-    private static readonly Lazy<string> DataDirectory = new(() =>
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "mirelin-tests-" + Guid.NewGuid().ToString("N"));
-        PlatformEssentials.Install(folder);
-        return folder;
-    });
+    public static void Install() =>
+        PlatformEssentials.Install(Path.Combine(Path.GetTempPath(), "mirelin-tests-" + Guid.NewGuid().ToString("N")));
 
-    public static string EnsureInstalled() => DataDirectory.Value;
+    /// <summary>
+    /// The app's services as MauiProgram joins them, signed in to the server and synced once.
+    /// </summary>
+    public static async Task<IServiceProvider> SignInAsync(ShopServer server, string email = ShopServer.AdminEmail, string password = ShopServer.AdminPassword)
+    {
+        Install();
+        Environment.SetEnvironmentVariable("MIRELIN_API_BASE_URL", server.Url.ToString());
+        var services = MauiProgram.CreateMauiApp().Services;
+        Assert.True((await services.GetRequiredService<AuthService>().LoginAsync(ShopServer.Slug, email, password)).Success);
+        Assert.True(await services.GetRequiredService<SyncOrchestrationService>().RunFullSyncAsync());
+        return services;
+    }
 
     public static LoginResponse Login(int tenantId, string userId) => new()
     {

@@ -246,6 +246,7 @@ namespace Mirelin.Maui.Components.Pages
             builder.AddAttribute(161, "autocomplete", "off");
             builder.AddAttribute(162, "value", _searchText);
             builder.AddAttribute(163, "oninput", OnChangeCallback(SearchInputAsync));
+            builder.SetUpdatesAttributeName("value");
             // Keydown goes to its own handler so that arrow, Enter and Esc keys can drive the
             // product grid, as the search banner hint describes.
             builder.AddAttribute(164, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleSearchKeyDownAsync));
@@ -322,6 +323,16 @@ namespace Mirelin.Maui.Components.Pages
             builder.AddAttribute(203, "aria-label", "Recent Sales");
             builder.AddAttribute(204, "onclick", OnClickCallback(OpenRecentSalesAsync));
             builder.AddMarkupContent(205, "<i class=\"bi bi-file-text\"></i>");
+            builder.CloseElement();
+
+            builder.OpenElement(1523, "button");
+            builder.AddAttribute(1524, "id", "fullscreenButton");
+            builder.AddAttribute(1525, "type", "button");
+            builder.AddAttribute(1526, "class", "btn btn-secondary rounded d-flex align-items-center justify-content-center me-2");
+            builder.AddAttribute(1527, "title", "Fullscreen");
+            builder.AddAttribute(1528, "aria-label", "Fullscreen");
+            builder.AddAttribute(1529, "onclick", OnClickCallback(ToggleFullscreenAsync));
+            builder.AddMarkupContent(1530, "<i class=\"bi bi-arrows-fullscreen\"></i>");
             builder.CloseElement();
 
             builder.OpenElement(206, "div");

@@ -29,7 +29,7 @@ public sealed class ConflictResolutionService
         var canDiscard = item.Module is "Sale" or "POS" && item.OperationType == "Create";
 
         (string Headline, string Explanation, string[] Steps, bool CanRetry) advice =
-            Mentions(error, "changed on server", "conflict", "version")
+            Mentions(error, "changed on server", "changed on the server", "conflict", "version")
                 ? ("Changed on the server",
                    $"The server refused this {record} because the record was changed there after this device last synchronized it.",
                    ["Synchronize to download the server's current copy.", "Open the record and check whether the change is still needed.", "Retry to send it again, or edit the record to make the change anew."],

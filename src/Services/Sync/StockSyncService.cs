@@ -149,12 +149,14 @@ public sealed class StockSyncService(
                     LastSyncedAtUtc = now
                 });
             }
-            // Acknowledged effects are deleted in the same transaction that wrote the balances, so
-            // they are gone before the next page reloads the effect tables.
-            foreach (var x in purchase.Where(x => x.IsAcknowledged)) sqliteConnection.Delete(x);
-            foreach (var x in sales.Where(x => x.IsAcknowledged)) sqliteConnection.Delete(x);
-            foreach (var x in returns.Where(x => x.IsAcknowledged)) sqliteConnection.Delete(x);
-            foreach (var x in purchaseReturns.Where(x => x.IsAcknowledged)) sqliteConnection.Delete(x);
+            // Acknowledged effects of this page's balances are deleted in the same transaction that
+            // wrote them, so they are gone before the next page reloads the effect tables. Those of
+            // balances on a later page stay until that page folds them.
+            var pageKeys = rows.Select(x => x.Key).ToHashSet();
+            foreach (var x in purchase.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId)))) sqliteConnection.Delete(x);
+            foreach (var x in sales.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId)))) sqliteConnection.Delete(x);
+            foreach (var x in returns.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId)))) sqliteConnection.Delete(x);
+            foreach (var x in purchaseReturns.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId)))) sqliteConnection.Delete(x);
         });
         return p.Balances.Count;
     }

@@ -1642,7 +1642,7 @@ public class PurchaseUpsert : ComponentBase, IAsyncDisposable
                 builder.AddMarkupContent(143, "\n\n                                \n                                ");
 
                 builder.OpenElement(144, "td");
-                builder.AddContent(145, FormatMoney(line.Tax));
+                builder.AddContent(145, ToInputNumber(line.Tax) + "%");
                 builder.CloseElement();
                 builder.AddMarkupContent(146, "\n\n                                \n                                ");
 

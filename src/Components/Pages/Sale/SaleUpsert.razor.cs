@@ -45,6 +45,9 @@ public partial class SaleUpsert : ComponentBase, IAsyncDisposable
     private string _saveError = string.Empty;
 
     private string _productError = string.Empty;
+    // Bumped when a typed quantity is capped, so the quantity inputs are rebuilt with the capped
+    // value even when it equals the previous one.
+    private int _quantityInputVersion;
 
     private SaleFormData _formData = new();
 
@@ -926,6 +929,7 @@ public partial class SaleUpsert : ComponentBase, IAsyncDisposable
             value > availableQuantity)
         {
             value = availableQuantity;
+            _quantityInputVersion++;
 
             _productError =
                 $"Cannot exceed available stock for " +

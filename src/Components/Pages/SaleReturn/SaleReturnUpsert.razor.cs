@@ -21,6 +21,7 @@ public class SaleReturnUpsert : ComponentBase
 {
     private bool _saving;
     private bool _paymentSelect2NeedsInit;
+    private int _quantityInputVersion;
     private List<LocalPaymentMethod> _paymentMethods = [];
     private List<LocalBankAccount> _bankAccounts = [];
     private LocalDefaultSetting? _defaultSetting;
@@ -217,6 +218,9 @@ public class SaleReturnUpsert : ComponentBase
         if (quantity > line.SaleQty)
         {
             quantity = line.SaleQty;
+            // A new key rebuilds the input, so it shows the sold quantity even when that equals
+            // the previous value.
+            _quantityInputVersion++;
             await JS.InvokeVoidAsync("mirelinToast.warning", "Quantity cannot exceed sold quantity.", "Invalid Quantity", "sale-return");
         }
 
@@ -652,6 +656,7 @@ public class SaleReturnUpsert : ComponentBase
                 // This uses oninput rather than onchange, so the totals update while typing. The
                 // lambda captures this line's own model object.
                 builder.AddAttribute(102, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, args => ReturnQuantityChangedAsync(line, args)));
+                builder.SetKey(_quantityInputVersion);
                 builder.CloseElement();
                 builder.CloseElement();
 
