@@ -40,7 +40,7 @@ public static class PlatformEssentials
 }
 
 /// <summary>
-/// A JSON object of string values, written on every change.
+/// A JSON object of string values, written whole on every change.
 /// </summary>
 internal class JsonFileStore(string path)
 {
@@ -60,7 +60,9 @@ internal class JsonFileStore(string path)
         {
             var values = Read();
             change(values);
-            File.WriteAllText(path, JsonSerializer.Serialize(values));
+            // Written beside and moved over, so a process ended mid-write leaves the old file whole.
+            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(values));
+            File.Move(path + ".tmp", path, true);
         }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the Windows platform head: see HostApplication and README.
+using System.Runtime.InteropServices;
 using Mirelin.Host;
 
 PlatformEssentials.Install(PlatformEssentials.DefaultDataDirectory());
@@ -11,4 +12,8 @@ var host = await HostApplication.StartAsync(url);
 if (host.Window?.Page is Microsoft.Maui.Controls.ContentPage { Content: Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView })
     Console.WriteLine($"Mirelin is running at {url}");
 
-await Task.Delay(Timeout.Infinite);
+// Ctrl+C and SIGTERM end the app, as closing its window does on Windows.
+var closed = new TaskCompletionSource();
+using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => closed.TrySetResult());
+using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => closed.TrySetResult());
+await closed.Task;

@@ -22,6 +22,11 @@ public static class PosServerApp
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         Map(app, StateStore.Open(dataDirectory), pageSize);
+        // Update packages: the files of downloads/ in the data directory, for the version block's downloadUrl.
+        var downloads = Path.Combine(dataDirectory, "downloads");
+        app.MapGet("downloads/{name}", (string name) => File.Exists(Path.Combine(downloads, Path.GetFileName(name)))
+            ? Results.File(Path.Combine(downloads, Path.GetFileName(name)), "application/octet-stream")
+            : Results.NotFound());
         await app.StartAsync();
         return app;
     }

@@ -690,7 +690,7 @@ public class SaleReturnUpsert : ComponentBase
         builder.AddAttribute(119, "type", "text");
         builder.AddAttribute(120, "class", "form-control");
         builder.AddAttribute(121, "readonly");
-        builder.AddAttribute(122, "value", FormatMoney(_model.ReturnTax));
+        builder.AddAttribute(122, "value", ToInputNumber(_model.ReturnTax));
         builder.CloseElement();
         builder.CloseElement();
 
