@@ -83,9 +83,8 @@ public partial class PrintBarcode : ComponentBase
         }
     }
 
-    private void SearchChanged(ChangeEventArgs args)
+    private void SearchChanged()
     {
-        _search = args.Value?.ToString() ?? string.Empty;
         // The result list changes on every keystroke, so highlighting restarts at the top.
         _selectedSuggestionIndex = 0;
         _suggestions.Clear();
