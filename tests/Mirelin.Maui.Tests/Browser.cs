@@ -54,6 +54,16 @@ public static class SignIn
         await page.ClickAsync("button[type=submit]");
     }
 
+    /// <summary>
+    /// Signs in, then runs the headless sync launch, so the local database holds the server's data.
+    /// </summary>
+    public static async Task AsAdminThenSyncAsync(IPage page, string dataDirectory, Uri server)
+    {
+        await AsAdminAsync(page);
+        await page.WaitForTextAsync("Welcome back");
+        Assert.Equal(0, await AppProcess.RunAsync(dataDirectory, server, "--auto-sync"));
+    }
+
     public static async Task FillAsync(IPage page, string placeholder, string value)
     {
         var input = $"input[placeholder='{placeholder}']";

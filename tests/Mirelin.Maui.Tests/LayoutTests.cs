@@ -47,9 +47,7 @@ public sealed class LayoutTests
         var (browser, page) = await Browser.OpenAsync(app.UiUrl);
         await using (browser)
         {
-            await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back");
-            Assert.Equal(0, await AppProcess.RunAsync(data, server.Url, "--auto-sync"));
+            await SignIn.AsAdminThenSyncAsync(page, data, server.Url);
 
             await page.Keyboard.DownAsync(Key.Control);
             await page.Keyboard.PressAsync("k");

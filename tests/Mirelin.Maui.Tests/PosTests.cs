@@ -16,9 +16,7 @@ public sealed class PosTests
         var (browser, page) = await Browser.OpenAsync(app.UiUrl);
         await using (browser)
         {
-            await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back");
-            Assert.Equal(0, await AppProcess.RunAsync(data, server.Url, "--auto-sync"));
+            await SignIn.AsAdminThenSyncAsync(page, data, server.Url);
 
             await page.EvaluateExpressionAsync("Blazor.navigateTo('/pos')");
             await page.WaitForSelectorAsync(".product-card");
