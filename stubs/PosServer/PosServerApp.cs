@@ -24,8 +24,8 @@ public static class PosServerApp
         Map(app, StateStore.Open(dataDirectory), pageSize);
         // Update packages: the files of downloads/ in the data directory, for the version block's downloadUrl.
         var downloads = Path.Combine(dataDirectory, "downloads");
-        app.MapGet("downloads/{name}", (string name) => File.Exists(Path.Combine(downloads, Path.GetFileName(name)))
-            ? Results.File(Path.Combine(downloads, Path.GetFileName(name)), "application/octet-stream")
+        app.MapGet("downloads/{name}", (string name) => Path.Combine(downloads, Path.GetFileName(name)) is var file && File.Exists(file)
+            ? Results.File(file, "application/octet-stream")
             : Results.NotFound());
         await app.StartAsync();
         return app;
