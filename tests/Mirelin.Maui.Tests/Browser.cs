@@ -60,7 +60,7 @@ public static class SignIn
     public static async Task AsAdminThenSyncAsync(IPage page, string dataDirectory, Uri server)
     {
         await AsAdminAsync(page);
-        await page.WaitForTextAsync("Welcome back");
+        await page.WaitForTextAsync("Welcome back, Demo Admin");
         Assert.Equal(0, await AppProcess.RunAsync(dataDirectory, server, "--auto-sync"));
     }
 

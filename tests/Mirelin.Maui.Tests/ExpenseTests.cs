@@ -15,7 +15,7 @@ public sealed class ExpenseTests
         await using (browser)
         {
             await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back");
+            await page.WaitForTextAsync("Welcome back, Demo Admin");
             // Stores, expense categories, payment methods and bank accounts come with the seed.
             Assert.Equal(0, await AppProcess.RunAsync(data, server.Url, "--auto-sync"));
 

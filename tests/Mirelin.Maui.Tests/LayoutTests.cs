@@ -20,7 +20,7 @@ public sealed class LayoutTests
             // The browser's own favicon request is not the app's (WebView2 makes none).
             page.Response += (_, e) => { if ((int)e.Response.Status >= 400 && !e.Response.Url.EndsWith("/favicon.ico")) failed.Add(e.Response.Url); };
             await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back");
+            await page.WaitForTextAsync("Welcome back, Demo Admin");
 
             Assert.True(await page.EvaluateFunctionAsync<bool>("async () => { await document.fonts.ready; return document.fonts.check('16px tabler-icons'); }"));
             await page.WaitForTextAsync("INVENTORY");

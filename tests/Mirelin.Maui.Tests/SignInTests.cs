@@ -62,7 +62,7 @@ public sealed class SignInTests
         await using (browser)
         {
             await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back");
+            await page.WaitForTextAsync("Welcome back, Demo Admin");
             var token = StoredAccessToken(data);
 
             await page.ClickButtonAsync("Log Out");
@@ -87,7 +87,7 @@ public sealed class SignInTests
             await using (browser)
             {
                 await SignIn.AsAdminAsync(page);
-                await page.WaitForTextAsync("Welcome back");
+                await page.WaitForTextAsync("Welcome back, Demo Admin");
             }
         }
 
