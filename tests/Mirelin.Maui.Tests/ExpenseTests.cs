@@ -14,10 +14,8 @@ public sealed class ExpenseTests
         var (browser, page) = await Browser.OpenAsync(app.UiUrl);
         await using (browser)
         {
-            await SignIn.AsAdminAsync(page);
-            await page.WaitForTextAsync("Welcome back, Demo Admin");
             // Stores, expense categories, payment methods and bank accounts come with the seed.
-            Assert.Equal(0, await AppProcess.RunAsync(data, server.Url, "--auto-sync"));
+            await SignIn.AsAdminThenSyncAsync(page, data, server.Url);
 
             await page.GoToAsync(new Uri(app.UiUrl, "expenses").ToString());
             await page.ClickButtonAsync("Add Expense");
