@@ -38,6 +38,16 @@ public sealed class PurchaseTests
         Assert.Equal((106m, 106m), (stock.ServerQuantity, stock.AvailableQuantity));
         Assert.Equal(48m, (await StockAsync(db, 2)).ServerQuantity);
         Assert.Equal(0, await db.Table<SyncQueueItem>().CountAsync());
+
+        // The synced pending purchase edited to Received, as its form does.
+        var purchases = services.GetRequiredService<PurchaseLocalService>();
+        var model = (await purchases.GetFormDataAsync(pending)).Model;
+        model.Status = "Received";
+        var saved = await purchases.SaveAsync(model);
+        Assert.True(saved.Success, saved.Message);
+        Assert.True(await services.GetRequiredService<SyncOrchestrationService>().RunFullSyncAsync());
+        stock = await StockAsync(db, 2);
+        Assert.Equal((53m, 53m), (stock.ServerQuantity, stock.AvailableQuantity));
     }
 
     [Fact]

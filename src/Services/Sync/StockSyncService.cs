@@ -151,12 +151,13 @@ public sealed class StockSyncService(
             }
             // Acknowledged effects of this page's balances are deleted in the same transaction that
             // wrote them, so they are gone before the next page reloads the effect tables. Those of
-            // balances on a later page stay until that page folds them.
+            // balances on a later page stay until that page folds them. An acknowledged effect with
+            // a zero delta moves no balance, so no page brings its key; it is deleted with any page.
             var pageKeys = rows.Select(x => x.Key).ToHashSet();
-            foreach (var x in purchase.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId)))) sqliteConnection.Delete(x);
-            foreach (var x in sales.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId)))) sqliteConnection.Delete(x);
-            foreach (var x in returns.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId)))) sqliteConnection.Delete(x);
-            foreach (var x in purchaseReturns.Where(x => x.IsAcknowledged && pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId)))) sqliteConnection.Delete(x);
+            foreach (var x in purchase.Where(x => x.IsAcknowledged && (x.Delta == 0 || pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId))))) sqliteConnection.Delete(x);
+            foreach (var x in sales.Where(x => x.IsAcknowledged && (x.Delta == 0 || pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId))))) sqliteConnection.Delete(x);
+            foreach (var x in returns.Where(x => x.IsAcknowledged && (x.Delta == 0 || pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Store", x.StoreId))))) sqliteConnection.Delete(x);
+            foreach (var x in purchaseReturns.Where(x => x.IsAcknowledged && (x.Delta == 0 || pageKeys.Contains(LocalStockBalance.BuildKey(x.ProductId, "Warehouse", x.WarehouseId))))) sqliteConnection.Delete(x);
         });
         return p.Balances.Count;
     }
