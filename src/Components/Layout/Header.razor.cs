@@ -109,7 +109,7 @@ public partial class Header : ComponentBase
 
             // Inline data images and absolute URLs are used unchanged.
             if (path.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase)
-                || Uri.TryCreate(path, UriKind.Absolute, out _))
+                || (!path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out _)))
             {
                 return path;
             }
@@ -157,7 +157,7 @@ public partial class Header : ComponentBase
                 return imageUrl;
             }
 
-            if (Uri.TryCreate(imageUrl, UriKind.Absolute, out _))
+            if (!imageUrl.StartsWith('/') && Uri.TryCreate(imageUrl, UriKind.Absolute, out _))
             {
                 return imageUrl;
             }
