@@ -100,6 +100,8 @@ public class Brands : ComponentBase
 
             _totalRecords = result.TotalCount;
             _filteredRecords = result.FilteredCount;
+
+            _error = string.Empty;
         }
         catch
         {
