@@ -59,6 +59,7 @@ public class Customers : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
         try
         {
