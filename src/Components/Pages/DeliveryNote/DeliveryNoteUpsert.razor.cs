@@ -376,7 +376,7 @@ namespace Mirelin.Maui.Components.Pages.DeliveryNote
                 NumberStyles.Number,
                 CultureInfo.InvariantCulture,
                 out decimal result)
-                ? (result > 0 ? (int)decimal.Truncate(result) : 0)
+                ? (result > 0 ? (int)Math.Min(decimal.Truncate(result), int.MaxValue) : 0)
                 : 0;
         }
 
