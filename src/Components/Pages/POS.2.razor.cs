@@ -34,7 +34,7 @@ public partial class POS : ComponentBase, IDisposable
     {
         // Unparseable input counts as 0 and negatives are clamped to 0, so a split amount is never
         // negative; zero is rejected later on save.
-        if (!decimal.TryParse(e.Value?.ToString(), out var amount))
+        if (!decimal.TryParse(e.Value?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount))
         {
             amount = 0m;
         }
