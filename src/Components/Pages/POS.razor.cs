@@ -701,6 +701,8 @@ public partial class POS : ComponentBase, IDisposable
         // The restored lines replace the current cart outright. The customer and store switch to
         // the held values without the empty-cart lock that StoreChangedAsync enforces.
         _cart = restored.Lines;
+        await ClearSearchAsync();
+        await LoadProductsAsync();
 
         RefreshHeldInvoices();
         RecalculateCart();
