@@ -47,6 +47,8 @@ public partial class Products
             _totalRecords = result.TotalCount;
 
             _filteredRecords = result.FilteredCount;
+
+            _error = string.Empty;
         }
         catch
         {
