@@ -32,6 +32,8 @@ public partial class PurchasePrint
 
     private bool _loading = true;
 
+    private bool _printed;
+
     protected override async Task OnParametersSetAsync()
     {
         _loading = true;
@@ -55,12 +57,14 @@ public partial class PurchasePrint
     protected override async Task OnAfterRenderAsync(
         bool firstRender)
     {
-        // Printing runs only on the first render; without this check every later re-render would
-        // open the print dialog again.
-        if (!firstRender)
+        // Printing runs only once, on the first render after loading finishes; without this check
+        // every later re-render would open the print dialog again.
+        if (_loading || _printed)
         {
             return;
         }
+
+        _printed = true;
 
         // Waits briefly before opening the print dialog.
         await Task.Delay(200);
