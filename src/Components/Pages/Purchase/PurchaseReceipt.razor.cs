@@ -30,6 +30,7 @@ public class PurchaseReceipt : ComponentBase
     private PurchaseDetailItem? _purchase;
     private LocalDefaultSetting? _defaultSetting;
     private bool _loading = true;
+    private bool _autoPrinted;
 
     private const string CellStyle = "border:1px solid #ddd;padding:8px;";
     private const string CenteredCellStyle = "border:1px solid #ddd;padding:8px;text-align:center;";
@@ -144,14 +145,15 @@ public class PurchaseReceipt : ComponentBase
 
     /// <summary>
     /// Blazor can do its first render at the first await in OnParametersSetAsync, so this render
-    /// may still show the spinner. The delay gives the loads a head start, but nothing here waits
-    /// for them to finish.
+    /// may still show the spinner. The automatic print therefore waits for the first render after
+    /// the loads finish.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // Printing happens automatically only once per component instance. Later prints go through
         // the Print button.
-        if (!firstRender) return;
+        if (_loading || _autoPrinted) return;
+        _autoPrinted = true;
 
         await Task.Delay(200);
         await AppPrintService.PrintAsync(JS, "Mirelin Goods Receipt");
