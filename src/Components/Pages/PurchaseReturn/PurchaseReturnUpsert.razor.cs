@@ -1022,9 +1022,9 @@ public class PurchaseReturnUpsert : ComponentBase, IAsyncDisposable
             // Always two decimals with '.', the format a number input accepts. For example, 5
             // becomes "5.00".
             builder.AddAttribute(21, "value", split.Amount.ToString("0.00", CultureInfo.InvariantCulture));
-            // Uses oninput, so the amount updates on every keystroke. Because the value is
-            // re-rendered as "0.00", partial input may be reformatted while typing.
-            builder.AddAttribute(22, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, args => SplitAmountChanged(split, args)));
+            // Uses onchange, so the amount updates once editing ends and the value is reformatted
+            // as "0.00" only after the user has finished typing.
+            builder.AddAttribute(22, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, args => SplitAmountChanged(split, args)));
             builder.CloseElement();
             builder.CloseElement();
 
