@@ -304,7 +304,7 @@ namespace Mirelin.Maui.Components.Pages.Quotation
             // The text uses the same dd/MM/yyyy pattern that QuotationDateChanged and SaveAsync
             // parse with, so an untouched date survives a save. For example, 5 March 2024 shows as
             // 05/03/2024.
-            _quotationDateText = _model.QuotationDate.ToString("dd/MM/yyyy");
+            _quotationDateText = _model.QuotationDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
         }
 
         private async Task CustomerSearchChangedAsync(ChangeEventArgs args)
