@@ -254,7 +254,8 @@ public class SalePrint : ComponentBase
             if (logoSource.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
                 return logoSource;
 
-            if (Uri.TryCreate(logoSource, UriKind.Absolute, out _))
+            if (Uri.TryCreate(logoSource, UriKind.Absolute, out _) &&
+                !(logoSource.StartsWith('/') && !logoSource.StartsWith("//")))
                 return logoSource;
 
             var baseUrl =
