@@ -30,6 +30,7 @@ public class SaleReturn : ComponentBase
     private int _totalPages = 1;
     private int _totalRecords;
     private int _filteredRecords;
+    private int _loadVersion;
     private LocalDefaultSetting? _defaultSetting;
 
     [Inject]
@@ -102,6 +103,7 @@ public class SaleReturn : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;
 
@@ -115,6 +117,12 @@ public class SaleReturn : ComponentBase
                     _pageSize,
                     _search);
 
+            // A newer load has started since this one began, so its results take precedence.
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             _items = result.Items;
             // Takes the page number the service reports, not the one that was requested. Later
             // paging, entry ranges and the active button use this returned value.
@@ -125,11 +133,17 @@ public class SaleReturn : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Sale Returns.";
+            if (version == _loadVersion)
+            {
+                _error = "Unable to load Sale Returns.";
+            }
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion)
+            {
+                _loading = false;
+            }
         }
     }
 
