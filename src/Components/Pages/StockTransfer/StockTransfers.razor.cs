@@ -24,6 +24,7 @@ public class StockTransfers : ComponentBase
     private int _totalPages = 1;
     private int _totalRecords = 0;
     private int _filteredRecords = 0;
+    private int _loadVersion = 0;
 
     /// <summary>
     /// These three are re-evaluated on every render, so a change in AuthSession shows up the next
@@ -54,12 +55,17 @@ public class StockTransfers : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;
 
         try
         {
             var paged = await Service.GetPagedListAsync(_currentPage, _pageSize, _search);
+            if (version != _loadVersion)
+            {
+                return;
+            }
             _rows = paged.Items;
             // The page number comes back from the service result rather than keeping the one
             // requested, so the pager and entry counts follow what was actually loaded.
@@ -70,11 +76,17 @@ public class StockTransfers : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Stock Transfers.";
+            if (version == _loadVersion)
+            {
+                _error = "Unable to load Stock Transfers.";
+            }
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion)
+            {
+                _loading = false;
+            }
         }
     }
 
