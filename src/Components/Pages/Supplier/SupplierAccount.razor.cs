@@ -477,7 +477,7 @@ public class SupplierAccount : ComponentBase
         // The header's column order has to match the values joined below it.
         sb.AppendLine("Date,Type,IN/OUT,Reference,Payment,Amount,Notes");
         foreach (var x in _filteredTransactions)
-            sb.AppendLine(string.Join(',', Csv(x.TransactionDate.ToString("dd/MM/yyyy")), Csv(x.ReferenceNo), Csv(x.TransactionType == "Credit" ? "OUT" : "IN"), Csv(x.ReferenceNo), Csv(x.PaymentType + (string.IsNullOrWhiteSpace(x.BankName) ? "" : " - " + x.BankName)), x.Amount.ToString("0.00"), Csv(CleanRemarks(x.Remarks))));
+            sb.AppendLine(string.Join(',', Csv(x.TransactionDate.ToString("dd/MM/yyyy")), Csv(x.ReferenceNo), Csv(x.TransactionType == "Credit" ? "OUT" : "IN"), Csv(x.ReferenceNo), Csv(x.PaymentType + (string.IsNullOrWhiteSpace(x.BankName) ? "" : " - " + x.BankName)), x.Amount.ToString("0.00", CultureInfo.InvariantCulture), Csv(CleanRemarks(x.Remarks))));
         // The name depends only on the supplier, so each export for the same supplier overwrites
         // the last file.
         var path = Path.Combine(FileSystem.CacheDirectory, $"Supplier_{ServerId}_transactions.csv");
