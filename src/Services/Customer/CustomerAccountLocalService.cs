@@ -243,7 +243,7 @@ public sealed class CustomerAccountLocalService
             if (direction == "Credit")
             {
                 var invoices = (await BuildInvoiceRowsAsync(db, customerId))
-                    .Where(x => x.Balance > 0)
+                    .Where(x => x.Balance > 0 && x.SaleId > 0)
                     .OrderBy(x => x.SaleDate)
                     .ThenBy(x => x.SaleId)
                     .ToList();
@@ -422,6 +422,8 @@ public sealed class CustomerAccountLocalService
                         }
                         else if (revertToAdvance && record.Amount > 0)
                         {
+                            record.IsPendingDelete = true;
+                            connection.Update(record);
                             AddToAdvanceLocally(connection, record.CustomerId, record.Amount,
                                 $"Reverted from {record.ReferenceNo} (txn {record.Id})");
                         }
