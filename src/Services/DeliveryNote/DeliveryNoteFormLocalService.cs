@@ -261,11 +261,10 @@ public sealed class DeliveryNoteFormLocalService
         header.HandlingCost = model.HandlingCost;
         header.TotalAmount = model.TotalAmount;
         header.DeliveryStatus = model.DeliveryStatus;
-        // For a stored note, the stored ExpectedDeliveryDate and PaymentMethod take priority, so
-        // values sent in the model for these two fields are used only when the stored ones are
-        // null.
-        header.ExpectedDeliveryDate = existing?.ExpectedDeliveryDate ?? model.ExpectedDeliveryDate;
-        header.PaymentMethod = existing?.PaymentMethod ?? model.PaymentMethod;
+        // ExpectedDeliveryDate and PaymentMethod are taken from the model, for new and stored
+        // notes alike.
+        header.ExpectedDeliveryDate = model.ExpectedDeliveryDate;
+        header.PaymentMethod = model.PaymentMethod;
         header.RiderName = model.RiderName;
         header.RiderLicenseNumber = model.RiderLicenseNumber;
         header.Remarks = model.Remarks;
