@@ -252,6 +252,7 @@ public sealed class ExpenseLocalService
 
             row.ExpenseTitle = validation.ExpenseTitle;
             row.Amount = validation.Amount;
+            row.ExpenseDate = model.ExpenseDate;
             row.ExpCategoryId = model.ExpCategoryId;
             row.StoreId = model.StoreId;
             row.ReferenceNumber = validation.ReferenceNumber;
