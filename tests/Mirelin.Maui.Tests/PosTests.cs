@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using Mirelin.Maui.Services.Pos;
 using SQLite;
 
 namespace Mirelin.Maui.Tests;
@@ -35,5 +37,16 @@ public sealed class PosTests
         Assert.Equal(0, await database.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM SyncQueueItems"));
         Assert.Equal(23m, await database.ExecuteScalarAsync<decimal>("SELECT ServerQuantity FROM StockBalances WHERE BalanceKey = ?", "Store:1:2"));
         await database.CloseAsync();
+    }
+
+    [Fact]
+    public async Task ScannedBarcodeFindsOnlyTheProductWithThatWholeCode()
+    {
+        await using var server = await ShopServer.StartAsync();
+        var pos = (await TestPlatform.SignInAsync(server)).GetRequiredService<PosLocalService>();
+
+        Assert.Equal(2, (await pos.FindByBarcodeAsync("bev-002", 1))?.ProductId);
+        // "001" is part of BEV-001, SNK-001 and HH-001, and the code of none.
+        Assert.Null(await pos.FindByBarcodeAsync("001", 1));
     }
 }

@@ -200,16 +200,16 @@ public sealed class PosLocalService
         bool exactCodeOnly,
         int take)
     {
-        // In the barcode path the code is still matched with LIKE and a surrounding %, so a
-        // partial code can match too. Only products with positive stock are returned.
+        // In the barcode path the code must match exactly, ignoring case. Only products with
+        // positive stock are returned.
         var contains = "%" + term + "%";
         var prefix = term + "%";
-        var nameCode = exactCodeOnly ? "p.Code LIKE ? COLLATE NOCASE" : "(p.Name LIKE ? COLLATE NOCASE OR p.Code LIKE ? COLLATE NOCASE)";
+        var nameCode = exactCodeOnly ? "p.Code = ? COLLATE NOCASE" : "(p.Name LIKE ? COLLATE NOCASE OR p.Code LIKE ? COLLATE NOCASE)";
         // In search mode the ranking is exact code first, then code prefix, then name prefix, then
         // anything else, with name as the tie-breaker. The argument order in args must follow the
         // placeholders here.
         var order = exactCodeOnly ? "p.Name" : "CASE WHEN p.Code = ? COLLATE NOCASE THEN 0 WHEN p.Code LIKE ? COLLATE NOCASE THEN 1 WHEN p.Name LIKE ? COLLATE NOCASE THEN 2 ELSE 3 END, p.Name";
-        var args = exactCodeOnly ? new object[] { storeId, contains, take } : new object[] { storeId, contains, contains, term, prefix, prefix, take };
+        var args = exactCodeOnly ? new object[] { storeId, term, take } : new object[] { storeId, contains, contains, term, prefix, prefix, take };
         return db.QueryAsync<PosProductCardModel>(
             $$"""
             SELECT p.ServerId AS ProductId, p.Name, p.Code, p.ImageUrl,
@@ -865,6 +865,15 @@ public sealed class PosLocalService
             .GroupBy(x => x.CategoryId)
             .ToDictionary(x => x.Key, x => x.First());
 
+        var deleteCategoryMap = (await db.Table<LocalCategory>()
+            .Where(x => !x.IsDeletedLocally)
+            .ToListAsync())
+            .GroupBy(x => x.ServerId)
+            .ToDictionary(x => x.Key, x => x.First());
+
+        var deleteSettings = await db.Table<LocalDefaultSetting>()
+            .FirstOrDefaultAsync();
+
         var bonusToReverse = 0m;
 
         foreach (var detail in details)
@@ -872,16 +881,23 @@ public sealed class PosLocalService
             if (!productMap.TryGetValue(detail.ProductId, out var product))
                 continue;
 
-            if (!categoryRuleMap.TryGetValue(product.CategoryId, out var rule))
+            categoryRuleMap.TryGetValue(product.CategoryId, out var rule);
+            deleteCategoryMap.TryGetValue(product.CategoryId, out var category);
+
+            var bonusPercent = category is not null
+                && category.AddedDateTime != default
+                ? category.BonusPercent ?? 0m
+                : rule?.BonusPercent ?? 0m;
+
+            if (bonusPercent <= 0m || detail.Subtotal <= 0m)
                 continue;
 
-            if (rule.BonusPercent is not > 0m || detail.Subtotal <= 0m)
-                continue;
-
-            bonusToReverse += detail.Subtotal * rule.BonusPercent.Value / 100m;
+            bonusToReverse += detail.Subtotal * (bonusPercent / 100m);
         }
 
-        bonusToReverse = decimal.Round(Math.Max(bonusToReverse, 0m), 2);
+        bonusToReverse = (deleteSettings?.CustomerBonusEnabled ?? false)
+            ? decimal.Round(Math.Max(bonusToReverse, 0m), 2)
+            : 0m;
 
         // BaseServerVersion carries the server's LastChangedTicks of the
         // last known server state of this Sale.
