@@ -48,6 +48,15 @@ public sealed class PurchaseTests
         Assert.True(await services.GetRequiredService<SyncOrchestrationService>().RunFullSyncAsync());
         stock = await StockAsync(db, 2);
         Assert.Equal((53m, 53m), (stock.ServerQuantity, stock.AvailableQuantity));
+
+        // The synced received purchase edited to hold product 2 in place of product 1: the 10 of
+        // product 1 leave the warehouse again.
+        model = (await purchases.GetFormDataAsync(received)).Model;
+        var line = Assert.Single(model.Details);
+        line.ProductId = 2;
+        saved = await purchases.SaveAsync(model);
+        Assert.True(saved.Success, saved.Message);
+        Assert.Equal((96m, 63m), ((await StockAsync(db, 1)).AvailableQuantity, (await StockAsync(db, 2)).AvailableQuantity));
     }
 
     [Fact]

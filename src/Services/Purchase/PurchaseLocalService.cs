@@ -2567,7 +2567,7 @@ if (existing != null)
             // The delta is 0 unless the purchase is now Received. A new order, or a baseline that
             // was not received, adds the full quantity. A received baseline adds only the
             // difference, for example a base of 10 edited to 12 adds 2. A product that was removed
-            // from a received baseline gives 0 here.
+            // from a received baseline gives minus its base quantity here.
             var newDelta = newIsReceived
                 ? !storedServerBase
                     ? newQuantityFound ? newQuantity : 0m
@@ -2575,7 +2575,7 @@ if (existing != null)
                         ? newQuantityFound ? newQuantity : 0m
                         : newQuantityFound
                             ? newQuantity - baseQuantity
-                            : 0m
+                            : -baseQuantity
                 : 0m;
 
             var stockDelta = newDelta - oldDelta;
