@@ -771,7 +771,7 @@ namespace Mirelin.Maui.Services.SaleReturn
                 return SaleReturnSaveResult.Fail("Select a Bank Account for Bank Transfer.");
             // For Refunded, the split amounts must sum to the refund within 0.01, which allows for
             // per-split rounding.
-            if (string.Equals(paymentStatus, "Refunded", StringComparison.OrdinalIgnoreCase) && (paymentSplits.Any(x => x.Amount <= 0m) || Math.Abs(paymentSplits.Sum(x => x.Amount) - totalRefund) > 0.01m))
+            if (string.Equals(paymentStatus, "Refunded", StringComparison.OrdinalIgnoreCase) && (paymentSplits.Any(x => x.Amount < 0m || (x.Amount == 0m && totalRefund > 0m)) || Math.Abs(paymentSplits.Sum(x => x.Amount) - totalRefund) > 0.01m))
                 return SaleReturnSaveResult.Fail("Payment split amounts must equal Total Refund and be greater than 0.");
 
             decimal paidAmount =
