@@ -354,13 +354,15 @@ public sealed class SupplierAccountLocalService
                     var allocations = ParseAllocations(record.Remarks);
                     if (allocations.Count > 0)
                         ApplyAllocationLocally(connection, allocations, -1);
-                    if (revertToAdvance && record.Amount > 0)
-                        AddToAdvanceLocally(connection, record.SupplierId, record.Amount, $"Reverted from {record.ReferenceNo} (txn {record.Id})");
                 }
+                bool revertCredit = revertToAdvance && record.Amount > 0
+                    && string.Equals(record.TransactionType, "Credit", StringComparison.OrdinalIgnoreCase);
                 if (isPureLocalDraft)
                 {
                     if (ownQueue is not null) connection.Delete(ownQueue);
                     connection.Delete(record);
+                    if (revertCredit)
+                        AddToAdvanceLocally(connection, record.SupplierId, record.Amount, $"Reverted from {record.ReferenceNo} (txn {record.Id})");
                     return;
                 }
                 // A row that has been synced is only marked for deletion, which hides it from
@@ -368,6 +370,8 @@ public sealed class SupplierAccountLocalService
                 // queued in its place.
                 record.IsPendingDelete = true;
                 connection.Update(record);
+                if (revertCredit)
+                    AddToAdvanceLocally(connection, record.SupplierId, record.Amount, $"Reverted from {record.ReferenceNo} (txn {record.Id})");
                 if (ownQueue is not null) connection.Delete(ownQueue);
                 var pendingPayload = new SupplierAccountPendingPayload
                 {
