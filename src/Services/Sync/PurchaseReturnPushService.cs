@@ -155,6 +155,7 @@ public sealed class PurchaseReturnPushService
                 // next one. Other failures escape through EnsureSuccessStatusCode below.
                 if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
                 {
+                    if (queue.OperationType == "Delete") await RestoreDeleteVisibilityAsync(db, payload.LocalId);
                     await MarkNeedsReviewAsync(db, queue, await ReadErrorAsync(response, cancellationToken) ?? "Backend validation failed.");
                     review++;
                     continue;
@@ -162,6 +163,7 @@ public sealed class PurchaseReturnPushService
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
                 {
+                    if (queue.OperationType == "Delete") await RestoreDeleteVisibilityAsync(db, payload.LocalId);
                     await MarkNeedsReviewAsync(db, queue, await ReadErrorAsync(response, cancellationToken) ?? "Purchase Return version conflict.");
                     review++;
                     continue;
