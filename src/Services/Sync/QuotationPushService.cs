@@ -54,9 +54,17 @@ public sealed class QuotationPushService
 
             foreach (var queueItem in pendingItems)
             {
-                var localPayload = System.Text.Json.JsonSerializer
-                    .Deserialize<QuotationPendingPayload>(
-                        queueItem.PayloadJson);
+                QuotationPendingPayload? localPayload;
+                try
+                {
+                    localPayload = System.Text.Json.JsonSerializer
+                        .Deserialize<QuotationPendingPayload>(
+                            queueItem.PayloadJson);
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                    localPayload = null;
+                }
 
                 if (localPayload is null)
                 {
