@@ -141,9 +141,18 @@ public sealed class StorePushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content
-                        .ReadFromJsonAsync<StorePushResponse>(
-                            cancellationToken);
+                    StorePushResponse? result;
+
+                    try
+                    {
+                        result = await response.Content
+                            .ReadFromJsonAsync<StorePushResponse>(
+                                cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        result = null;
+                    }
 
                     // A success status whose body has no positive ServerId leaves the item Pending
                     // with an error, so it is sent again on the next run.
@@ -179,8 +188,9 @@ public sealed class StorePushService
                     }
                     else
                     {
-                        // A delete ack only removes the queue item, because the local store row
-                        // was already removed when the delete was queued.
+                        // A delete ack removes the queue item and any local store row, which may
+                        // have been restored after an earlier rejected attempt.
+                        await db.DeleteAsync<LocalStore>(localPayload.LocalKey);
                         await db.DeleteAsync(queueItem);
                     }
 
