@@ -84,8 +84,9 @@ public sealed class SupplierAccountSyncService
 
             foreach (var tx in result.Transactions)
             {
-                // InsertOrReplace by server id also overwrites a kept pending row that shares the
-                // same id.
+                // A kept pending row that shares the server id is left as it is.
+                if (pendingLocalKeys.Contains(tx.ServerId))
+                    continue;
                 connection.InsertOrReplace(new LocalSupplierAccount
                 {
                     Id = tx.ServerId,
