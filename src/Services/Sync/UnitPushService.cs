@@ -122,8 +122,17 @@ public sealed class UnitPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content
-                        .ReadFromJsonAsync<UnitPushResponse>(cancellationToken);
+                    UnitPushResponse? result;
+
+                    try
+                    {
+                        result = await response.Content
+                            .ReadFromJsonAsync<UnitPushResponse>(cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        result = null;
+                    }
 
                     // An unusable success body leaves the item Pending with an error, so it is
                     // retried next run.
