@@ -161,8 +161,9 @@ public sealed class WarehousePushService
                     }
                     else
                     {
-                        // A confirmed Delete only removes the queue item, because the local row
-                        // was already deleted when the change was queued.
+                        // A confirmed Delete removes the queue item and any local row that was
+                        // put back while the delete was still pending.
+                        await db.DeleteAsync<LocalWarehouse>(localPayload.LocalKey);
                         await db.DeleteAsync(queueItem);
                     }
 
