@@ -205,7 +205,7 @@ public sealed class PlatformAppUpdateInstaller
         }
 
         var channel = (manifest.Channel ?? string.Empty).Trim().ToLowerInvariant();
-        if (channel is "store" or "play" or "msix")
+        if (channel is "store" or "play" or "msix" || !string.Equals(AppUpdatePlatform.CurrentPlatform, "windows", StringComparison.Ordinal))
         {
             var opened = await Launcher.Default.OpenAsync(manifest.DownloadUrl);
             return opened
