@@ -83,6 +83,7 @@ public class Brands : ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
 
         try

@@ -95,6 +95,7 @@ public class Categories : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
         _error = string.Empty;
 

@@ -107,6 +107,7 @@ public partial class DeliveryNote : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
 
         try

@@ -60,6 +60,7 @@ public class Expenses : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
         try
         {

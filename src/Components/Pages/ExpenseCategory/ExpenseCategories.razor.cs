@@ -68,6 +68,7 @@ public partial class ExpenseCategories
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
 
         try

@@ -78,6 +78,7 @@ public class PurchaseReturn : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
         try
         {

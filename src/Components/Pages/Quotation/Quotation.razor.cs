@@ -104,6 +104,7 @@ public class Quotation : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         // Setting the loading flag makes the spinner replace the table and makes GoToPageAsync
         // refuse new page clicks until this load finishes.
         _loading = true;

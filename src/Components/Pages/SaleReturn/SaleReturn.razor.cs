@@ -103,6 +103,7 @@ public class SaleReturn : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;

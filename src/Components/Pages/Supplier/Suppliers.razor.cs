@@ -54,6 +54,7 @@ public partial class Suppliers : ComponentBase
 
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
         try
         {

@@ -76,6 +76,7 @@ public class Units: ComponentBase
     /// </summary>
     private async Task LoadAsync()
     {
+        if (!CanView) return;
         _loading = true;
 
         try
