@@ -71,6 +71,7 @@ public class Customers : ComponentBase
             _totalPages = result.TotalPages;
             _totalRecords = result.TotalCount;
             _filteredRecords = result.FilteredCount;
+            _error = string.Empty;
         }
         catch
         {

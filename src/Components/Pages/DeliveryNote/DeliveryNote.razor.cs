@@ -125,11 +125,10 @@ public partial class DeliveryNote : ComponentBase
             _totalPages = result.TotalPages;
             _totalRecords = result.TotalCount;
             _filteredRecords = result.FilteredCount;
+            _error = string.Empty;
         }
         catch
         {
-            // _error is never cleared, so one failed load keeps the alert shown through later
-            // successful loads.
             _error = "Unable to load Delivery Notes.";
         }
         finally

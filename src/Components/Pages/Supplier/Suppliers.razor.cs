@@ -66,6 +66,7 @@ public partial class Suppliers : ComponentBase
             _totalPages = result.TotalPages;
             _totalRecords = result.TotalCount;
             _filteredRecords = result.FilteredCount;
+            _error = string.Empty;
         }
         catch
         {

@@ -93,6 +93,7 @@ public class Units: ComponentBase
             _totalPages = result.TotalPages;
             _totalRecords = result.TotalCount;
             _filteredRecords = result.FilteredCount;
+            _error = string.Empty;
         }
         catch
         {
