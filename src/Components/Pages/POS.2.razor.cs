@@ -301,7 +301,7 @@ public partial class POS : ComponentBase, IDisposable
     /// inputs and drop stale typed text.
     /// </summary>
     private string QuantityInputKey(PosCartLineModel line) => $"{line.ProductId}:{_quantityInputVersion}";
-    private static string ProductImage(string? path) => string.IsNullOrWhiteSpace(path) ? "images/products/default.jpg" : Uri.TryCreate(path, UriKind.Absolute, out _) ? path : "https://pos.example/" + path.TrimStart('/');
+    private static string ProductImage(string? path) => string.IsNullOrWhiteSpace(path) ? "images/products/default.jpg" : !path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out _) ? path : "https://pos.example/" + path.TrimStart('/');
 
     private async Task PrintReceiptAsync()
     {

@@ -81,7 +81,7 @@ public partial class POS : ComponentBase, IDisposable
                 return imageUrl;
             }
 
-            if (Uri.TryCreate(imageUrl, UriKind.Absolute, out _))
+            if (!imageUrl.StartsWith('/') && Uri.TryCreate(imageUrl, UriKind.Absolute, out _))
             {
                 return imageUrl;
             }

@@ -126,7 +126,7 @@ namespace Mirelin.Maui.Components.Pages.DeliveryNote;
 
             // Absolute URIs of any scheme are used as stored. Only relative paths reach the
             // base-URL join below.
-            if (Uri.TryCreate(logo, UriKind.Absolute, out _))
+            if (!logo.StartsWith('/') && Uri.TryCreate(logo, UriKind.Absolute, out _))
                 return logo;
 
             return "https://pos.vendor.example/".TrimEnd('/') + "/" + logo.TrimStart('~', '/');

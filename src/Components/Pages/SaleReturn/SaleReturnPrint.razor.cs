@@ -269,7 +269,7 @@ public class SaleReturnPrint : ComponentBase
                 return logo;
             }
 
-            if (Uri.TryCreate(
+            if (!logo.StartsWith('/') && Uri.TryCreate(
                 logo,
                 UriKind.Absolute,
                 out _))
