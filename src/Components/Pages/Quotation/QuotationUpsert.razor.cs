@@ -500,7 +500,7 @@ namespace Mirelin.Maui.Components.Pages.Quotation
             // gives 2 and "-3" gives 0.
             return parsed <= 0
                 ? 0
-                : (int)decimal.Truncate(parsed);
+                : (int)Math.Min(decimal.Truncate(parsed), int.MaxValue);
         }
 
         /// <summary>
