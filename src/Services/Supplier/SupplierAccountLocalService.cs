@@ -236,7 +236,7 @@ public sealed class SupplierAccountLocalService
             if (direction == "Credit")
             {
                 var openBills = (await BuildBillRowsAsync(db, supplierId))
-                    .Where(x => x.Balance > 0)
+                    .Where(x => x.Balance > 0 && x.PurchaseId > 0)
                     .OrderBy(x => x.PurchaseDate).ThenBy(x => x.PurchaseId).ToList();
                 decimal remaining = totalAmount;
                 var alloc = new Dictionary<string, decimal>();
@@ -248,9 +248,6 @@ public sealed class SupplierAccountLocalService
                     if (remaining <= 0) break;
                     decimal owing = Math.Min(row.Balance, remaining);
                     if (owing <= 0) continue;
-                    // Bills with no server id have PurchaseId 0, so they all share the key "PO-0".
-                    // Their amounts overwrite one another here, and ApplyAllocationLocally never
-                    // matches them.
                     alloc[$"PO-{row.PurchaseId}"] = owing;
                     remaining -= owing;
                 }
