@@ -103,10 +103,11 @@ public sealed class CustomerAccountSyncService
                 }
             }
 
-            // Every row from the server is written as confirmed, even one whose id matches a kept
-            // pending row.
             foreach (var tx in result.Transactions)
             {
+                // A kept pending row that shares the server id is left as it is.
+                if (pendingLocalKeys.Contains(tx.ServerId))
+                    continue;
                 connection.InsertOrReplace(new LocalCustomerAccount
                 {
                     Id = tx.ServerId,
