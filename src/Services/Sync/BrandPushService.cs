@@ -164,10 +164,18 @@ public sealed class BrandPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var body =
-                        await response.Content
+                    BrandPushResponse? body;
+
+                    try
+                    {
+                        body = await response.Content
                             .ReadFromJsonAsync<BrandPushResponse>(
                                 cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        body = null;
+                    }
 
                     // A 2xx reply without a positive ServerId is treated as a transient failure.
                     // The item stays Pending and is retried, not reviewed.

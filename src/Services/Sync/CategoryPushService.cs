@@ -163,10 +163,18 @@ public sealed class CategoryPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var body =
-                        await response.Content
+                    CategoryPushResponse? body;
+
+                    try
+                    {
+                        body = await response.Content
                             .ReadFromJsonAsync<CategoryPushResponse>(
                                 cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        body = null;
+                    }
 
                     // A success status without a positive ServerId leaves the item Pending for
                     // retry.

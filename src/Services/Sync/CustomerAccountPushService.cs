@@ -133,7 +133,16 @@ public sealed class CustomerAccountPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var payload = await response.Content.ReadFromJsonAsync<CustomerAccountPushResponse>(cancellationToken);
+                    CustomerAccountPushResponse? payload;
+
+                    try
+                    {
+                        payload = await response.Content.ReadFromJsonAsync<CustomerAccountPushResponse>(cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        payload = null;
+                    }
                     // The item stays "Pending" and will be sent again on the next run. OperationId
                     // is passed along unchanged on each attempt.
                     if (payload is null || !payload.Success)

@@ -147,7 +147,16 @@ namespace Mirelin.Maui.Services.Sync
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var ack = await response.Content.ReadFromJsonAsync<ExpenseCategoryPushResponse>(cancellationToken);
+                        ExpenseCategoryPushResponse? ack;
+
+                        try
+                        {
+                            ack = await response.Content.ReadFromJsonAsync<ExpenseCategoryPushResponse>(cancellationToken);
+                        }
+                        catch (JsonException)
+                        {
+                            ack = null;
+                        }
 
                         // A 2xx without a positive server id leaves the item Pending with an
                         // error, so it is retried next run.

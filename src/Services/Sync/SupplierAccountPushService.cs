@@ -128,7 +128,16 @@ public sealed class SupplierAccountPushService
                 using var response = await _apiClient.PostJsonAsync(url, request, requiresAuth: true, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content.ReadFromJsonAsync<SupplierAccountPushResponse>(cancellationToken: cancellationToken);
+                    SupplierAccountPushResponse? result;
+
+                    try
+                    {
+                        result = await response.Content.ReadFromJsonAsync<SupplierAccountPushResponse>(cancellationToken: cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        result = null;
+                    }
                     // A 2xx reply without Success leaves the item Pending for the next run and is
                     // counted neither as pushed nor as needing review.
                     if (result == null || !result.Success)

@@ -104,7 +104,16 @@ public sealed class SupplierPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var ack = await response.Content.ReadFromJsonAsync<SupplierPushResponse>(cancellationToken);
+                    SupplierPushResponse? ack;
+
+                    try
+                    {
+                        ack = await response.Content.ReadFromJsonAsync<SupplierPushResponse>(cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        ack = null;
+                    }
                     // A 2xx without a positive ServerId leaves the item Pending with an error, so
                     // it is retried on the next run.
                     if (ack is null || !ack.Success || ack.ServerId is null or <= 0)

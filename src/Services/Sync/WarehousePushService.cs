@@ -129,8 +129,17 @@ public sealed class WarehousePushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var result = await response.Content.ReadFromJsonAsync<WarehousePushResponse>(
-                        cancellationToken: cancellationToken);
+                    WarehousePushResponse? result;
+
+                    try
+                    {
+                        result = await response.Content.ReadFromJsonAsync<WarehousePushResponse>(
+                            cancellationToken: cancellationToken);
+                    }
+                    catch (JsonException)
+                    {
+                        result = null;
+                    }
 
                     // A success status with a missing, unsuccessful or non-positive ServerId
                     // leaves the item Pending, so it is retried on the next run.
