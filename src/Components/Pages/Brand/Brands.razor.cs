@@ -12,6 +12,7 @@ namespace Mirelin.Maui.Components.Pages.Brand;
 public class Brands : ComponentBase
 {
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
 
@@ -84,6 +85,7 @@ public class Brands : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
 
         try
@@ -93,6 +95,7 @@ public class Brands : ComponentBase
                     _currentPage,
                     _pageSize,
                     _search);
+            if (version != _loadVersion) return;
 
             _items = result.Items;
 
@@ -106,11 +109,11 @@ public class Brands : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Brands.";
+            if (version == _loadVersion) _error = "Unable to load Brands.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -23,6 +23,7 @@ public class Categories : ComponentBase
     private bool _bonusEnabled;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private int _pageSize = 10;
@@ -96,6 +97,7 @@ public class Categories : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;
 
@@ -106,6 +108,7 @@ public class Categories : ComponentBase
                 _pageSize,
                 _search
             );
+            if (version != _loadVersion) return;
 
             _items = result.Items;
             // The page is taken back from the service result rather than kept from the request, so
@@ -117,13 +120,13 @@ public class Categories : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Categories.";
+            if (version == _loadVersion) _error = "Unable to load Categories.";
         }
         finally
         {
             // Loading is cleared on success and failure alike, so the spinner never stays up after
             // an error.
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -19,6 +19,7 @@ public class Customers : ComponentBase
     [Inject] private CustomerLocalService CustomerLocalService { get; set; } = default!;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private List<CustomerListItem> _items = [];
@@ -60,10 +61,12 @@ public class Customers : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
         try
         {
             var result = await CustomerLocalService.GetPagedListAsync(_currentPage, _pageSize, _search);
+            if (version != _loadVersion) return;
             _items = result.Items;
             // The page number comes from the service's result rather than keeping the requested
             // one. This way the pager and EntriesInfo describe the page that was actually served.
@@ -75,11 +78,11 @@ public class Customers : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Customers.";
+            if (version == _loadVersion) _error = "Unable to load Customers.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

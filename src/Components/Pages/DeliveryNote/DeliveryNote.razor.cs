@@ -40,6 +40,7 @@ public partial class DeliveryNote : ComponentBase
         DeliveryNoteLocalService { get; set; } = default!;
 
     private bool _loading = true;
+    private int _loadVersion;
 
     private string _error = string.Empty;
 
@@ -108,6 +109,7 @@ public partial class DeliveryNote : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
 
         try
@@ -117,6 +119,7 @@ public partial class DeliveryNote : ComponentBase
                 _pageSize,
                 _search
             );
+            if (version != _loadVersion) return;
 
             _items = result.Items;
             // The service returns the page actually used, which can differ from the one requested,
@@ -129,11 +132,11 @@ public partial class DeliveryNote : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Delivery Notes.";
+            if (version == _loadVersion) _error = "Unable to load Delivery Notes.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

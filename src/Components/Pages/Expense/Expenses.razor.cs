@@ -18,6 +18,7 @@ public class Expenses : ComponentBase
     private static readonly string[] ColumnTitles = { "Expense Title", "Amount", "Expense Date", "Payment Method", "Created By" };
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private string? _deletingLocalId;
@@ -61,10 +62,12 @@ public class Expenses : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
         try
         {
             var result = await ExpenseLocalService.GetPagedListAsync(_currentPage, _pageSize, _search);
+            if (version != _loadVersion) return;
             _items = result.Items;
             // The page number comes from the result rather than the requested value, so the pager
             // and EntriesInfo follow whatever page the service actually returned.
@@ -78,11 +81,11 @@ public class Expenses : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Expenses.";
+            if (version == _loadVersion) _error = "Unable to load Expenses.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -14,6 +14,7 @@ public partial class ExpenseCategories
     /// OnInitializedAsync clears it.
     /// </summary>
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _modalError = string.Empty;
 
@@ -69,6 +70,7 @@ public partial class ExpenseCategories
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
 
         try
@@ -77,6 +79,7 @@ public partial class ExpenseCategories
                 _currentPage,
                 _pageSize,
                 _search);
+            if (version != _loadVersion) return;
 
             _items = result.Items;
             // Takes the page back from the service rather than keeping the requested one, so the
@@ -91,11 +94,11 @@ public partial class ExpenseCategories
         }
         catch
         {
-            _error = "Unable to load Expense Categories.";
+            if (version == _loadVersion) _error = "Unable to load Expense Categories.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -25,6 +25,7 @@ public partial class Products
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
 
         try
@@ -34,6 +35,7 @@ public partial class Products
                     _currentPage,
                     _pageSize,
                     _search);
+            if (version != _loadVersion) return;
 
             _products = result.Items;
 
@@ -52,11 +54,11 @@ public partial class Products
         }
         catch
         {
-            _error = "Unable to load Products.";
+            if (version == _loadVersion) _error = "Unable to load Products.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -27,6 +27,7 @@ public partial class Purchase : ComponentBase
     private IJSRuntime JS { get; set; } = default!;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _lastToastError = string.Empty;
     private string _search = string.Empty;
@@ -48,6 +49,7 @@ public partial class Purchase : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;
 
@@ -57,6 +59,7 @@ public partial class Purchase : ComponentBase
                 _currentPage,
                 _pageSize,
                 _search);
+            if (version != _loadVersion) return;
 
             _purchases = result.Items;
 
@@ -70,11 +73,11 @@ public partial class Purchase : ComponentBase
         catch
         {
             // Any load failure shows this fixed message; the exception detail is dropped.
-            _error = "Unable to load Purchase Orders.";
+            if (version == _loadVersion) _error = "Unable to load Purchase Orders.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -25,6 +25,7 @@ public class PurchaseReturn : ComponentBase
     private Mirelin.Maui.Data.Entities.LocalDefaultSetting _defaultSetting;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private List<Mirelin.Maui.Models.PurchaseReturn.PurchaseReturnListItem> _items = new List<Mirelin.Maui.Models.PurchaseReturn.PurchaseReturnListItem>();
@@ -79,10 +80,12 @@ public class PurchaseReturn : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
         try
         {
             Mirelin.Maui.Models.PurchaseReturn.PurchaseReturnPagedResult pagedResult = await PurchaseReturnLocalService.GetPagedListAsync(_currentPage, _pageSize, _search);
+            if (version != _loadVersion) return;
             _items = pagedResult.Items;
             // The page comes from the result rather than the requested value, because the service
             // may return a different page than the one asked for.
@@ -96,11 +99,11 @@ public class PurchaseReturn : ComponentBase
         {
             // On failure _items and the counters keep their previous values, so the old rows stay
             // listed under the error alert.
-            _error = "Unable to load Purchase Returns.";
+            if (version == _loadVersion) _error = "Unable to load Purchase Returns.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -32,6 +32,7 @@ public class Quotation : ComponentBase
     [Inject]
     private QuotationDeleteLocalService QuotationDeleteLocalService { get; set; } = default!;
     private bool _loading = true;
+    private int _loadVersion;
 
     private string _error = string.Empty;
 
@@ -105,6 +106,7 @@ public class Quotation : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         // Setting the loading flag makes the spinner replace the table and makes GoToPageAsync
         // refuse new page clicks until this load finishes.
         _loading = true;
@@ -118,6 +120,7 @@ public class Quotation : ComponentBase
                         _currentPage,
                         _pageSize,
                         _search);
+            if (version != _loadVersion) return;
 
             // On an exception the previous items and counts are kept; only the error banner is
             // added.
@@ -134,12 +137,12 @@ public class Quotation : ComponentBase
         }
         catch
         {
-            _error =
+            if (version == _loadVersion) _error =
                 "Unable to load Quotations.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

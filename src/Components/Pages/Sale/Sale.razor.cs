@@ -34,6 +34,7 @@ public partial class Sale : ComponentBase
     private SaleReturnLocalService SaleReturnLocalService { get; set; } = default!;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private List<SaleListItem> _sales = new();
@@ -61,6 +62,7 @@ public partial class Sale : ComponentBase
 
     private async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         _loading = true;
         _error = string.Empty;
 
@@ -70,6 +72,7 @@ public partial class Sale : ComponentBase
                 _currentPage,
                 _pageSize,
                 _search);
+            if (version != _loadVersion) return;
 
             _sales = result.Items;
             // Take the page from the result instead of keeping the requested one, in case the
@@ -81,11 +84,11 @@ public partial class Sale : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Sales.";
+            if (version == _loadVersion) _error = "Unable to load Sales.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

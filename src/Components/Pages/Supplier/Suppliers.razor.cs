@@ -25,6 +25,7 @@ public partial class Suppliers : ComponentBase
     private bool ShowActions => CanEdit || CanDelete;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     private int? _deletingServerId;
@@ -55,10 +56,12 @@ public partial class Suppliers : ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
         try
         {
             var result = await SupplierLocalService.GetPagedListAsync(_currentPage, _pageSize, _search);
+            if (version != _loadVersion) return;
             _items = result.Items;
             // Takes the page back from the result rather than keeping the requested one, so the
             // current page follows what the service returns.
@@ -70,11 +73,11 @@ public partial class Suppliers : ComponentBase
         }
         catch
         {
-            _error = "Unable to load Suppliers.";
+            if (version == _loadVersion) _error = "Unable to load Suppliers.";
         }
         finally
         {
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

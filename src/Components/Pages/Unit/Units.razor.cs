@@ -26,6 +26,7 @@ public class Units: ComponentBase
     [Inject] private UnitLocalService UnitLocalService { get; set; } = default!;
 
     private bool _loading = true;
+    private int _loadVersion;
     private string _error = string.Empty;
     private string _search = string.Empty;
     /// <summary>
@@ -77,6 +78,7 @@ public class Units: ComponentBase
     private async Task LoadAsync()
     {
         if (!CanView) return;
+        var version = ++_loadVersion;
         _loading = true;
 
         try
@@ -85,6 +87,7 @@ public class Units: ComponentBase
                 _currentPage,
                 _pageSize,
                 _search);
+            if (version != _loadVersion) return;
 
             _items = result.Items;
             // The page is taken back from the result rather than kept as requested. EntriesInfo
@@ -98,13 +101,13 @@ public class Units: ComponentBase
         catch
         {
             // On failure the previous _items and counts stay in place. Only the alert is added.
-            _error = "Unable to load Units.";
+            if (version == _loadVersion) _error = "Unable to load Units.";
         }
         finally
         {
             // This runs whether the load succeeded or not, so the spinner never stays up after an
             // exception.
-            _loading = false;
+            if (version == _loadVersion) _loading = false;
         }
     }
 

@@ -15,6 +15,7 @@ namespace Mirelin.Maui.Components.Pages.Warehouse
     public class Warehouses : ComponentBase
     {
         private bool _loading = true;
+        private int _loadVersion;
         private string _error = string.Empty;
         private string _search = string.Empty;
         private List<WarehouseListItem> _items = new List<WarehouseListItem>();
@@ -60,11 +61,13 @@ namespace Mirelin.Maui.Components.Pages.Warehouse
         /// </summary>
         private async Task LoadAsync()
         {
+            var version = ++_loadVersion;
             _loading = true;
             _error = string.Empty;
             try
             {
                 var result = await WarehouseLocalService.GetPagedListAsync(_currentPage, _pageSize, _search);
+                if (version != _loadVersion) return;
                 _items = result.Items;
                 // Page is taken from the result, so the service's value replaces the page that was
                 // requested.
@@ -75,11 +78,11 @@ namespace Mirelin.Maui.Components.Pages.Warehouse
             }
             catch
             {
-                _error = "Unable to load Warehouses.";
+                if (version == _loadVersion) _error = "Unable to load Warehouses.";
             }
             finally
             {
-                _loading = false;
+                if (version == _loadVersion) _loading = false;
             }
         }
 
