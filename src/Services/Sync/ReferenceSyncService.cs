@@ -87,46 +87,46 @@ public sealed class ReferenceSyncService
         catch { return ReferenceSyncResult.Fail("Reference synchronization failed."); }
     }
 
-    private static async Task ApplyPageAsync(SQLiteAsyncConnection db, ReferenceSyncResponse p)
+    private static async Task ApplyPageAsync(SQLiteAsyncConnection db, ReferenceSyncResponse page)
     {
         // Protected ids are read before the transaction. Server updates and deletes for those ids
         // are both skipped, so unsent local edits survive.
-        var pc = await ProtectedAsync<CategoryPendingPayload>(db, "Category", x => x.LocalKey);
-        var pb = await ProtectedAsync<BrandPendingPayload>(db, "Brand", x => x.LocalKey);
-        var pu = await ProtectedAsync<UnitPendingPayload>(db, "Unit", x => x.LocalKey);
-        var pe = await ProtectedAsync<ExpenseCategoryPendingPayload>(db, "ExpenseCategory", x => x.LocalKey);
+        var protectedCategoryIds = await ProtectedAsync<CategoryPendingPayload>(db, "Category", x => x.LocalKey);
+        var protectedBrandIds = await ProtectedAsync<BrandPendingPayload>(db, "Brand", x => x.LocalKey);
+        var protectedUnitIds = await ProtectedAsync<UnitPendingPayload>(db, "Unit", x => x.LocalKey);
+        var protectedExpenseCategoryIds = await ProtectedAsync<ExpenseCategoryPendingPayload>(db, "ExpenseCategory", x => x.LocalKey);
         // Upserts run before deletes within each page. An id that appears in both lists ends up
         // deleted.
         await db.RunInTransactionAsync(c =>
         {
-            foreach (var d in p.Categories)
-                if (!pc.Contains(d.Id))
-                    c.InsertOrReplace(new LocalCategory { ServerId = d.Id, CategoryName = d.Name, BonusPercent = d.BonusPercent, ProfitPercent = d.ProfitPercent, FixedMargin = d.FixedMargin, PriceLocked = d.PriceLocked, AddedDateTime = d.AddedDateTime, UpdatedDateTime = d.UpdatedDateTime, AddedById = d.AddedById, AddedByName = d.AddedByName, IsDeletedLocally = false, LastChangedTicks = d.ChangedTicks });
-            foreach (var f in p.Brands)
-                if (!pb.Contains(f.Id))
-                    c.InsertOrReplace(new LocalBrand { ServerId = f.Id, BrandName = f.Name, AddedDateTime = f.AddedDateTime, UpdatedDateTime = f.UpdatedDateTime, AddedById = f.AddedById, AddedByName = f.AddedByName, IsDeletedLocally = false, LastChangedTicks = f.ChangedTicks });
-            foreach (var i in p.Units)
-                if (!pu.Contains(i.Id))
-                    c.InsertOrReplace(new LocalUnit { ServerId = i.Id, UnitName = i.Name, AddedDateTime = i.AddedDateTime, UpdatedDateTime = i.UpdatedDateTime, AddedById = i.AddedById, AddedByName = i.AddedByName, IsDeletedLocally = false, LastChangedTicks = i.ChangedTicks });
-            foreach (var l in p.ExpenseCategories)
-                if (!pe.Contains(l.Id))
-                    c.InsertOrReplace(new LocalExpenseCategory { ServerId = l.Id, CategoryName = l.Name, Description = l.Description ?? string.Empty, IsCountable = l.IsCountable, IsCountableInAccountSummeryReport = l.IsCountableInAccountSummeryReport, AddedDateTime = l.AddedDateTime, UpdatedDateTime = l.UpdatedDateTime, AddedById = l.AddedById, AddedByName = l.AddedByName, IsDeletedLocally = false, LastChangedTicks = l.ChangedTicks });
-            foreach (var id in p.DeletedCategoryIds)
-                if (!pc.Contains(id)) c.Delete<LocalCategory>(id);
-            foreach (var id in p.DeletedBrandIds)
-                if (!pb.Contains(id)) c.Delete<LocalBrand>(id);
-            foreach (var id in p.DeletedUnitIds)
-                if (!pu.Contains(id)) c.Delete<LocalUnit>(id);
-            foreach (var id in p.DeletedExpenseCategoryIds)
-                if (!pe.Contains(id)) c.Delete<LocalExpenseCategory>(id);
+            foreach (var category in page.Categories)
+                if (!protectedCategoryIds.Contains(category.Id))
+                    c.InsertOrReplace(new LocalCategory { ServerId = category.Id, CategoryName = category.Name, BonusPercent = category.BonusPercent, ProfitPercent = category.ProfitPercent, FixedMargin = category.FixedMargin, PriceLocked = category.PriceLocked, AddedDateTime = category.AddedDateTime, UpdatedDateTime = category.UpdatedDateTime, AddedById = category.AddedById, AddedByName = category.AddedByName, IsDeletedLocally = false, LastChangedTicks = category.ChangedTicks });
+            foreach (var brand in page.Brands)
+                if (!protectedBrandIds.Contains(brand.Id))
+                    c.InsertOrReplace(new LocalBrand { ServerId = brand.Id, BrandName = brand.Name, AddedDateTime = brand.AddedDateTime, UpdatedDateTime = brand.UpdatedDateTime, AddedById = brand.AddedById, AddedByName = brand.AddedByName, IsDeletedLocally = false, LastChangedTicks = brand.ChangedTicks });
+            foreach (var unit in page.Units)
+                if (!protectedUnitIds.Contains(unit.Id))
+                    c.InsertOrReplace(new LocalUnit { ServerId = unit.Id, UnitName = unit.Name, AddedDateTime = unit.AddedDateTime, UpdatedDateTime = unit.UpdatedDateTime, AddedById = unit.AddedById, AddedByName = unit.AddedByName, IsDeletedLocally = false, LastChangedTicks = unit.ChangedTicks });
+            foreach (var expenseCategory in page.ExpenseCategories)
+                if (!protectedExpenseCategoryIds.Contains(expenseCategory.Id))
+                    c.InsertOrReplace(new LocalExpenseCategory { ServerId = expenseCategory.Id, CategoryName = expenseCategory.Name, Description = expenseCategory.Description ?? string.Empty, IsCountable = expenseCategory.IsCountable, IsCountableInAccountSummeryReport = expenseCategory.IsCountableInAccountSummeryReport, AddedDateTime = expenseCategory.AddedDateTime, UpdatedDateTime = expenseCategory.UpdatedDateTime, AddedById = expenseCategory.AddedById, AddedByName = expenseCategory.AddedByName, IsDeletedLocally = false, LastChangedTicks = expenseCategory.ChangedTicks });
+            foreach (var id in page.DeletedCategoryIds)
+                if (!protectedCategoryIds.Contains(id)) c.Delete<LocalCategory>(id);
+            foreach (var id in page.DeletedBrandIds)
+                if (!protectedBrandIds.Contains(id)) c.Delete<LocalBrand>(id);
+            foreach (var id in page.DeletedUnitIds)
+                if (!protectedUnitIds.Contains(id)) c.Delete<LocalUnit>(id);
+            foreach (var id in page.DeletedExpenseCategoryIds)
+                if (!protectedExpenseCategoryIds.Contains(id)) c.Delete<LocalExpenseCategory>(id);
             // Shop settings live in a single row with Id 1. A blank currency symbol is stored as
             // "$".
-            if (p.DefaultSetting is not null)
+            if (page.DefaultSetting is not null)
             {
-                var d = p.DefaultSetting;
+                var d = page.DefaultSetting;
                 c.InsertOrReplace(new LocalDefaultSetting { Id = 1, ServerId = d.Id, CurrencyId = d.CurrencyId, CurrencyName = d.CurrencyName, CurrencyCode = d.CurrencyCode, CurrencySymbol = string.IsNullOrWhiteSpace(d.CurrencySymbol) ? "$" : d.CurrencySymbol, CurrencyExchangeRate = d.CurrencyExchangeRate, IsCurrencyIconRightSide = d.IsCurrencyIconRightSide, LogoPath = d.LogoPath, CompanyName = d.CompanyName, DefaultEmail = d.DefaultEmail, CompanyPhone = d.CompanyPhone, CompanyPhone2 = d.CompanyPhone2, WebsiteUrl = d.WebsiteUrl, Footer = d.Footer, DevelopedBy = d.DevelopedBy, CustomerId = d.CustomerId, DefaultWarehouse = d.DefaultWarehouse, Country = d.Country, State = d.State, City = d.City, PostalCode = d.PostalCode, Address = d.Address, DateFormat = d.DateFormat, CustomerBonusEnabled = d.CustomerBonusEnabled, VatEnabled = d.VatEnabled, VatValue = d.VatValue, ClosingTime = d.ClosingTime, LastChangedTicks = d.ChangedTicks });
             }
-            else if (!p.IsDelta && p.DefaultSettingSnapshotComplete)
+            else if (!page.IsDelta && page.DefaultSettingSnapshotComplete)
             {
                 // The snapshot is authoritative; remove the stale cached row only after the API confirms no setting exists.
                 c.Delete<LocalDefaultSetting>(1);
