@@ -163,7 +163,7 @@ namespace Mirelin.Maui.Components.Pages
             foreach (var customer in _customers)
             {
                 builder.OpenElement(119, "option");
-                builder.AddAttribute(120, "value", (object)customer.ServerId);
+                builder.AddAttribute(120, "value", customer.ServerId);
                 // Keying options by ServerId lets a search that reorders or filters the list reuse
                 // the matching option elements instead of rewriting them in place.
                 builder.SetKey(customer.ServerId);
@@ -204,7 +204,7 @@ namespace Mirelin.Maui.Components.Pages
             builder.AddAttribute(140, "id", "storeDropdown");
             builder.AddAttribute(141, "class", "form-select select2-dropdown");
             builder.AddAttribute(142, "data-search-input-id", "posStoreSearchBridge");
-            builder.AddAttribute(143, "value", (object)_storeId);
+            builder.AddAttribute(143, "value", _storeId);
             builder.AddAttribute(144, "onchange", OnChangeCallback(StoreChangedAsync));
             // The store is locked while the cart has items, matching the customer lock above. This
             // is presumably because lines carry stock from the chosen store.
@@ -220,7 +220,7 @@ namespace Mirelin.Maui.Components.Pages
             foreach (var store in _stores)
             {
                 builder.OpenElement(149, "option");
-                builder.AddAttribute(150, "value", (object)store.ServerId);
+                builder.AddAttribute(150, "value", store.ServerId);
                 builder.SetKey(store.ServerId);
                 builder.AddContent(151, store.StoreName);
                 builder.CloseElement();
@@ -1294,7 +1294,7 @@ namespace Mirelin.Maui.Components.Pages
             foreach (var method in _paymentMethods)
             {
                 builder.OpenElement(1025, "option");
-                builder.AddAttribute(1026, "value", (object)method.ServerId);
+                builder.AddAttribute(1026, "value", method.ServerId);
                 // Selection is written per option instead of through a value attribute, because a
                 // multiple select has no single value to bind.
                 builder.AddAttribute(1027, "selected", IsPaymentMethodSelected(method.ServerId));
@@ -1368,7 +1368,7 @@ namespace Mirelin.Maui.Components.Pages
                     builder.AddAttribute(1060, "min", "0");
                     builder.AddAttribute(1061, "step", "0.01");
                     builder.AddAttribute(1062, "class", "form-control");
-                    builder.AddAttribute(1063, "value", (object)split.Amount);
+                    builder.AddAttribute(1063, "value", split.Amount);
                     builder.AddAttribute(1064, "onchange", OnChangeCallback(e => UpdateSplitAmount(split, e)));
                     builder.CloseElement();
                     builder.CloseElement();
@@ -1382,7 +1382,7 @@ namespace Mirelin.Maui.Components.Pages
                         builder.AddAttribute(1069, "class", "form-select");
                         // A null bank account shows as 0, which selects the "Search bank account"
                         // placeholder.
-                        builder.AddAttribute(1070, "value", (object)(split.BankAccountId ?? 0));
+                        builder.AddAttribute(1070, "value", split.BankAccountId ?? 0);
                         builder.AddAttribute(1071, "onchange", OnChangeCallback(e => UpdateSplitBank(split, e)));
 
                         builder.OpenElement(1072, "option");
@@ -1393,7 +1393,7 @@ namespace Mirelin.Maui.Components.Pages
                         foreach (var bank in _bankAccounts)
                         {
                             builder.OpenElement(1075, "option");
-                            builder.AddAttribute(1076, "value", (object)bank.ServerId);
+                            builder.AddAttribute(1076, "value", bank.ServerId);
                             builder.AddContent(1077, bank.DisplayName);
                             builder.CloseElement();
                         }

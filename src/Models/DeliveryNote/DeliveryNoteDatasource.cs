@@ -107,7 +107,7 @@ public static class DeliveryNoteCalculationHelper
     /// </summary>
     public static decimal CalculateLineSubtotal(DeliveryNoteEditLineModel line)
     {
-        decimal amount = line.UnitPrice * (decimal)line.Quantity;
+        decimal amount = line.UnitPrice * line.Quantity;
         decimal taxAmount = line.Tax / 100m * amount;
         // The floor at zero means a discount larger than the line amount yields 0, never a
         // negative subtotal.

@@ -204,7 +204,7 @@ public sealed class CustomerAccountLocalService
                 PaymentMethod = s.PaymentMethodName,
                 Amount = s.Amount,
                 BankId = s.BankAccountId,
-                BankName = string.Equals(s.PaymentMethodName?.Trim(), "Bank Transfer", StringComparison.OrdinalIgnoreCase) ? bankName : null as string,
+                BankName = string.Equals(s.PaymentMethodName?.Trim(), "Bank Transfer", StringComparison.OrdinalIgnoreCase) ? bankName : null,
                 Ref = s.BankReferenceNo,
                 Note = s.Note
             }));

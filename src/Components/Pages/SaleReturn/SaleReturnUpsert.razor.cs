@@ -648,7 +648,7 @@ public class SaleReturnUpsert : ComponentBase
                 builder.OpenElement(94, "input");
                 builder.AddAttribute(95, "type", "number");
                 builder.AddAttribute(96, "min", "0");
-                builder.AddAttribute(97, "max", (object)line.SaleQty);
+                builder.AddAttribute(97, "max", line.SaleQty);
                 builder.AddAttribute(98, "step", "1");
                 builder.AddAttribute(99, "class", "form-control");
                 builder.AddAttribute(100, "style", "min-width:90px;");
@@ -854,7 +854,7 @@ public class SaleReturnUpsert : ComponentBase
                     // initialised together with it.
                     builder.AddAttribute(225, "class", "form-select mirelin-select2 sale-return-payment-select2");
                     // A null bank id renders as 0, which selects the placeholder option.
-                    builder.AddAttribute(226, "value", (object)split.BankAccountId.GetValueOrDefault());
+                    builder.AddAttribute(226, "value", split.BankAccountId.GetValueOrDefault());
                     builder.AddAttribute(227, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, args => SplitBankChanged(split, args)));
                     builder.OpenElement(228, "option");
                     builder.AddAttribute(229, "value", "0");
@@ -863,7 +863,7 @@ public class SaleReturnUpsert : ComponentBase
                     foreach (var bankAccount in _bankAccounts)
                     {
                         builder.OpenElement(231, "option");
-                        builder.AddAttribute(232, "value", (object)bankAccount.ServerId);
+                        builder.AddAttribute(232, "value", bankAccount.ServerId);
                         builder.AddContent(233, bankAccount.DisplayName);
                         builder.CloseElement();
                     }
