@@ -111,7 +111,7 @@ public sealed class ProductLocalService
                 .ThenBy(x => x.Name);
         }
 
-        var items = filteredProducts
+        return filteredProducts
             .Select(x => new ProductListItem
             {
                 LocalId = x.LocalId,
@@ -134,8 +134,6 @@ public sealed class ProductLocalService
                 ImageUrl = x.ImageUrl
             })
             .ToList();
-
-        return items;
     }
 
     public async Task<ProductDetailItem?> GetDetailAsync(string localId)

@@ -79,11 +79,10 @@ public sealed class PurchaseReferenceLocalService
     {
         var conn = await _localDatabase.GetConnectionAsync();
         // Locally deleted suppliers stay in the table until synced but are hidden from selection.
-        var rows = await conn.Table<LocalSupplier>()
+        return await conn.Table<LocalSupplier>()
             .Where(x => !x.IsDeletedLocally)
             .OrderBy(x => x.Name)
             .ToListAsync();
-        return rows;
     }
 
     public async Task<LocalSupplier?> GetSupplierAsync(int supplierId)
@@ -91,10 +90,9 @@ public sealed class PurchaseReferenceLocalService
         var conn = await _localDatabase.GetConnectionAsync();
         // Matches on ServerId, not the local key, so a supplier only created on this device and
         // never given a server id is not found here.
-        var row = await conn.Table<LocalSupplier>()
+        return await conn.Table<LocalSupplier>()
             .Where(x => x.ServerId == supplierId && !x.IsDeletedLocally)
             .FirstOrDefaultAsync();
-        return row;
     }
 
     /// <summary>
@@ -115,18 +113,16 @@ public sealed class PurchaseReferenceLocalService
     {
         var conn = await _localDatabase.GetConnectionAsync();
         // Disabled methods are left out so a purchase cannot be paid with them.
-        var rows = await conn.Table<LocalPaymentMethod>()
+        return await conn.Table<LocalPaymentMethod>()
             .Where(x => x.IsEnabled)
             .OrderBy(x => x.PaymentMethodName)
             .ToListAsync();
-        return rows;
     }
 
     public async Task<List<LocalBankAccount>> GetBankAccountsAsync()
     {
         var conn = await _localDatabase.GetConnectionAsync();
         // Bank accounts are not filtered, so every stored account is offered.
-        var rows = await conn.Table<LocalBankAccount>().OrderBy(x => x.Name).ToListAsync();
-        return rows;
+        return await conn.Table<LocalBankAccount>().OrderBy(x => x.Name).ToListAsync();
     }
 }

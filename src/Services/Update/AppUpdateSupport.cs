@@ -487,7 +487,6 @@ public sealed class PlatformAppUpdateInstaller
             fileName = "MirelinSetup.exe";
         }
 
-        var safe = string.Concat(fileName.Select(x => Path.GetInvalidFileNameChars().Contains(x) ? '_' : x));
-        return safe;
+        return string.Concat(fileName.Select(x => Path.GetInvalidFileNameChars().Contains(x) ? '_' : x));
     }
 }
