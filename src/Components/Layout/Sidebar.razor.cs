@@ -1116,10 +1116,8 @@ namespace Mirelin.Maui.Components.Layout
         }
     }
     /* ============================================================
-       MIRELIN V2 - GLOBAL SINGLE SELECT2 WEB UI
-       UI ONLY.
-       IMPORTANT: MULTI-SELECT (.select2-selection--multiple) IS NOT
-       TARGETED OR CHANGED.
+       Single-select Select2, app-wide. Multi-select
+       (.select2-selection--multiple) is not styled here.
        ============================================================ */
 
     /* ------------------------------------------------------------

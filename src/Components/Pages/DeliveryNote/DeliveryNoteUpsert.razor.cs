@@ -924,7 +924,7 @@ namespace Mirelin.Maui.Components.Pages.DeliveryNote
             // later rules win wherever both set the same property, so the select2 height, border
             // and padding come from this block.
             builder.AddMarkupContent(251, @"<style>
-    /* V2 Select2 UI only — Web-style neutral border, no blue focus ring. */
+    /* Select2: neutral border, no blue focus ring. */
     .delivery-note-select2 + .select2-container {
         width: 100% !important;
     }

@@ -1347,7 +1347,7 @@ public class PurchaseReturnUpsert : ComponentBase, IAsyncDisposable
 
     private const string Select2Styles = """
         <style>
-            /* V2 Purchase Return Select2 UI only — Web-style neutral border. */
+            /* Purchase Return Select2: neutral border. */
             .purchase-return-reference-select2 + .select2-container {
                 width: 100% !important;
             }
