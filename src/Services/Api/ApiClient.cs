@@ -29,6 +29,22 @@ public sealed class ApiClient
     /// </summary>
     public static JsonSerializerOptions JsonOptions { get; } = new(JsonSerializerDefaults.Web);
 
+    /// <summary>
+    /// Reads a reply's JSON body. A body that is not JSON reads as null, the same as an empty one,
+    /// so a push treats it as an unusable reply.
+    /// </summary>
+    public static async Task<T?> ReadJsonOrNullAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await response.Content.ReadFromJsonAsync<T>(cancellationToken);
+        }
+        catch (JsonException)
+        {
+            return default;
+        }
+    }
+
     public Task<HttpResponseMessage> GetAsync(string path, bool requiresAuth = true, CancellationToken cancellationToken = default) =>
         SendAsync(path, HttpMethod.Get, null, TokenFor(requiresAuth), cancellationToken);
 

@@ -164,18 +164,7 @@ public sealed class BrandPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    BrandPushResponse? body;
-
-                    try
-                    {
-                        body = await response.Content
-                            .ReadFromJsonAsync<BrandPushResponse>(
-                                cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        body = null;
-                    }
+                    var body = await ApiClient.ReadJsonOrNullAsync<BrandPushResponse>(response, cancellationToken);
 
                     // A 2xx reply without a positive ServerId is treated as a transient failure.
                     // The item stays Pending and is retried, not reviewed.

@@ -163,18 +163,7 @@ public sealed class CategoryPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    CategoryPushResponse? body;
-
-                    try
-                    {
-                        body = await response.Content
-                            .ReadFromJsonAsync<CategoryPushResponse>(
-                                cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        body = null;
-                    }
+                    var body = await ApiClient.ReadJsonOrNullAsync<CategoryPushResponse>(response, cancellationToken);
 
                     // A success status without a positive ServerId leaves the item Pending for
                     // retry.

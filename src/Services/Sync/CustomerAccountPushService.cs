@@ -133,16 +133,7 @@ public sealed class CustomerAccountPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    CustomerAccountPushResponse? payload;
-
-                    try
-                    {
-                        payload = await response.Content.ReadFromJsonAsync<CustomerAccountPushResponse>(cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        payload = null;
-                    }
+                    var payload = await ApiClient.ReadJsonOrNullAsync<CustomerAccountPushResponse>(response, cancellationToken);
                     // The item stays "Pending" and will be sent again on the next run. OperationId
                     // is passed along unchanged on each attempt.
                     if (payload is null || !payload.Success)

@@ -115,16 +115,7 @@ public sealed class CustomerPushService
                 using var response = await _apiClient.PostJsonAsync(url, request, true, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
-                    CustomerPushResponse? result;
-
-                    try
-                    {
-                        result = await response.Content.ReadFromJsonAsync<CustomerPushResponse>(cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        result = null;
-                    }
+                    var result = await ApiClient.ReadJsonOrNullAsync<CustomerPushResponse>(response, cancellationToken);
                     // A 2xx without a positive server id is left Pending with an error and is
                     // retried on the next run.
                     if (result is null || !result.Success || !result.ServerId.HasValue || result.ServerId.Value <= 0)

@@ -147,16 +147,7 @@ namespace Mirelin.Maui.Services.Sync
 
                     if (response.IsSuccessStatusCode)
                     {
-                        ExpenseCategoryPushResponse? ack;
-
-                        try
-                        {
-                            ack = await response.Content.ReadFromJsonAsync<ExpenseCategoryPushResponse>(cancellationToken);
-                        }
-                        catch (JsonException)
-                        {
-                            ack = null;
-                        }
+                        var ack = await ApiClient.ReadJsonOrNullAsync<ExpenseCategoryPushResponse>(response, cancellationToken);
 
                         // A 2xx without a positive server id leaves the item Pending with an
                         // error, so it is retried next run.

@@ -141,18 +141,7 @@ public sealed class StorePushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    StorePushResponse? result;
-
-                    try
-                    {
-                        result = await response.Content
-                            .ReadFromJsonAsync<StorePushResponse>(
-                                cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        result = null;
-                    }
+                    var result = await ApiClient.ReadJsonOrNullAsync<StorePushResponse>(response, cancellationToken);
 
                     // A success status whose body has no positive ServerId leaves the item Pending
                     // with an error, so it is sent again on the next run.

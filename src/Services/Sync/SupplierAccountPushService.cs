@@ -128,16 +128,7 @@ public sealed class SupplierAccountPushService
                 using var response = await _apiClient.PostJsonAsync(url, request, requiresAuth: true, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
-                    SupplierAccountPushResponse? result;
-
-                    try
-                    {
-                        result = await response.Content.ReadFromJsonAsync<SupplierAccountPushResponse>(cancellationToken: cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        result = null;
-                    }
+                    var result = await ApiClient.ReadJsonOrNullAsync<SupplierAccountPushResponse>(response, cancellationToken);
                     // A 2xx reply without Success leaves the item Pending for the next run and is
                     // counted neither as pushed nor as needing review.
                     if (result == null || !result.Success)

@@ -104,16 +104,7 @@ public sealed class SupplierPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    SupplierPushResponse? ack;
-
-                    try
-                    {
-                        ack = await response.Content.ReadFromJsonAsync<SupplierPushResponse>(cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        ack = null;
-                    }
+                    var ack = await ApiClient.ReadJsonOrNullAsync<SupplierPushResponse>(response, cancellationToken);
                     // A 2xx without a positive ServerId leaves the item Pending with an error, so
                     // it is retried on the next run.
                     if (ack is null || !ack.Success || ack.ServerId is null or <= 0)

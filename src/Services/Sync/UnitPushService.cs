@@ -122,17 +122,7 @@ public sealed class UnitPushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    UnitPushResponse? result;
-
-                    try
-                    {
-                        result = await response.Content
-                            .ReadFromJsonAsync<UnitPushResponse>(cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        result = null;
-                    }
+                    var result = await ApiClient.ReadJsonOrNullAsync<UnitPushResponse>(response, cancellationToken);
 
                     // An unusable success body leaves the item Pending with an error, so it is
                     // retried next run.

@@ -129,17 +129,7 @@ public sealed class WarehousePushService
 
                 if (response.IsSuccessStatusCode)
                 {
-                    WarehousePushResponse? result;
-
-                    try
-                    {
-                        result = await response.Content.ReadFromJsonAsync<WarehousePushResponse>(
-                            cancellationToken: cancellationToken);
-                    }
-                    catch (JsonException)
-                    {
-                        result = null;
-                    }
+                    var result = await ApiClient.ReadJsonOrNullAsync<WarehousePushResponse>(response, cancellationToken);
 
                     // A success status with a missing, unsuccessful or non-positive ServerId
                     // leaves the item Pending, so it is retried on the next run.
