@@ -60,5 +60,14 @@ public sealed class DocumentPushTests
         Assert.Equal($"SO-{sale.ServerId},ADV", entry.ReferenceNo);
         Assert.Equal(5m, (await db.FindAsync<LocalCustomerBalance>(2)).AvailableBalance);
         Assert.Equal(0, await db.Table<SyncQueueItem>().CountAsync());
+
+        // A payment of 3 deleted before it was sent, with revert to advance: the server never saw
+        // it, so no advance is left on this device either.
+        var accounts = services.GetRequiredService<CustomerAccountLocalService>();
+        Assert.True((await accounts.AddCreditAsync(2, [new CustomerAccountPaymentSplitModel { PaymentMethodName = "Cash", Amount = 3m }], null)).Success);
+        var draft = await db.Table<LocalCustomerAccount>().Where(x => x.Id < 0).FirstAsync();
+        Assert.True((await accounts.DeleteTransactionAsync(draft.Id, revertToAdvance: true)).Success);
+        Assert.True(await sync.RunFullSyncAsync());
+        Assert.Equal(entry.Id, Assert.Single(await db.Table<LocalCustomerAccount>().Where(x => x.CustomerId == 2).ToListAsync()).Id);
     }
 }

@@ -91,6 +91,17 @@ public sealed class PurchaseTests
         balance = await db.FindAsync<LocalSupplierBalance>(1);
         Assert.Equal((0m, 0m), (balance.ServerBalance, balance.AvailableBalance));
         Assert.Equal(0, await db.Table<SyncQueueItem>().CountAsync());
+
+        // A payment of 2 deleted before it was sent, with revert to advance: the advance it leaves
+        // reaches the server.
+        var accounts = services.GetRequiredService<SupplierAccountLocalService>();
+        Assert.True((await accounts.AddCreditAsync(1, [new SupplierAccountPaymentSplitModel { PaymentMethodName = "Cash", Amount = 2m }], null)).Success);
+        var draft = await db.Table<LocalSupplierAccount>().Where(x => x.Id < 0).FirstAsync();
+        Assert.True((await accounts.DeleteTransactionAsync(draft.Id, revertToAdvance: true)).Success);
+        Assert.True(await sync.RunFullSyncAsync());
+        var advance = await db.Table<LocalSupplierAccount>().Where(x => x.ReferenceNo == "ADV").FirstAsync();
+        Assert.True(advance.Id > 0);
+        Assert.Equal((2m, 2m), (advance.Amount, (await db.FindAsync<LocalSupplierBalance>(1)).ServerBalance));
     }
 
     [Fact]

@@ -420,7 +420,9 @@ public sealed class CustomerAccountLocalService
                                 customer.BonusBalance + Math.Max(0, record.Amount), 2, MidpointRounding.AwayFromZero);
                             connection.Update(customer);
                         }
-                        else if (revertToAdvance && record.Amount > 0)
+                        // A draft the server never saw has no ledger row there to revert, and
+                        // no customer operation carries an advance alone, so it leaves none.
+                        else if (revertToAdvance && record.Amount > 0 && !isPureLocalDraft)
                         {
                             record.IsPendingDelete = true;
                             connection.Update(record);

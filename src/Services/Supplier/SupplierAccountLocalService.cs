@@ -359,7 +359,29 @@ public sealed class SupplierAccountLocalService
                     if (ownQueue is not null) connection.Delete(ownQueue);
                     connection.Delete(record);
                     if (revertCredit)
-                        AddToAdvanceLocally(connection, record.SupplierId, record.Amount, $"Reverted from {record.ReferenceNo} (txn {record.Id})");
+                    {
+                        // The server never saw the draft, so the advance it leaves is queued as an
+                        // advance payment of its own.
+                        var advanceKey = AddToAdvanceLocally(connection, record.SupplierId, record.Amount, $"Reverted from {record.ReferenceNo} (txn {record.Id})");
+                        connection.Insert(new SyncQueueItem
+                        {
+                            OperationId = Guid.NewGuid().ToString("N"),
+                            Module = ModuleName,
+                            OperationType = "AddAdvancePayment",
+                            PayloadJson = JsonSerializer.Serialize(new SupplierAccountPendingPayload
+                            {
+                                LocalKey = advanceKey,
+                                SupplierId = record.SupplierId,
+                                SupplierName = supplier?.Name ?? string.Empty,
+                                Amount = record.Amount,
+                                PaymentType = record.PaymentType,
+                                DisplayLabel = $"{supplier?.Name} - Advance payment {FormatMoney(record.Amount)}",
+                            }),
+                            Status = "Pending",
+                            AttemptCount = 0,
+                            CreatedAtUtc = DateTime.UtcNow,
+                        });
+                    }
                     return;
                 }
                 // A row that has been synced is only marked for deletion, which hides it from
@@ -459,12 +481,12 @@ public sealed class SupplierAccountLocalService
         }
     }
 
-    private static void AddToAdvanceLocally(SQLiteConnection connection, int supplierId, decimal amount, string remarks)
+    private static int AddToAdvanceLocally(SQLiteConnection connection, int supplierId, decimal amount, string remarks)
     {
-        if (amount <= 0) return;
+        if (amount <= 0) return 0;
         // The most recent ADV credit row absorbs the reverted amount, so there is at most one
         // growing advance row, and its remarks are kept if they are already set. No sync item is
-        // queued for this change here.
+        // queued for this change here; the row's id is returned for the caller that queues one.
         var existingAdvance = connection.Table<LocalSupplierAccount>().Where(x => x.SupplierId == supplierId && x.TransactionType == "Credit" && x.ReferenceNo == "ADV" && !x.IsPendingDelete)
             .OrderByDescending(x => x.TransactionDate).FirstOrDefault();
         if (existingAdvance is not null)
@@ -472,7 +494,7 @@ public sealed class SupplierAccountLocalService
             existingAdvance.Amount += amount;
             if (string.IsNullOrWhiteSpace(existingAdvance.Remarks)) existingAdvance.Remarks = remarks;
             connection.Update(existingAdvance);
-            return;
+            return existingAdvance.Id;
         }
         var existingIds = connection.Table<LocalSupplierAccount>().ToList();
         int localKey = Math.Min(existingIds.Count == 0 ? 0 : existingIds.Min(x => x.Id), 0) - 1;
@@ -488,6 +510,7 @@ public sealed class SupplierAccountLocalService
             Remarks = remarks,
             IsPendingSync = true,
         });
+        return localKey;
     }
 
     private static Dictionary<int, decimal> ParseAllocations(string? remarks)

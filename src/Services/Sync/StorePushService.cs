@@ -386,14 +386,16 @@ public sealed class StorePushService
             var store = connection.Find<LocalStore>(
                 payload.LocalKey);
 
+            // The row moves to the server id as on a create ack, so it stays with the references
+            // remapped below.
             if (store != null)
             {
+                connection.Delete(store);
+                store.ServerId = serverId;
                 store.LastChangedTicks = changedTicks;
-                connection.Update(store);
+                connection.InsertOrReplace(store);
             }
 
-            // The store row's own key is not changed here; only the references that point to it
-            // are remapped.
             if (payload.LocalKey != serverId)
             {
                 RemapStoreReferences(

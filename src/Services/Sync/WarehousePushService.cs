@@ -333,8 +333,8 @@ public sealed class WarehousePushService
     }
 
     /// <summary>
-    /// Records the server version after an update. References are remapped too, in case the server
-    /// id differs from the local key.
+    /// Records the server version after an update. The row and its references move to the server
+    /// id, in case it differs from the local key.
     /// </summary>
     private static async Task ApplyUpdateAckAsync(
         SQLiteAsyncConnection db,
@@ -347,10 +347,14 @@ public sealed class WarehousePushService
         {
             var localWarehouse = connection.Find<LocalWarehouse>(payload.LocalKey);
 
+            // The row moves to the server id as on a create ack, so it stays with the references
+            // remapped below.
             if (localWarehouse is not null)
             {
+                connection.Delete(localWarehouse);
+                localWarehouse.ServerId = serverId;
                 localWarehouse.LastChangedTicks = changedTicks;
-                connection.Update(localWarehouse);
+                connection.InsertOrReplace(localWarehouse);
             }
 
             if (payload.LocalKey != serverId)
